@@ -1,0 +1,444 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Platform.Storage;
+using Pelnotro.Native.Core;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Pelnotro.Native.Desktop;
+
+sealed partial class MainWindow : Window
+{
+    private Control BuildConnections()
+    {
+        TabItem Tab(string title, Control content)
+        {
+            var scroll = new ScrollViewer
+            {
+                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
+                Content = new Border { Padding = new Thickness(0, 14, 8, 16), Child = content }
+            };
+            return new TabItem { Header = title, FontSize = 14, Content = scroll };
+        }
+        var grid = new Grid { ColumnDefinitions = new("*,*"), ColumnSpacing = 14, RowSpacing = 14 };
+        connectionChecks = [];
+        var cards = new List<Control>();
+        foreach (var provider in Enum.GetValues<Agent>())
+        {
+            var profiles = new ComboBox();
+            var name = new TextBox { PlaceholderText = "Account name, e.g. Work", MaxLength = 60 };
+            var result = Text("Use existing account, or sign in with your browser.", 12, Muted);
+            var badge = Text("", 13, null);
+            bool busy = false;
+            Button? addAccount = null;
+            var command = MultiLine(96, "");
+            command.IsReadOnly = true;
+            command.IsVisible = false;
+            SetAccounts(profiles, provider, null);
+            profiles.SelectionChanged += (_, _) => SelectionTask(Refresh);
+            Button? verifyButton = null;
+            connectionChecks.Add(Refresh);
+            async Task Sign()
+            {
+                // Sign shares the busy flag with Refresh so a recheck started while the sign-in
+                // terminal is opening is skipped.
+                busy = true;
+                var setup = AgentCatalog.ConnectionCommand(provider, SelectedAccount(profiles));
+                if (setup is null)
+                {
+                    busy = false;
+                    return;
+                }
+                var status = await agentSetup.StatusAsync(provider, default);
+                if (!status.Installed)
+                {
+                    result.Text = "Install this tool before signing in.";
+                    command.Text = "Install the official CLI first, then use Set up & sign in.";
+                    command.IsVisible = true;
+                    busy = false;
+                    return;
+                }
+                result.Text = "Opening " + (provider == Agent.claude ? "Claude Code" : provider == Agent.gemini ? "Gemini CLI" : "Kilo") + " sign-in…";
+                result.Foreground = Accent;
+                // Only providers that can switch accounts get an isolated sign-in folder prepared;
+                // others sign in to the default CLI account.
+                if (AccountProfiles.CanSwitchAccounts(provider)) AccountProfiles.PrepareForSignIn(provider, SelectedAccount(profiles));
+                SignInTerminal.Open(AccountProfiles.SignInCommand(provider));
+                result.Text = (AccountProfiles.CanSwitchAccounts(provider) ? "Account isolated. " : "") + "Use the opened browser, return here, and press Recheck.";
+                busy = false;
+            }
+            async Task Verify()
+            {
+                var id = SelectedAccount(profiles);
+                result.Text = "Sending a tiny test to " + provider + "…";
+                result.Foreground = Muted;
+                var home = AccountProfiles.IsolatedIdentityHome(provider, id);
+                // The test message runs on a worker thread so a slow CLI answer does not block the
+                // UI thread.
+                var text = await Task.Run(() => agentChecker.VerifyIdentityAsync(provider, home, default));
+                result.Text = text;
+                // The result text decides both colour and the verified timestamp; only text
+                // beginning "Working" counts as success.
+                result.Foreground = text.StartsWith("Working") ? OkBrush : Danger;
+                if (text.StartsWith("Working")) checkTokens[provider] = DateTimeOffset.Now;
+            }
+            async Task Refresh()
+            {
+                // Selection changes, Recheck and Recheck all can fire together; the busy flag
+                // drops overlapping refreshes, so every early return below must clear it or the
+                // card never refreshes again.
+                if (busy) return;
+                busy = true;
+                var id = SelectedAccount(profiles);
+                var home = AccountProfiles.IsolatedIdentityHome(provider, id);
+                var status = await agentSetup.StatusAsync(provider, home, default);
+                if (status.Installed)
+                    badge.Text = "✓  " + status.Version;
+                else
+                    badge.Text = "Not found on this computer";
+                // Green means fully ready, red means installed but not ready, and muted means not
+                // installed.
+                badge.Foreground = status.State is InstallationState.Ready ? OkBrush : status.Installed ? Danger : Muted;
+                // When the tool is missing and a connection command exists, the command is shown
+                // so it can be copied and run by hand.
+                if (!status.Installed && AccountProfiles.ConnectionCommand(provider) is { Length: > 0 } connect)
+                {
+                    result.Text = "Install the official tool, sign in with its browser flow, then press Recheck.";
+                    result.Foreground = Muted;
+                    command.Text = connect;
+                    command.IsVisible = true;
+                    busy = false;
+                    return;
+                }
+                if (!status.Installed) { result.Text = "This tool is not available yet."; result.Foreground = Muted; busy = false; return; }
+                if (status.State is InstallationState.RuntimeMissing)
+                { result.Text = "This CLI needs a newer Node.js. Use Set up & update after installing Node.js."; result.Foreground = Muted; busy = false; return; }
+                if (status.State is InstallationState.PackageMissing or InstallationState.VersionUnknown)
+                { result.Text = "This CLI or its required module is incomplete. Use Set up & sign in to install or update it."; result.Foreground = Muted; busy = false; return; }
+                result.Text = "Checking sign-in…"; result.Foreground = Muted;
+                var text = await agentChecker.CheckAsync(provider, home, null, default);
+                result.Text = text;
+                var signed = text.StartsWith("Signed in");
+                var configured = text.StartsWith("Configured");
+                // Billing failures are recognised by substring only, so any checker message
+                // containing "403", "credit", "balance" or "forbidden" is shown as needing account
+                // credits.
+                var billingBlocked = text.Contains("balance") || text.Contains("credit") || text.Contains("forbidden") || text.Contains("403");
+                result.Foreground = signed ? OkBrush : configured ? Accent : billingBlocked ? Danger : Muted;
+                // A successful Verify stamps checkTokens, so a sign-in counts as exercised for six
+                // hours after it; a provider that was never verified gets the default timestamp
+                // and always reads as not exercised.
+                if (signed && DateTimeOffset.Now - checkTokens.GetValueOrDefault(provider) > TimeSpan.FromHours(6))
+                    result.Text = "✓  " + status.Version + " · Working · Not exercised";
+                else if (signed) result.Text = "✓  " + status.Version + " · Working · Exercised";
+                else if (configured) result.Text = "✓  " + status.Version + " · Configured · Not exercised";
+                else result.Text = "✓  " + status.Version + " · " + (billingBlocked ? "Needs account credits" : signed ? "Working" : configured ? "Configured locally" : "Needs sign-in");
+                busy = false;
+                // The badge mirrors only the part of the status before the first '·' separator, so
+                // the card header shows the short form while the full text stays below.
+                badge.Text = result.Text.Split('·').FirstOrDefault()?.Trim() ?? result.Text;
+            }
+            var installed = provider switch { Agent.claude => "Claude Code", Agent.kilo => "Kilo Code", Agent.gemini => "Gemini CLI", _ => provider.ToString() };
+            var title = Text(installed, 21, Accent);
+            var badgeFrame = new Border
+            {
+                CornerRadius = new CornerRadius(12),
+                Padding = new Thickness(10, 3),
+                BorderBrush = Brush.Parse("#2A4A3C"),
+                BorderThickness = new Thickness(1),
+                Background = Brush.Parse("#0F1F1A"),
+                VerticalAlignment = VerticalAlignment.Center,
+                Child = badge
+            };
+            var identity = new Grid { ColumnDefinitions = new("Auto,*,Auto"), ColumnSpacing = 12 };
+            identity.Children.Add(AgentMark(provider, 46));
+            title.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(title, 1);
+            identity.Children.Add(title);
+            Grid.SetColumn(badgeFrame, 2);
+            identity.Children.Add(badgeFrame);
+            var content = Stack(10, identity);
+            var options = Stack(8, Text(AccountProfiles.ProfileNote(provider), 12, Muted));
+            if (AccountProfiles.SupportsProfiles(provider))
+            {
+                var accountRow = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
+                accountRow.Children.Add(profiles);
+                var removeProfile = IconButton("Remove account", "remove", RemoveSelectedAccountAsync);
+                removeProfile.IsEnabled = false;
+                ToolTip.SetTip(removeProfile, "Delete this added account profile and its private sign-in folder from PELNOTRO. The default CLI account cannot be removed here.");
+                // Only added profiles can be removed; the default entry has a null id and never
+                // matches a stored profile.
+                profiles.SelectionChanged += (_, _) => removeProfile.IsEnabled = SelectedAccount(profiles) is { } id && AccountProfiles.Profiles().Any(p => p.Id == id);
+                Grid.SetColumn(removeProfile, 1);
+                accountRow.Children.Add(removeProfile);
+                options.Children.Add(accountRow);
+                var newRow = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
+                newRow.Children.Add(name);
+                addAccount = IconButton("Add & sign in", "plus", AddProfileAsync);
+                Grid.SetColumn(addAccount, 1);
+                newRow.Children.Add(addAccount);
+                options.Children.Add(newRow);
+            }
+            verifyButton = Button("Verify with a test message", Verify);
+            verifyButton.IsVisible = false;
+            ToolTip.SetTip(verifyButton, "Sends one short read-only message (a few thousand tokens) through this CLI to prove it can answer. Nothing is edited.");
+            result.MaxLines = 3;
+            result.TextTrimming = TextTrimming.CharacterEllipsis;
+            // The Verify button's label, visibility and enabled state are derived from the wording
+            // of the status text, so changing the messages above changes which button appears.
+            result.PropertyChanged += (_, e) =>
+            {
+                if (e.Property != TextBlock.TextProperty || result.Text is null) return;
+                var working = result.Text.Contains("Working", StringComparison.OrdinalIgnoreCase);
+                var configured = result.Text.Contains("Configured", StringComparison.OrdinalIgnoreCase);
+                var checking = result.Text.Contains("Checking", StringComparison.OrdinalIgnoreCase);
+                // "Checking" is excluded so the transient "Checking sign-in…" text does not
+                // surface a button mid-check.
+                var authRequired = !checking && (result.Text.Contains("not signed", StringComparison.OrdinalIgnoreCase) || result.Text.Contains("Recheck", StringComparison.OrdinalIgnoreCase) ||
+                    result.Text.Contains("not available", StringComparison.OrdinalIgnoreCase));
+                verifyButton.IsVisible = working || configured || authRequired;
+                verifyButton.Content = working ? "Check sign-in" : configured ? "Run readiness test" : "Refresh status";
+                // Verify is enabled only for a working sign-in that has not been exercised in the
+                // last six hours, so repeated test messages are not sent within that window.
+                verifyButton.IsEnabled = working && DateTimeOffset.Now - checkTokens.GetValueOrDefault(provider) > TimeSpan.FromHours(6);
+            };
+            content.Children.Add(result);
+            content.Children.Add(Row(IconButton("Set up & sign in", "external", Sign, true), IconButton("Recheck", "refresh", Refresh), verifyButton));
+            options.Children.Add(Row(Button("Show sign-in command", ShowSignIn), Button("Copy command", CopySignIn)));
+            options.Children.Add(command);
+            content.Children.Add(new Expander
+            {
+                Header = Text(AccountProfiles.SupportsProfiles(provider) ? "Accounts and options" : "Options", 13),
+                Content = options,
+                HorizontalAlignment = HorizontalAlignment.Stretch
+            });
+            var card = Frame(content);
+            card.VerticalAlignment = VerticalAlignment.Top;
+            cards.Add(card);
+        }
+        foreach (var card in cards) grid.Children.Add(card);
+        // The cards are laid out once for an assumed width of 1100, then again whenever the grid's
+        // real size changes.
+        LayoutCards(grid, 1100);
+        grid.SizeChanged += (_, e) => LayoutCards(grid, e.NewSize.Width);
+        var recheckAll = IconButton("Recheck all", "refresh", () =>
+        {
+            // Recheck all clears the saved checks, the check times and the verified timestamps, so
+            // every card starts unverified before the checks run again.
+            store.SaveAgentChecks(null);
+            checkedAt.Clear();
+            checkTokens.Clear();
+            // Checks are started without awaiting them, so all providers refresh in parallel and
+            // this handler returns at once.
+            foreach (var check in connectionChecks) _ = Task.Run(check);
+            return Task.CompletedTask;
+        });
+        var tabs = new TabControl
+        {
+            ItemsSource = new[]
+            {
+                Tab("Agents", Stack(12, Row(Text("Sign-in happens in each provider's official flow. Your credentials stay with the provider.", 12, Muted), recheckAll), grid)),
+                Tab("PELNOTRO account", BuildPelnotroAccount()),
+                Tab("Figma and permissions", Stack(14, BuildFigmaConnection(), BuildPermissionSettings())),
+                Tab("Updates", BuildUpdates())
+            }
+        };
+        var page = new DockPanel { Margin = new Thickness(8, 10, 8, 0) };
+        var header = Stack(4, Text("Connections", 20), connectionNotice);
+        DockPanel.SetDock(header, Dock.Top);
+        page.Children.Add(header);
+        page.Children.Add(tabs);
+        return page;
+    }
+    private static string Ago(DateTimeOffset when)
+    {
+        var gap = DateTimeOffset.Now - when;
+        // Each unit is truncated toward zero, for example 90 minutes shows as "1 h ago" and 47
+        // hours as "1 d ago".
+        return gap.TotalMinutes < 1 ? "just now" : gap.TotalHours < 1 ? $"{(int)gap.TotalMinutes} min ago" : gap.TotalDays < 1 ? $"{(int)gap.TotalHours} h ago" : $"{(int)gap.TotalDays} d ago";
+    }
+    private void SetAccounts(ComboBox combo, Agent agent, Guid? id)
+    {
+        // The default CLI account is always the first choice and is identified by a null id.
+        var choices = new List<AccountChoice> { new(null, "Default CLI account") };
+        choices.AddRange(store.ReadProfiles().Where(profile => profile.Agent == agent).Select(profile => new AccountChoice(profile.Id, profile.Name)));
+        var values = choices.ToArray();
+        // A selected account that no longer exists in the store is kept as an "Unavailable
+        // account" entry, so the First call below always finds a match.
+        if (id is not null && !values.Any(choice => choice.Id == id)) values = [.. values, new(id, "Unavailable account")];
+        combo.ItemsSource = values;
+        combo.SelectedItem = values.First(choice => choice.Id == id);
+    }
+
+    private static Guid? SelectedAccount(ComboBox combo) => (combo.SelectedItem as AccountChoice)?.Id;
+
+    // ------------------------------------------------------ shared controls --
+
+    private async Task BrowseAsync()
+    {
+        var folder = (await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions { Title = "Choose a project", AllowMultiple = false })).FirstOrDefault()?.TryGetLocalPath();
+        if (folder is not null) project.Text = folder;
+    }
+
+    // ------------------------------------------------------------ workflow --
+
+    private void RefreshStages(int selected)
+    {
+        stageList.ItemsSource = stages.Select((stage, index) => new ListBoxItem
+        {
+            Content = StageRow(index, stage, stages.Count),
+            Padding = new Thickness(8, 6),
+            CornerRadius = new CornerRadius(8)
+        }).ToArray();
+        stageList.SelectedIndex = selected;
+        if (currentSession is not null && chatContent is not null) RenderConversation();
+    }
+
+    private Task MoveStage(int direction)
+    {
+        var source = stageList.SelectedIndex;
+        var target = source + direction;
+        // Moves past either end of the list, or with nothing selected, are ignored.
+        if (source < 0 || target < 0 || target >= stages.Count) return Task.CompletedTask;
+        sessionDirty = true;
+        (stages[source], stages[target]) = (stages[target], stages[source]);
+        RefreshStages(target);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Settings from the workflow controls.</summary>
+    private WorkflowSettings Settings()
+    {
+        var text = (project.Text ?? "").Trim();
+        // The source project and worktree branch carry over only while the project path equals the
+        // current session's; a changed path clears both.
+        var unchanged = currentSession is not null && text == currentSession.Settings.Project;
+        return new WorkflowSettings(text, stages.ToArray(),
+            unchanged ? currentSession!.Settings.SourceProject : "", unchanged ? currentSession!.Settings.WorktreeBranch : "",
+            (long)tokenBudgetBox.Value.GetValueOrDefault(6) * 1_000_000L);
+    }
+
+    private Task SaveWorkflowAsync()
+    {
+        var settings = Settings();
+        // Validation runs before anything is flushed or stored, so invalid settings throw and
+        // leave both unchanged.
+        WorkflowEngine.ValidateSettings(settings);
+        FlushSession();
+        store.SaveSettings(settings);
+        workflowNotice.Text = "Workflow saved for this chat.";
+        return Task.CompletedTask;
+    }
+
+    private async Task StartRunAsync()
+    {
+        if (SessionIsRunning()) return;
+        var selected = SelectedRun();
+        // A run that can be retried is resumed instead of starting a new one; text typed in the
+        // task box becomes guidance for that retry.
+        if (selected is not null && selected.CanRetry)
+        {
+            if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
+            if (selected.Recovery == Recovery.ReviewApproved) await ContinueReviewAsync();
+            else await RetryAsync();
+            return;
+        }
+        FlushSession();
+        var settings = Settings();
+        var run = engine.Create(settings, task.Text ?? "", currentSession!.Id);
+        // Only an untitled chat takes its title from the new task.
+        if (currentSession.Title == "New chat") chatTitle.Text = ShortTask(run.Task);
+        SaveCurrentSession(currentSession with { Title = chatTitle.Text.Trim(), Updated = DateTimeOffset.Now });
+        // The task box is cleared and the session flushed before the run starts, so the stored
+        // session no longer holds the submitted text.
+        task.Text = "";
+        FlushSession();
+        notice.Text = "";
+        await ExecuteAsync(run, "");
+    }
+
+    private async Task RetryAsync()
+    {
+        if (SessionIsRunning()) return;
+        var run = SelectedRun();
+        if (run is null || !run.CanRetry || run.Recovery == Recovery.ReviewApproved) return;
+        // A handoff run is continued through the manual report dialog, not a new agent call.
+        if (run.Recovery == Recovery.Handoff) { await CompleteHandoffAsync(run); return; }
+        if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
+        // A plain continue reuses the stage as it is; other recoveries first ask for the account
+        // and options to retry with.
+        if (run.Recovery != Recovery.Continue)
+        {
+            var selection = await ConfirmRetryAsync(run.Stages[run.RetryStageIndex], "Retry stage");
+            if (selection is null) return;
+            run = SelectRetryAccount(run, run.RetryStageIndex, selection);
+        }
+        var instructions = guidance.Text?.Trim() ?? "";
+        // Guidance is consumed by one retry and cleared so it is not sent again.
+        guidance.Text = "";
+        await ExecuteAsync(run, instructions);
+    }
+
+    private async Task ContinueReviewAsync()
+    {
+        if (SessionIsRunning()) return;
+        var run = SelectedRun();
+        // Only runs waiting on a review outcome can continue to review, and they resume at the
+        // current stage, not at the retry stage.
+        if (run is null || !run.CanRetry || run.Recovery is not (Recovery.ReviewWithNotes or Recovery.ReviewApproved)) return;
+        if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
+        var selection = await ConfirmRetryAsync(run.Stages[run.StageIndex], "Continue to review");
+        if (selection is null) return;
+        run = SelectRetryAccount(run, run.StageIndex, selection);
+        await ExecuteAsync(run, guidance.Text?.Trim() ?? "", resumeReview: true);
+    }
+
+    private async Task CompleteHandoffAsync(WorkflowRun run)
+    {
+        var dialog = new Window { Title = "Freebuff · interactive handoff", Width = 880, Height = 730, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var prompt = MultiLine(180, "");
+        prompt.Text = run.HandoffPrompt;
+        prompt.IsReadOnly = true;
+        var final = MultiLine(180, "Paste Freebuff's final report, including the requested completion or review marker");
+        // Pasted reports are capped at 50,000 characters.
+        final.MaxLength = 50_000;
+        var confirmed = new CheckBox { Content = "I finished this Freebuff session and reviewed its result." };
+        var error = Text("", 12, Accent);
+        var content = Stack(12,
+            Text("Your turn · Freebuff", 26, Accent),
+            Text("Copy the prompt, open the project terminal, and choose the account and model in Freebuff. Return its report when finished.", 14, Muted),
+            prompt,
+            Row(Button("Copy stage prompt", async () => { if (Clipboard is not null) await Clipboard.SetTextAsync(run.HandoffPrompt); }),
+                Button("Open Freebuff terminal", () => { SignInTerminal.Open(AccountProfiles.ProjectTerminalCommand(run.Project)); return Task.CompletedTask; })),
+            final, confirmed, error,
+            Row(Button("Verify files and continue", () =>
+            {
+                // The dialog returns the report only when the box is ticked and the report is not
+                // blank; Close returns null and nothing runs.
+                if (confirmed.IsChecked != true || string.IsNullOrWhiteSpace(final.Text)) error.Text = "Paste the report and confirm the session has finished.";
+                else dialog.Close(final.Text);
+                return Task.CompletedTask;
+            }), Button("Close", () => { dialog.Close(); return Task.CompletedTask; })));
+        content.Margin = new Thickness(20);
+        dialog.Content = new ScrollViewer { Content = content };
+        var report = await dialog.ShowDialog<string?>(this);
+        if (report is not null) await ExecuteAsync(run, "", handoffReport: report);
+    }
+
+    /// <summary>Store one retry's account, model, effort, setup and browser-testing choices on that stage alone.</summary>
+    private WorkflowRun SelectRetryAccount(WorkflowRun run, int index, RetryChoice selected)
+    {
+        // The stages are copied so the change applies to the returned run alone and leaves the
+        // original run's stages untouched.
+        var updated = run.Stages.ToArray();
+        // The chosen account is resolved before the stage is changed, so a choice that cannot be
+        // resolved is caught before the run is updated.
+        accounts.Resolve(updated[index].Agent, selected.Id);
+        updated[index] = updated[index] with { ProfileId = selected.Id, Model = selected.Model, Effort = selected.Effort, AllowProjectSetup = selected.AllowProjectSetup, BrowserTesting = selected.BrowserTesting };
+        return run with { Stages = updated };
+    }
+}
