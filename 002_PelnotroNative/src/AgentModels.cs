@@ -24,3 +24,9 @@ public sealed record AgentRequest(
     Guid? ConversationId = null,
     string Project = "",
     Guid? ProfileId = null);
+
+/// <summary>One model an agent offers; Efforts null when the CLI names no reasoning levels.</summary>
+public sealed record AgentModel(string Id, string Label, string[]? Efforts = null, bool IsDefault = false, string Description = "");
+
+/// <summary>One agent's model list plus a note for the user.</summary>
+public sealed record AgentModels(AgentModel[] Models, string Detail);

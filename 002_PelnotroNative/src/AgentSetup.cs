@@ -94,7 +94,7 @@ public sealed class AgentSetup
             var existing = find(executable);
             // An already working command is accepted only if "--version" exits with 0 within 20
             // seconds; a found but broken command falls through to a fresh private install.
-            if (existing is not null && (await commands.RunAsync(new(existing, ["--version"]), Path.GetTempPath(), TimeSpan.FromSeconds(20), ct: token)).ExitCode == 0)
+            if (existing is not null && (await commands.RunAsync(new(existing, ["--version"]), Path.GetTempPath(), TimeSpan.FromSeconds(20), cancellation: token)).ExitCode == 0)
                 return $"{agent} is ready. Continue with official sign-in.";
             // Antigravity has no npm package, so it takes this branch before the node and npm
             // checks and never needs the bundled runtime.
@@ -116,8 +116,8 @@ public sealed class AgentSetup
                     environment),
                 prefix,
                 TimeSpan.FromMinutes(8),
-                onOutput: line => log?.Invoke(AgentActivityParser.Safe(line)),
-                ct: token);
+                line: line => log?.Invoke(AgentActivityParser.Safe(line)),
+                cancellation: token);
             if (result.ExitCode != 0) throw new InvalidOperationException($"{agent} setup did not finish. Check internet access and free disk space, then try again. {AgentCli.Excerpt(AgentActivityParser.Safe(result.Error), 1400)}");
             var bins = Path.Combine(prefix, "node_modules", ".bin");
             // On Windows the .exe shim is preferred over the .cmd shim; the first file that exists
@@ -127,7 +127,7 @@ public sealed class AgentSetup
             if (command is null) throw new InvalidOperationException($"{agent}'s installer did not provide its command. Retry setup or use the provider's official installer.");
             // The new command is run once with "--version" so that a package which downloaded but
             // cannot start is reported here and not at first use.
-            var verify = await commands.RunAsync(new(command, ["--version"]), prefix, TimeSpan.FromSeconds(30), ct: token);
+            var verify = await commands.RunAsync(new(command, ["--version"]), prefix, TimeSpan.FromSeconds(30), cancellation: token);
             if (verify.ExitCode != 0) throw new InvalidOperationException($"{agent} was downloaded but could not start. {AgentCli.Excerpt(AgentActivityParser.Safe(verify.Error), 1200)}");
             log?.Invoke($"{agent} setup finished. Opening official sign-in.");
             return $"{agent} is ready. Continue with official sign-in.";

@@ -22,7 +22,7 @@ public sealed class BrowserTools(RunStore store,ICommandRunner commands)
         // An empty return means no stage needs the browser, or setup succeeded; any other string
         // is a user-facing message shown before any model request.
         var selected=stages.Where(stage=>stage.BrowserTesting).ToArray();if(selected.Length==0)return "";
-        if(selected.Any(stage=>stage.Agent!=AgentProvider.Codex||stage.Role!=StageRole.Implementation))return "Isolated browser testing is currently available for Codex implementation stages. Disable it on other stage types.";
+        if(selected.Any(stage=>stage.Agent!=Agent.Codex||stage.Role!=StageRole.Implementation))return "Isolated browser testing is currently available for Codex implementation stages. Disable it on other stage types.";
         // Setup is serialized across all callers, so concurrent checks never run npm or the
         // browser download into the same cache together.
         await SetupGate.WaitAsync(token);

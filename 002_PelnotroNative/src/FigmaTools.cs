@@ -43,6 +43,6 @@ public static class FigmaTools
 
     public static string[] Artifacts(string report) => report.Split('\n')
         .Where(line => line.StartsWith("PELNOTRO_FIGMA_ARTIFACT:", StringComparison.Ordinal))
-        .Select(line => line[19..].Trim())
+        .Select(line => line["PELNOTRO_FIGMA_ARTIFACT:".Length..].Trim())
         .Where(ValidUrl).Distinct().Take(20).ToArray();
 }

@@ -40,7 +40,7 @@ public sealed class ModelCatalog
             if (runner is not ICliCatalogReader reader) throw new InvalidOperationException("This CLI runner cannot discover models.");
             var arguments = agent == Agent.Codex ? new[] { "app-server", "--listen", "stdio://" }
                 : new[] { "--print", "--verbose", "--input-format", "stream-json", "--output-format", "stream-json", "--permission-mode", "plan" };
-            var command = accounts.Scope(new Command(AgentCli.Executable(agent), arguments, MaximumOutputBytes: 1_000_000), accounts.Resolve(agent, profile));
+            var command = accounts.Scope(new Command(AgentCli.Executable(agent), arguments, CaptureLimit: 1_000_000), accounts.Resolve(agent, profile));
             var data = await reader.ReadCatalogAsync(command, agent, project, token);
             result = ParseStructured(agent, data);
         }
@@ -49,8 +49,8 @@ public sealed class ModelCatalog
             // Antigravity takes no verbose or refresh flags, so refresh only bypasses the local
             // cache for it.
             string[] args = agent == Agent.Antigravity ? ["models"] : refresh ? ["models", "--verbose", "--refresh"] : ["models", "--verbose"];
-            var command = accounts.Scope(new Command(AgentCli.Executable(agent), args, MaximumOutputBytes: 16_000_000), accounts.Resolve(agent, profile));
-            var result2 = await runner.RunAsync(command, project, TimeSpan.FromSeconds(25), token: token);
+            var command = accounts.Scope(new Command(AgentCli.Executable(agent), args, CaptureLimit: 16_000_000), accounts.Resolve(agent, profile));
+            var result2 = await runner.RunAsync(command, project, TimeSpan.FromSeconds(25), cancellation: token);
             // A truncated listing is rejected rather than parsed, since its last models could be
             // missing or cut mid-line.
             if (result2.ExitCode != 0 || result2.OutputTruncated) throw new InvalidOperationException($"Could not load {agent} coding models. Check the CLI installation and account in Connections, then refresh.");

@@ -62,4 +62,4 @@ public sealed record WorkflowRun(
 /// </summary>
 public sealed record Command(
     string Executable, string[] Arguments,
-    IReadOnlyDictionary<string, string>? Environment = null, int CaptureLimit = 1_000_000);
+    IReadOnlyDictionary<string, string?>? Environment = null, int CaptureLimit = 1_000_000);

@@ -33,7 +33,7 @@ public sealed record PelnotroServerStatus(bool RegistrationOpen, string? Mainten
 /// Derives from InvalidOperationException, so existing catch blocks for that type also catch
 /// service failures; Code carries the service's error code and Status the HTTP status.
 /// </summary>
-public sealed class PelnotroCloudException(string code, string message, HttpStatusCode status) : InvalidOperationException(message)
+public sealed class PelnotroCloudException(string code, string message, HttpStatusCode status = 0) : InvalidOperationException(message)
 {
     public string Code { get; } = code;
     public HttpStatusCode Status { get; } = status;

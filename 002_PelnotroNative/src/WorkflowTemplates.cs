@@ -130,7 +130,7 @@ public static class WorkflowTemplates
                     FigmaUrl: FigmaPlaceholder),
                 new Stage("Design review", StageRole.Review, Agent.Codex, "",
                     "Review the design against the brief: hierarchy, spacing, consistency, accessibility (contrast, targets) and states. FIX only for a real gap against the brief.",
-                    PauseBeforeCheck: true, FixLoops: 1, FigmaUrl: FigmaPlaceholder),
+                    PauseBeforeReview: true, FixLoops: 1, FigmaUrl: FigmaPlaceholder),
             },
             true, true),
 
@@ -208,11 +208,11 @@ public static class WorkflowTemplates
 
     private static Stage Build(string name, string text, int passes = 2, bool browser = false,
         string verification = "", Agent agent = Agent.Codex) =>
-        new(name, StageRole.Implement, agent, "", text, true, PauseBeforeCheck: false,
-            Verification: verification, BrowserIsolation: browser, Passes: passes);
+        new(name, StageRole.Implementation, agent, "", text, true, PauseBeforeReview: false,
+            Verification: verification, BrowserTesting: browser, AutoContinue: passes);
 
     private static Stage Review(string name, string text, int loops = 2, bool pause = true, Agent agent = Agent.Claude) =>
-        new(name, StageRole.Review, agent, "", text, PauseBeforeCheck: pause, FixLoops: loops);
+        new(name, StageRole.Review, agent, "", text, PauseBeforeReview: pause, FixLoops: loops);
 
     /// <summary>
     /// Turns a template into concrete stages: the Figma placeholder becomes the given
@@ -221,7 +221,7 @@ public static class WorkflowTemplates
     /// models always reset (they are tied to the old agent). Throws if the template needs
     /// a Figma URL and none or an invalid one is given.
     /// </summary>
-    public static Stage[] Apply(WorkflowTemplate template, string figmaUrl = "", Agent? agent = null)
+    public static Stage[] Apply(this WorkflowTemplate template, string figmaUrl = "", Agent? agent = null)
     {
         if (template.NeedsFigma && !FigmaTools.ValidUrl(figmaUrl))
         {

@@ -26,7 +26,7 @@ internal sealed class Workspace
     {
         // -c and -o list tracked plus untracked files while --exclude-standard honours ignore
         // rules. -z keeps paths with spaces or newlines intact.
-        CommandResult result = await commands.RunAsync(new("git", ["ls-files", "-z", "-c", "-o", "--exclude-standard"], OutputLimit: 1_000_000), project, TimeSpan.FromSeconds(10), cancellation: token);
+        CommandResult result = await commands.RunAsync(new("git", ["ls-files", "-z", "-c", "-o", "--exclude-standard"], CaptureLimit: 1_000_000), project, TimeSpan.FromSeconds(10), cancellation: token);
         // A truncated listing would make files look deleted, so it fails instead of returning a
         // partial snapshot.
         if (result.TimedOut || result.OutputTruncated) throw new InvalidOperationException("Git file discovery timed out or exceeded the workspace limit.");
@@ -93,7 +93,7 @@ internal sealed class Workspace
         }
         // --literal-pathspecs stops Git reading wildcards in the path. --no-ext-diff and
         // --no-textconv keep configured external programs from running.
-        CommandResult diff = await commands.RunAsync(new("git", ["--literal-pathspecs", "diff", "--no-ext-diff", "--no-textconv", "--no-color", "HEAD", "--", path], OutputLimit: 1_000_000), project, TimeSpan.FromSeconds(8), cancellation: token);
+        CommandResult diff = await commands.RunAsync(new("git", ["--literal-pathspecs", "diff", "--no-ext-diff", "--no-textconv", "--no-color", "HEAD", "--", path], CaptureLimit: 1_000_000), project, TimeSpan.FromSeconds(8), cancellation: token);
         if (diff.ExitCode == 0 && !string.IsNullOrWhiteSpace(diff.Output)) return "Working tree compared with Git HEAD\n\n" + AgentCli.Excerpt(diff.Output, 64_000);
         if (!File.Exists(absolute) && !Directory.Exists(absolute)) return "This file was deleted or is no longer available.";
         if (Directory.Exists(absolute)) return "This path is a directory.";

@@ -23,7 +23,7 @@ public sealed class Worktrees
         // Requires a leading alphanumeric and bans "..". Git's own check-ref-format runs later for
         // the remaining rules.
         if (branch.Length is < 1 or > 100 || !Regex.IsMatch(branch, "^[a-zA-Z0-9][a-zA-Z0-9._/\\-]*$") || branch.Contains("..")) throw new ArgumentException("Use a new branch name with letters, numbers, dashes, dots and slashes.");
-        Task<CommandResult> Run(params string[] args) => commands.RunAsync(new("git", args, OutputLimit: 1_000_000), project, TimeSpan.FromSeconds(45), cancellation: token);
+        Task<CommandResult> Run(params string[] args) => commands.RunAsync(new("git", args, CaptureLimit: 1_000_000), project, TimeSpan.FromSeconds(45), cancellation: token);
         CommandResult root = await Run("rev-parse", "--show-toplevel");
         if (root.ExitCode != 0) throw new InvalidOperationException("Git worktrees require a Git repository with a commit. This folder can still use normal project chats and stage logs.");
         // The top level is normalized the same way as project so the relative path below is
