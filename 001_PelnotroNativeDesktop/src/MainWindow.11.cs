@@ -74,10 +74,8 @@ internal sealed partial class MainWindow : Window
         {
             Agent.Codex => ("M12 3l7.8 4.5v9L12 21l-7.8-4.5v-9zM12 8l4 2.3v4.6L12 17l-4-2.3v-4.6zM12 3v5M19.8 7.5L16 10.3M19.8 16.5L16 14.9M12 21v-4M4.2 16.5L8 14.9M4.2 7.5L8 10.3", "#53D1A8", false),
             Agent.Antigravity => ("M12 3v18M3 12h18M5.6 5.6l12.8 12.8M18.4 5.6L5.6 18.4M12 3M8.2 3.9l7.6 16.2M15.8 3.9L8.2 20.1M3.9 8.2l16.2 7.6M3.9 15.8l16.2-7.6", "#E08A5F", false),
-            Agent.ClaudeCode => ("M4 19.5L12 4.5l8 15M8.3 14.5h7.4M3 20.5C8 17 16 17 21 20.5", "#8FA8FF", false),
-            Agent.OpenAIAgents => ("M8 7l-5 5 5 5M16 7l5 5-5 5M13.5 5l-3 14", "#E7ECF2", false),
-            Agent.LMStudio => ("M13 3L5 13.5h6L10 21l8-10.5h-6z", "#5FD4D0", false),
-            Agent.KiloCode => ("M7 4.5v15M17.5 4.5L9 12l8.5 7.5", "#F2C94C", false),
+            Agent.Claude => ("M4 19.5L12 4.5l8 15M8.3 14.5h7.4M3 20.5C8 17 16 17 21 20.5", "#8FA8FF", false),
+            Agent.Kilo => ("M7 4.5v15M17.5 4.5L9 12l8.5 7.5", "#F2C94C", false),
             _ => ("M12 2.5c.7 5.2 4.3 8.8 9.5 9.5-5.2.7-8.8 4.3-9.5 9.5-.7-5.2-4.3-8.8-9.5-9.5 5.2-.7 8.8-4.3 9.5-9.5z", "#6EA2FF", true)
         };
         // The glyph takes 62% of the tile and the corner radius is 26% of it. For example, a 40 px
@@ -135,7 +133,7 @@ internal sealed partial class MainWindow : Window
     /// </summary>
     private static IBrush StatusBrush(RunStatus? status) => status switch
     {
-        RunStatus.Passed => Brush.Parse("#7FCF9A"),
+        RunStatus.Completed => Brush.Parse("#7FCF9A"),
         RunStatus.Running => Accent,
         RunStatus.Cancelled or RunStatus.Interrupted => Brush.Parse("#E3C26B"),
         _ => Muted

@@ -25,7 +25,7 @@ internal sealed partial class MainWindow : Window
         filter = new ComboBox { ItemsSource = audiences, SelectedIndex = 0, MinWidth = 200 };
         // Index 0 keeps each template's own agents; index n picks the n-th agent of the list below
         // for every stage, so the order here must match how the selection is read.
-        var agentItems = new[] { "Agents as designed" }.Concat(new[] { Agent.Codex, Agent.Claude, Agent.Gemini, Agent.Copilot, Agent.Cursor, Agent.Aider }.Select(agent => $"Use {agent} for every stage")).ToArray();
+        var agentItems = new[] { "Agents as designed" }.Concat(new[] { Agent.Codex, Agent.Claude, Agent.Gemini }.Select(agent => $"Use {agent} for every stage")).ToArray();
         agentBox = new ComboBox { ItemsSource = agentItems, SelectedIndex = 0, MinWidth = 260 };
         saveName = new TextBox { PlaceholderText = "Name for your template, e.g. Team feature flow", MaxLength = 80, MinWidth = 320 };
         saveAudience = new ComboBox { ItemsSource = WorkflowTemplates.Audiences, SelectedIndex = 0, MinWidth = 180 };

@@ -240,9 +240,9 @@ internal sealed partial class MainWindow : Window
 		var selectedRole = (StageRole)role.SelectedItem!;
 		// Canvas applies only to Work or WorkAndReview stages on Codex. Since && binds tighter
 		// than "or" in patterns, the agent test applies to both roles.
-		canvas.IsEnabled = selectedRole is StageRole.Work or StageRole.WorkAndReview && agent.SelectedItem is Agent.Codex;
+		canvas.IsEnabled = selectedRole is StageRole.Implementation or StageRole.Design && agent.SelectedItem is Agent.Codex;
 		sessionDirty = true;
-		var trackerAgent = agent.SelectedItem is Agent.Codex or Agent.ClaudeCode;
+		var trackerAgent = agent.SelectedItem is Agent.Codex or Agent.Claude;
 		// Options that do not fit the chosen role or agent are stored as false, so hidden
 		// checkboxes cannot leave stale flags.
 		stages[index] = new Stage(
@@ -251,16 +251,16 @@ internal sealed partial class MainWindow : Window
 			(Agent)agent.SelectedItem!,
 			(model.SelectedItem as AgentModel)?.Id ?? "",
 			instructions.Text ?? "",
-			selectedRole == StageRole.Work && requireChanges.IsChecked.GetValueOrDefault(),
+			selectedRole == StageRole.Implementation && requireChanges.IsChecked.GetValueOrDefault(),
 			docker.IsChecked.GetValueOrDefault(),
 			check.SelectedItem is string template && template != "None" ? template : "",
 			SelectedAccount(account),
 			selectedRole == StageRole.Review && reviewPause.IsChecked.GetValueOrDefault(),
 			(effort.SelectedItem as AgentModel)?.Id ?? "",
 			setup.IsChecked.GetValueOrDefault(),
-			selectedRole == StageRole.Work && agent.SelectedItem is Agent.Codex && browser.IsChecked.GetValueOrDefault(),
+			selectedRole == StageRole.Implementation && agent.SelectedItem is Agent.Codex && browser.IsChecked.GetValueOrDefault(),
 			(figma.Text ?? "").Trim(),
-			selectedRole is StageRole.Work or StageRole.WorkAndReview && agent.SelectedItem is Agent.Codex && canvas.IsChecked.GetValueOrDefault(),
+			selectedRole is StageRole.Implementation or StageRole.Design && agent.SelectedItem is Agent.Codex && canvas.IsChecked.GetValueOrDefault(),
 			(int)auto.Value.GetValueOrDefault(2),
 			(int)fixLoops.Value.GetValueOrDefault(2),
 			null,

@@ -439,7 +439,7 @@ internal sealed partial class MainWindow : Window
             // them, so earlier stages are lost.
             owner.stages.Clear();
             owner.stages.AddRange([
-                new Stage("Design brief", StageRole.Planning, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
+                new Stage("Design brief", StageRole.Plan, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
                 new Stage("Design canvas", StageRole.Design, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
                 new Stage("Design review", StageRole.Review, Agent.Codex, "", "", false, false, "", SelectedAccount(account), true, "", true, false, link, false, 2, 2, null, false)
             ]);
@@ -558,5 +558,7 @@ internal sealed partial class MainWindow : Window
     {
         public (string, Func<Task>) entry;
         public ActionMenu menu = null!;
+
+        internal async void OnClick(object? sender, RoutedEventArgs e) => await menu.owner.GuardAsync(entry.Item2);
     }
 }

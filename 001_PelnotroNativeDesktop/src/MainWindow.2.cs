@@ -66,24 +66,22 @@ internal sealed partial class MainWindow : Window
         sessionTree.Background = Brushes.Transparent;
         sessionTree.SelectionChanged += async (_, _) =>
         {
-            // Picking the chat that is already selected does nothing, so notes are not flushed and
-            // the view is not refreshed without a change.
-            if (sessionTree.SelectedItem is SessionView session && session.Id != selectedSession)
+            // Selections that SyncProjectTree makes while it rebuilds the tree are not the user's.
+            if (updatingSessions) return;
+            // A chat row carries its session id and a project row its root. Picking the chat that
+            // is already selected does nothing, so the draft is not flushed and the view is not
+            // refreshed without a change.
+            if (sessionTree.SelectedItem is TreeViewItem { Tag: Guid session } && session != currentSession?.Id)
             {
-                await GuardAsync(async () =>
-                {
-                    // Notes are flushed before selectedSession changes, so they are saved under
-                    // the chat being left, not the one being opened.
-                    await FlushChatNotesAsync();
-                    selectedSession = session.Id;
-                    await RefreshAsync();
-                    Navigate("Chat");
-                });
+                // SwitchSession flushes the draft before the current chat changes, so it is saved
+                // under the chat being left, not the one being opened.
+                await GuardAsync(new SessionLink { id = session, owner = this }.OpenAsync);
             }
-            else if (sessionTree.SelectedItem is ProjectView project)
+            else if (sessionTree.SelectedItem is TreeViewItem { Tag: string project })
             {
-                selectedProject = project.Id;
-                RenderWorkspace();
+                // New chats are created in the project picked last.
+                selectedProjectRoot = project;
+                HighlightChatCards();
             }
         };
         var sidebar = new DockPanel();
@@ -129,18 +127,19 @@ internal sealed partial class MainWindow : Window
         Grid.SetColumn(browse, 1);
         projectRow.Children.Add(browse);
         var projectMenu = new ContextMenu();
+        var chatActions = new ChatActions { owner = this, projectMenu = projectMenu };
         var worktreeNew = new MenuItem { Header = "New Git worktree chat" };
         worktreeNew.Click += (_, _) => _ = GuardAsync(CreateWorktreeChatAsync);
         var prepareBtn = new MenuItem { Header = "Prepare project dependencies" };
         prepareBtn.Click += (_, _) => _ = GuardAsync(PrepareProjectAsync);
         var deleteChat = new MenuItem { Header = "Delete this chat…" };
-        deleteChat.Click += (_, _) => _ = GuardAsync(DeleteChatAsync);
+        deleteChat.Click += (_, _) => _ = GuardAsync(chatActions.DeleteChatAsync);
         var removeProject = new MenuItem { Header = "Remove this project…" };
-        removeProject.Click += (_, _) => _ = GuardAsync(RemoveProjectAsync);
+        removeProject.Click += (_, _) => _ = GuardAsync(chatActions.RemoveProjectAsync);
         // The menu repeats the worktree and prepare actions that projectGroup also shows as
         // buttons.
         projectMenu.ItemsSource = new Control[] { worktreeNew, prepareBtn, new Separator(), deleteChat, removeProject };
-        var more = new Button { Content = "⋯" };
+        var more = chatActions.more = new Button { Content = "⋯" };
         ToolTip.SetTip(more, "Chat and project actions");
         // The menu has no fixed owner, so it is anchored to the button before each open.
         more.Click += (_, _) => { projectMenu.PlacementTarget = more; projectMenu.Open(); };
@@ -160,8 +159,8 @@ internal sealed partial class MainWindow : Window
         var top = Stack(8, headerRow, projectRow, workspaceBadge, projectGroup, trackerBar);
         flow.Margin = new Avalonia.Thickness(0, 0, 0, 6);
         runButton.Classes.Add("primary");
-        runButton.Click += async (_, _) => await RouteSendAsync();
-        stopChatButton.Click += async (_, _) => await GuardAsync(StopChatAsync);
+        runButton.Click += async (_, _) => await GuardAsync(StartRunAsync);
+        stopChatButton.Click += chatActions.StopSession;
         // A NaN height lets the box size itself, so it grows with the text from 46 up to 150
         // pixels. Past that, it stops growing.
         task.MinHeight = 46; task.MaxHeight = 150; task.Height = double.NaN; task.MaxLength = 32000;

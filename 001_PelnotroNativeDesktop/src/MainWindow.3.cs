@@ -109,7 +109,7 @@ internal sealed partial class MainWindow : Window
                 }
             };
             var details = Stack(4,
-                Row(AgentMark(stage.Agent), Text("  " + stage.Agent, 20, Accent), Pill(statusText.Replace("✓ ", ""),
+                Row(AgentMark(stage.Agent, 30), Text("  " + stage.Agent, 20, Accent), Pill(statusText.Replace("✓ ", ""),
                     statusText.Contains("Completed") ? Green : statusText == "Queued" ? Muted : Accent, 11)),
                 Text(stage.Name + " · " + stage.Role, 14),
                 Text((stage.Model.Length == 0 ? "CLI default model" : stage.Model) + " · " + account, 12, Muted),
@@ -435,7 +435,7 @@ internal sealed partial class MainWindow : Window
         {
             panel.Children.Add(Button("View full report", async () =>
             {
-                var text = MultiLine(500);
+                var text = MultiLine(500, "");
                 text.Text = content;
                 text.IsReadOnly = true;
                 // NaN lets the text box size to the dialog instead of the fixed height set by

@@ -284,14 +284,16 @@ internal sealed partial class MainWindow : Window
     Control BuildWorkflow()
     {
         stageList.Classes.Add("pipeline");
-        Button add = IconButton("Add stage", "add", AddStageAsync, accent: false);
+        // Selecting a stage in the list opens its editor.
+        stageList.SelectionChanged += (_, _) => ShowStageEditor();
+        Button add = IconButton("Add stage", "add", AddStageAsync, primary: false);
         stageActions = Row(
             add,
             ToolButton("M4 20h4L19 9l-4-4L4 16zM13.5 6.5l4 4", "Rename stage", RenameStageAsync),
-            ToolButton(UiIcons["up"], "Move stage up", () => MoveAsync(-1)),
-            ToolButton(UiIcons["down"], "Move stage down", () => MoveAsync(1)),
+            ToolButton(UiIcons["up"], "Move stage up", () => MoveStage(-1)),
+            ToolButton(UiIcons["down"], "Move stage down", () => MoveStage(1)),
             ToolButton(UiIcons["remove"], "Remove stage", RemoveAsync));
-        Button saveWorkflow = IconButton("Save workflow", "save", SaveWorkflowAsync, accent: true);
+        Button saveWorkflow = IconButton("Save workflow", "save", SaveWorkflowAsync, primary: true);
 
         // This width overrides the 110 set in the constructor.
         tokenBudgetBox.Width = 120;

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
@@ -298,6 +299,44 @@ sealed partial class MainWindow : Window
         if (currentSession is not null && chatContent is not null) RenderConversation();
     }
 
+    /// <summary>
+    /// -1 selects no stage when the list is empty, and otherwise the first stage is selected.
+    /// </summary>
+    private void RefreshStages() => RefreshStages(stages.Count == 0 ? -1 : 0);
+
+    /// <summary>Appends a stage once the user has named it; the new stage is selected.</summary>
+    private async Task AddStageAsync()
+    {
+        var dialog = new Window { Title = "Add stage", Width = 460, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var naming = new StageNameDialog { box = new TextBox { Text = $"Stage {stages.Count + 1}", MaxLength = 100 }, error = Text("", 12, Red), dialog = dialog };
+        var ok = new Button { Content = "Add stage" };
+        ok.Classes.Add("primary");
+        ok.Click += naming.OnOkClick;
+        var cancel = new Button { Content = "Cancel" };
+        cancel.Click += naming.OnCancelClick;
+        naming.box.KeyDown += naming.OnKeyDown;
+        dialog.Opened += naming.OnOpened;
+        var body = Stack(10, Text("Name the new stage", 15, Accent), naming.box, naming.error, Row(ok, cancel));
+        body.Margin = new Thickness(18);
+        dialog.Content = body;
+        var name = await dialog.ShowDialog<string?>(this);
+        if (name is null) return;
+        stages.Add(new Stage(name, StageRole.Implementation, Agent.Codex));
+        sessionDirty = true;
+        RefreshStages(stages.Count - 1);
+    }
+
+    /// <summary>Removes the selected stage; the stage that takes its place, or the new last one, is selected.</summary>
+    private Task RemoveAsync()
+    {
+        var index = stageList.SelectedIndex;
+        if (index < 0 || index >= stages.Count) return Task.CompletedTask;
+        stages.RemoveAt(index);
+        sessionDirty = true;
+        RefreshStages(Math.Min(index, stages.Count - 1));
+        return Task.CompletedTask;
+    }
+
     private Task MoveStage(int direction)
     {
         var source = stageList.SelectedIndex;
@@ -367,7 +406,7 @@ sealed partial class MainWindow : Window
         var run = SelectedRun();
         if (run is null || !run.CanRetry || run.Recovery == Recovery.ReviewApproved) return;
         // A handoff run is continued through the manual report dialog, not a new agent call.
-        if (run.Recovery == Recovery.Handoff) { await CompleteHandoffAsync(run); return; }
+        if (run.Recovery == Recovery.HumanHandoffRequired) { await CompleteHandoffAsync(run); return; }
         if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
         // A plain continue reuses the stage as it is; other recoveries first ask for the account
         // and options to retry with.
@@ -394,7 +433,7 @@ sealed partial class MainWindow : Window
         var selection = await ConfirmRetryAsync(run.Stages[run.StageIndex], "Continue to review");
         if (selection is null) return;
         run = SelectRetryAccount(run, run.StageIndex, selection);
-        await ExecuteAsync(run, guidance.Text?.Trim() ?? "", resumeReview: true);
+        await ExecuteAsync(run, guidance.Text?.Trim() ?? "", continueToReview: true);
     }
 
     private async Task CompleteHandoffAsync(WorkflowRun run)
@@ -426,7 +465,7 @@ sealed partial class MainWindow : Window
         content.Margin = new Thickness(20);
         dialog.Content = new ScrollViewer { Content = content };
         var report = await dialog.ShowDialog<string?>(this);
-        if (report is not null) await ExecuteAsync(run, "", handoffReport: report);
+        if (report is not null) await ExecuteAsync(run, "", interactiveReport: report);
     }
 
     /// <summary>Store one retry's account, model, effort, setup and browser-testing choices on that stage alone.</summary>

@@ -27,8 +27,8 @@ internal sealed partial class MainWindow : Window
         SetAccounts(accountsBox, stage.Agent, stage.ProfileId);
         var models = new ComboBox { MaxDropDownHeight = 300 };
         var effortBox = new ComboBox();
-        var setupBox = new CheckBox { Content = "Allow project dependency setup", IsChecked = stage.AllowProjectSetup, IsVisible = stage.Role == StageRole.Builder };
-        var browserBox = new CheckBox { Content = "Enable isolated browser tests (Codex)", IsChecked = stage.BrowserTesting || BrowserTools.Suggested(SelectedRun()?.Current?.Report), IsVisible = stage.Role == StageRole.Builder && stage.Agent == Agent.Codex };
+        var setupBox = new CheckBox { Content = "Allow project dependency setup", IsChecked = stage.AllowProjectSetup, IsVisible = stage.Role == StageRole.Implementation };
+        var browserBox = new CheckBox { Content = "Enable isolated browser tests (Codex)", IsChecked = stage.BrowserTesting || BrowserTools.Suggested(SelectedRun()?.Current?.Report), IsVisible = stage.Role == StageRole.Implementation && stage.Agent == Agent.Codex };
         ToolTip.SetTip(browserBox, "Installs/checks private Playwright browser tools before a model request. Replaces the unavailable desktop browser host for this run only.");
         var hint = Text("", 12, Muted);
         var retryGuidance = MultiLine(70, "Optional instructions for this retry");
@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window
         var panel = Stack(14,
             Text($"{stage.Name} uses {stage.Agent}. Choose the account and coding model for this stage. Completed stages stay saved.", 15),
             accountsBox, models, Text("Reasoning effort", 12, Muted), effortBox, setupBox, browserBox, hint, retryGuidance,
-            Row(Button(action, async () => { var account = accountsBox.SelectedItem as ComboItem<AccountProfile>; var model = models.SelectedItem as TextChoice<string>; dialog.Close(new RetryChoice(account?.Profile, model?.Value, stage.Role == StageRole.Builder && setupBox.IsChecked == true, stage.Role == StageRole.Builder ? browserBox.IsChecked == true : null, chosenEffort, retryGuidance.Text)); }), Button("Cancel", () => { dialog.Close(null); return Task.CompletedTask; })));
+            Row(Button(action, async () => { var account = accountsBox.SelectedItem as ComboItem<AccountProfile>; var model = models.SelectedItem as TextChoice<string>; dialog.Close(new RetryChoice(account?.Profile, model?.Value, stage.Role == StageRole.Implementation && setupBox.IsChecked == true, stage.Role == StageRole.Implementation ? browserBox.IsChecked == true : null, chosenEffort, retryGuidance.Text)); }), Button("Cancel", () => { dialog.Close(null); return Task.CompletedTask; })));
         // The dialog may grow to 60 below the owner's height but never below 400, so a small main
         // window still leaves room for the retry form.
         panel.Margin = new Thickness(20); dialog.MaxHeight = Math.Max(400, Bounds.Height - 60);
@@ -169,7 +169,7 @@ internal sealed partial class MainWindow : Window
         var actions = Row(close);
         // Continuing to review is offered only for a retryable run stopped at a pass or quality
         // rejection, the same rule ShowRun uses for continueReviewButton.
-        if (run.CanRetry && run.Recovery is Recovery.PassRejected or Recovery.QualityRejected) actions.Children.Add(Button("Continue to review", () => { dialog.Close(true); return Task.CompletedTask; }));
+        if (run.CanRetry && run.Recovery is Recovery.PassRejected or Recovery.ReviewFix) actions.Children.Add(Button("Continue to review", () => { dialog.Close(true); return Task.CompletedTask; }));
         actions.Margin = new Thickness(14, 0, 14, 14); DockPanel.SetDock(actions, Dock.Bottom);
         var panel = new DockPanel(); panel.Children.Add(actions); panel.Children.Add(content);
         dialog.Content = panel;
@@ -229,7 +229,7 @@ internal sealed partial class MainWindow : Window
         if (activePage == "Agents World") RenderWorld();
     }
     private WorkflowRun[] SessionRuns() => [.. runs.Where(run => run.SessionId == currentSession?.Id).OrderByDescending(run => run.Created)];
-    private void RefreshRuns(Guid? selected)
+    private void RefreshRuns(Guid? selected = null)
     {
         var sessionRuns = SessionRuns();
         // A selection that is not in the current session falls back to the newest run, or null
@@ -255,21 +255,21 @@ internal sealed partial class MainWindow : Window
         retryButton.IsVisible = run is null || run.Recovery != Recovery.PassRejected;
         retryButton.IsEnabled = !SessionIsRunning() && run?.CanRetry == true;
         reviewFilesButton.IsEnabled = !SessionIsRunning() && run is not null;
-        continueReviewButton.IsVisible = run?.CanRetry == true && run.Recovery is Recovery.PassRejected or Recovery.QualityRejected;
+        continueReviewButton.IsVisible = run?.CanRetry == true && run.Recovery is Recovery.PassRejected or Recovery.ReviewFix;
         continueReviewButton.IsEnabled = !SessionIsRunning();
         acceptLimitsButton.IsVisible = HasOpenItems(run);
         acceptLimitsButton.IsEnabled = !SessionIsRunning();
-        retryButton.Content = run?.Recovery switch { Recovery.Verification => "Rerun verification", Recovery.QualityRejected => "Rerun implementation", Recovery.ManualReview => "Complete Freebuff handoff", Recovery.HardPolicyRejected => "Retry after resolving", _ => "Retry stage" };
+        retryButton.Content = run?.Recovery switch { Recovery.Verification => "Rerun verification", Recovery.ReviewFix => "Rerun implementation", Recovery.HumanHandoffRequired => "Complete Freebuff handoff", Recovery.HardPolicyRejected => "Retry after resolving", _ => "Retry stage" };
         runButton.IsEnabled = !SessionIsRunning();
         stopChatButton.IsEnabled = SessionIsRunning();
         RefreshSuggestButton();
         globalStatus.Text = run is null ? "Ready" : StatusLabel(run.Status);
-        if (recoveryPanel is not null) recoveryPanel.IsVisible = run is not null && run.Status != RunStatus.Succeeded;
+        if (recoveryPanel is not null) recoveryPanel.IsVisible = run is not null && run.Status != RunStatus.Completed;
         guidance.IsVisible = false;
         runButton.Content = run?.CanRetry == true ? run.Recovery switch
         {
             Recovery.PassRejected => "Continue to review ↗",
-            Recovery.QualityRejected => "Rerun implementation ↗",
+            Recovery.ReviewFix => "Rerun implementation ↗",
             Recovery.Verification => "Rerun verification ↗",
             Recovery.HardPolicyRejected => "Retry after resolving ↗",
             _ => "Continue pending stage ↗"

@@ -10,8 +10,121 @@ namespace Pelnotro.Native.Desktop;
 
 internal sealed partial class MainWindow : Window
 {
+    /// <summary>Model and effort lists hold AgentModel entries; they show their labels.</summary>
+    private static readonly Avalonia.Controls.Templates.FuncDataTemplate<AgentModel> ModelLabel =
+        new((item, _) => new TextBlock { Text = item?.Label ?? "" });
+
+    /// <summary>
+    /// Builds the editor for the stage selected in the list, or leaves it empty when none is.
+    /// Every field writes the stage back as it changes; StageEditorScope holds the fields.
+    /// </summary>
+    private void ShowStageEditor()
+    {
+        var index = stageList.SelectedIndex;
+        if (index < 0 || index >= stages.Count) { stageEditor.Content = null; return; }
+        var stage = stages[index];
+        var scope = new StageEditorScope { vo = this, index = index, editingSessionId = currentSession?.Id };
+        scope.role = new ComboBox { ItemsSource = Enum.GetValues<StageRole>(), SelectedItem = stage.Role };
+        scope.agent = new ComboBox { ItemsSource = Enum.GetValues<Agent>(), SelectedItem = stage.Agent };
+        scope.name = new TextBox { Text = stage.Name, MaxLength = 100 };
+        scope.account = new ComboBox();
+        SetAccounts(scope.account, stage.Agent, stage.ProfileId);
+        scope.model = new ComboBox { MaxDropDownHeight = 300, ItemTemplate = ModelLabel };
+        scope.ResetModels(stage.Model);
+        scope.modelHint = Text("", 11, Muted);
+        // The saved effort is seeded as the selection, so the first refresh keeps it, flagged
+        // until the catalog confirms the model offers it.
+        AgentModel savedEffort = new(stage.Effort, stage.Effort);
+        scope.effort = new ComboBox { ItemTemplate = ModelLabel, ItemsSource = new[] { savedEffort }, SelectedItem = savedEffort };
+        scope.effortHint = Text("", 11, Muted);
+        scope.RefreshEfforts(true);
+        scope.instructions = MultiLine(110, "What this stage should do, beyond its role…");
+        scope.instructions.Text = stage.Instructions;
+        scope.requireChanges = new CheckBox { Content = "Require file changes", IsChecked = stage.RequireChanges };
+        scope.docker = new CheckBox { Content = "Needs Docker (test databases)", IsChecked = stage.RequiresDocker };
+        // A saved command that is not in the fixed list stays selectable, so opening the editor
+        // does not drop it.
+        string[] checks = ["None", .. Verification.Commands.Keys];
+        if (stage.Verification.Length > 0 && !checks.Contains(stage.Verification)) checks = [.. checks, stage.Verification];
+        scope.check = new ComboBox { ItemsSource = checks, SelectedItem = stage.Verification.Length > 0 ? stage.Verification : "None" };
+        scope.reviewPause = new CheckBox { Content = "Pause for me before this review", IsChecked = stage.PauseBeforeReview };
+        scope.setup = new CheckBox { Content = "Allow project dependency setup", IsChecked = stage.AllowProjectSetup };
+        scope.browser = new CheckBox { Content = "Enable isolated browser tests (Codex)", IsChecked = stage.BrowserTesting };
+        scope.figma = new TextBox { Text = stage.FigmaUrl, MaxLength = 2048, PlaceholderText = "Figma file or frame link (optional)" };
+        scope.canvas = new CheckBox { Content = "Allow Figma canvas edits", IsChecked = stage.AllowFigmaWrites };
+        scope.auto = new NumericUpDown { Minimum = 0, Maximum = 10, Increment = 1, FormatString = "0", Value = stage.AutoContinue };
+        scope.autoLabel = Text("Automatic continue passes", 12, Muted);
+        scope.fixLoops = new NumericUpDown { Minimum = 0, Maximum = 10, Increment = 1, FormatString = "0", Value = stage.FixLoops };
+        scope.fixLabel = Text("Fix loops before asking you", 12, Muted);
+        TrackerChoice[] trackers = [new(null, "No tracker"), .. engine.Trackers.Connections.Select(item => new TrackerChoice(item.Id, item.Title + " · " + Trackers.Label(item.Kind)))];
+        scope.tracker = new ComboBox { ItemsSource = trackers, SelectedItem = trackers.FirstOrDefault(item => IsStageTracker(item, stage)) ?? trackers[0] };
+        scope.trackerWrites = new CheckBox { Content = "Let the agent comment on and move the item", IsChecked = stage.TrackerWrites };
+        scope.editor = Frame(Stack(10,
+            Text($"Stage {index + 1}", 14, Accent),
+            Pair(Labeled("Role", scope.role), Labeled("Agent", scope.agent)),
+            Labeled("Name", scope.name),
+            Labeled("Account", scope.account),
+            Labeled("Model", scope.model, scope.modelHint, IconButton("Refresh models", "refresh", scope.RefreshModelsAsync)),
+            Labeled("Reasoning effort", scope.effort, scope.effortHint),
+            Labeled("Instructions", scope.instructions),
+            scope.requireChanges, scope.setup, scope.browser, scope.docker,
+            Labeled("Verification command", scope.check),
+            scope.reviewPause,
+            Pair(Stack(4, scope.autoLabel, scope.auto), Stack(4, scope.fixLabel, scope.fixLoops)),
+            Labeled("Figma", scope.figma, scope.canvas),
+            Labeled("Tracker", scope.tracker, scope.trackerWrites)));
+        // The option rules run once for the loaded values. Their writes back are dropped, because
+        // the editor is not shown yet.
+        scope.canvas.IsEnabled = stage.Role is StageRole.Implementation or StageRole.Design && stage.Agent == Agent.Codex;
+        scope.OnRoleChanged(scope.role, null!);
+        scope.OnTrackerChanged(scope.tracker, null!);
+        scope.OnAgentTrackerAvailability(scope.agent, null!);
+        scope.role.SelectionChanged += scope.OnRoleChanged;
+        scope.agent.SelectionChanged += scope.OnAgentChanged;
+        scope.agent.SelectionChanged += scope.OnAgentTrackerAvailability;
+        scope.name.TextChanged += scope.OnNameChanged;
+        scope.account.SelectionChanged += scope.OnAccountChanged;
+        scope.model.SelectionChanged += scope.OnModelChanged;
+        scope.effort.SelectionChanged += scope.OnEffortChanged;
+        scope.instructions.TextChanged += scope.OnInstructionChanged;
+        scope.requireChanges.IsCheckedChanged += scope.OnRequireChangesToggled;
+        scope.docker.IsCheckedChanged += scope.OnOptionToggled;
+        scope.check.SelectionChanged += scope.OnSelectionEdited;
+        scope.reviewPause.IsCheckedChanged += scope.OnReviewPauseToggled;
+        scope.setup.IsCheckedChanged += scope.OnSetupToggled;
+        scope.browser.IsCheckedChanged += scope.OnBrowserToggled;
+        scope.figma.TextChanged += scope.OnNotesChanged;
+        scope.canvas.IsCheckedChanged += scope.OnSettingToggled;
+        scope.auto.ValueChanged += scope.OnAutoChanged;
+        scope.fixLoops.ValueChanged += scope.OnFixLoopsChanged;
+        scope.tracker.SelectionChanged += scope.OnTrackerChanged;
+        scope.trackerWrites.IsCheckedChanged += scope.OnTrackerWritesToggled;
+        stageEditor.Content = scope.editor;
+        _ = scope.PopulateStageCatalogAsync(false);
+    }
+
     private sealed partial class StageEditorScope
     {
+        public MainWindow vo = null!;
+        public int index;
+        public Guid? editingSessionId;
+        public int catalogGeneration;
+        public Border editor = null!;
+        public ComboBox agent = null!, account = null!, model = null!, role = null!, tracker = null!, effort = null!, check = null!;
+        public TextBlock modelHint = null!, autoLabel = null!, fixLabel = null!, effortHint = null!;
+        public bool loadingModels, updatingEfforts;
+        public AgentModels? displayedCatalog;
+        public CheckBox requireChanges = null!, reviewPause = null!, setup = null!, browser = null!, trackerWrites = null!, canvas = null!, docker = null!;
+        public NumericUpDown auto = null!, fixLoops = null!;
+        public TextBox name = null!, instructions = null!, figma = null!;
+
+        internal void ApplyStage() => vo.SaveStageEditor(editor, index, editingSessionId, role, canvas, agent, name, model, instructions,
+            requireChanges, docker, check, account, reviewPause, effort, setup, browser, figma, auto, fixLoops, tracker, trackerWrites);
+
+        internal void RefreshEfforts(bool preserve) => SynchronizeEfforts(model, effort, effortHint, displayedCatalog, preserve);
+
+        internal void ResetModels(string id) => SetModelFallback(model, id);
+
         /// <summary>
         /// Loads the model catalog for the selected agent and account and rebuilds the model list.
         /// Overlapping calls are resolved by a generation counter, so only the newest call may
@@ -110,13 +223,13 @@ internal sealed partial class MainWindow : Window
 
         internal void OnRoleChanged(object? sender, SelectionChangedEventArgs e)
         {
-            requireChanges.IsEnabled = role.SelectedItem is StageRole.Implementer;
-            reviewPause.IsVisible = role.SelectedItem is StageRole.Reviewer;
-            setup.IsVisible = role.SelectedItem is StageRole.Implementer;
-            auto.IsVisible = autoLabel.IsVisible = role.SelectedItem is StageRole.Implementer;
-            fixLoops.IsVisible = fixLabel.IsVisible = role.SelectedItem is StageRole.Reviewer;
-            browser.IsVisible = role.SelectedItem is StageRole.Implementer
-                && agent.SelectedItem is Agent.Claude;
+            requireChanges.IsEnabled = role.SelectedItem is StageRole.Implementation;
+            reviewPause.IsVisible = role.SelectedItem is StageRole.Review;
+            setup.IsVisible = role.SelectedItem is StageRole.Implementation;
+            auto.IsVisible = autoLabel.IsVisible = role.SelectedItem is StageRole.Implementation;
+            fixLoops.IsVisible = fixLabel.IsVisible = role.SelectedItem is StageRole.Review;
+            browser.IsVisible = role.SelectedItem is StageRole.Implementation
+                && agent.SelectedItem is Agent.Codex;
             ApplyStage();
         }
 
@@ -124,8 +237,8 @@ internal sealed partial class MainWindow : Window
         {
             if (agent.SelectedItem is Agent selectedAgent)
                 vo.SetAccounts(account, selectedAgent, null);
-            browser.IsVisible = role.SelectedItem is StageRole.Implementer
-                && agent.SelectedItem is Agent.Claude;
+            browser.IsVisible = role.SelectedItem is StageRole.Implementation
+                && agent.SelectedItem is Agent.Codex;
             // The old catalog belongs to the previous agent and must not drive effort choices
             // while the new one loads.
             displayedCatalog = null;

@@ -122,8 +122,8 @@ internal sealed partial class MainWindow : Window
     Guid? previewRunId;
     string? previewSignature;
     readonly ObservableCollection<TreeViewItem> projectItems;
-    readonly Dictionary<string, (TreeViewItem, ObservableCollection<TreeViewItem>, TextBlock)> projectNodes;
-    readonly Dictionary<Guid, (string, TreeViewItem, TextBlock, TextBlock)> chatNodes;
+    readonly Dictionary<string, (TreeViewItem Node, ObservableCollection<TreeViewItem> Children, TextBlock Title)> projectNodes;
+    readonly Dictionary<Guid, (string Project, TreeViewItem Node, TextBlock Title, TextBlock Meta)> chatNodes;
     string? selectedProjectRoot;
     bool forceChatSelection;
     readonly TextBlock workspaceBadge;

@@ -60,21 +60,21 @@ internal sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Button.PaddingProperty, new Thickness(12, 8)),
-                new Setter(Button.CornerRadiusProperty, new CornerRadius(7)),
-                new Setter(Button.BackgroundProperty, Brush.Parse("#131E29")),
-                new Setter(Button.BorderBrushProperty, Brush.Parse("#2E4358")),
-                new Setter(Button.BorderThicknessProperty, new Thickness(1))
+                new Setter(Avalonia.Controls.Button.PaddingProperty, new Thickness(12, 8)),
+                new Setter(Avalonia.Controls.Button.CornerRadiusProperty, new CornerRadius(7)),
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, Brush.Parse("#131E29")),
+                new Setter(Avalonia.Controls.Button.BorderBrushProperty, Brush.Parse("#2E4358")),
+                new Setter(Avalonia.Controls.Button.BorderThicknessProperty, new Thickness(1))
             }
         });
         Styles.Add(new Style(selector => selector.OfType<Button>().Class("primary"))
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, GoldFill(Color.Parse("#E6C48C"), Color.Parse("#C79B58"))),
-                new Setter(Button.BorderBrushProperty, Brush.Parse("#E6C48C")),
-                new Setter(Button.ForegroundProperty, Brush.Parse("#15120D")),
-                new Setter(Button.FontWeightProperty, FontWeight.Bold)
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, GoldFill(Color.Parse("#E6C48C"), Color.Parse("#C79B58"))),
+                new Setter(Avalonia.Controls.Button.BorderBrushProperty, Brush.Parse("#E6C48C")),
+                new Setter(Avalonia.Controls.Button.ForegroundProperty, Brush.Parse("#15120D")),
+                new Setter(Avalonia.Controls.Button.FontWeightProperty, FontWeight.Bold)
             }
         });
         // This gives the selected item in the pipeline list its own background, set on the item's

@@ -143,6 +143,7 @@ internal sealed partial class MainWindow : Window
             if (!ReferenceEquals(sessionTree.ItemsSource, projectItems)) sessionTree.ItemsSource = projectItems;
             var groups = ChatProjects.Group(sessions);
             HashSet<Guid> present = [];
+            ProjectList list = new() { owner = this, present = present, groups = groups };
             foreach (var group in groups)
             {
                 if (!projectNodes.TryGetValue(group.Root, out var projectNode))
@@ -151,11 +152,11 @@ internal sealed partial class MainWindow : Window
                     projectTitle.MaxLines = 1;
                     projectTitle.TextTrimming = TextTrimming.CharacterEllipsis;
                     var projectChildren = new ObservableCollection<TreeViewItem>();
-                    // Copied into a local so each project's menu actions capture their own root.
-                    string actionRoot = group.Root;
+                    // Each project gets its own entry, so its menu actions act on their own root.
+                    ProjectEntry entry = new() { root = group.Root, list = list };
                     Control projectRow = RowWithMenu(projectTitle, "Project actions",
-                        ("New chat in this project", () => { selectedProjectRoot = actionRoot; return CreateChatAsync(); }),
-                        ("Remove project…", () => RemoveProjectAsync(actionRoot)));
+                        ("New chat in this project", entry.NewChatAsync),
+                        ("Remove project…", entry.RemoveAsync));
                     TreeViewItem projectItem = new() { Header = projectRow, ItemsSource = projectChildren, IsExpanded = true, Tag = group.Root };
                     ToolTip.SetTip(projectItem, group.Root.Length == 0 ? "Choose a project folder" : group.Root);
                     projectNode = (projectItem, projectChildren, projectTitle);
@@ -166,6 +167,7 @@ internal sealed partial class MainWindow : Window
                 foreach (var session in group.Sessions)
                 {
                     present.Add(session.Id);
+                    ChatEntry chat = new() { session = session, list = list };
                     // A chat whose project root changed is detached from its old project node. The
                     // next block then recreates it under the new group.
                     if (chatNodes.TryGetValue(session.Id, out var existing) && existing.Project != group.Root)
@@ -180,17 +182,17 @@ internal sealed partial class MainWindow : Window
                         title.TextTrimming = TextTrimming.CharacterEllipsis;
                         TextBlock meta = Text("", 10, Muted);
                         var content = Stack(2, title, meta);
-                        // Captured per chat so the delete action targets this chat, not the loop
-                        // variable.
-                        Guid chatId = session.Id;
-                        Control row = RowWithMenu(content, "Chat actions", ("Delete chat…", () => DeleteChatAsync(chatId)));
+                        // Each chat gets its own action, so the delete action targets this chat, not
+                        // the loop variable.
+                        ChatAction action = new() { chatId = session.Id, entry = chat };
+                        Control row = RowWithMenu(content, "Chat actions", ("Delete chat…", action.DeleteAsync));
                         TreeViewItem item = new() { Header = new Border { BorderThickness = new Thickness(2, 0, 0, 0), BorderBrush = Brushes.Transparent, CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4, 0, 4), Child = row }, Tag = session.Id };
                         node = (group.Root, item, title, meta);
                         chatNodes.Add(session.Id, node);
                         projectNode.Children.Add(item);
                     }
                     node.Title.Text = session.Title;
-                    var latest = runs.Where(run => run.SessionId == session.Id).OrderByDescending(run => run.Created).FirstOrDefault();
+                    var latest = runs.Where(chat.BelongsToChat).OrderByDescending(run => run.Created).FirstOrDefault();
                     node.Meta.Text = (session.Settings.WorktreeBranch.Length > 0 ? "⑂ " : "") + "● " + (latest is null ? "Draft" : StatusLabel(latest.Status)) + $" · {session.Updated:HH:mm}";
                     node.Meta.Foreground = StatusBrush(latest?.Status);
                     ToolTip.SetTip(node.Node, session.Settings.Project + (session.Settings.WorktreeBranch.Length > 0 ? "\nBranch: " + session.Settings.WorktreeBranch : ""));
@@ -198,10 +200,10 @@ internal sealed partial class MainWindow : Window
             }
             // Removes nodes for chats that are no longer in any group. ToArray is needed because
             // chatNodes is modified inside the loop.
-            foreach (var id in chatNodes.Keys.Where(id => !present.Contains(id)).ToArray()) { var node = chatNodes[id]; projectNodes[node.Project].Children.Remove(node.Node); chatNodes.Remove(id); }
+            foreach (var id in chatNodes.Keys.Where(list.IsMissing).ToArray()) { var node = chatNodes[id]; projectNodes[node.Project].Children.Remove(node.Node); chatNodes.Remove(id); }
             // Project nodes whose root no longer appears in any group are dropped from both the
             // tree and the lookup.
-            var obsolete = projectNodes.Keys.Where(path => !groups.Any(group => group.Root == path)).ToArray();
+            var obsolete = projectNodes.Keys.Where(list.IsUngrouped).ToArray();
             foreach (var path in obsolete) { projectItems.Remove(projectNodes[path].Node); projectNodes.Remove(path); }
             if (currentSession is not null && chatNodes.TryGetValue(currentSession.Id, out var selected))
             {
@@ -221,28 +223,18 @@ internal sealed partial class MainWindow : Window
         finally { updatingSessions = false; }
     }
 
-    private static string StatusLabel(RunStatus status) => status == RunStatus.Waiting ? "Needs attention" : status.ToString();
+    private static string StatusLabel(RunStatus status) => status == RunStatus.NeedsAttention ? "Needs attention" : status.ToString();
 
     private Control RowWithMenu(Control content, string tip, params (string Title, Func<Task> Click)[] actions)
     {
-        // Each call builds a separate menu, because the button popup and the row's context menu
-        // each need their own instance.
-        ContextMenu ContextMenu()
-        {
-            ContextMenu menu = new();
-            foreach (var item in actions)
-            {
-                MenuItem menuItem = new() { Header = item.Title };
-                menuItem.Click += async (_, _) => await item.Click();
-                menu.Items.Add(menuItem);
-            }
-            return menu;
-        }
         Button more = new() { Content = "⋯", Padding = new Thickness(6, 0), MinWidth = 0, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Foreground = Muted, VerticalAlignment = VerticalAlignment.Center };
         ToolTip.SetTip(more, tip);
-        ContextMenu menu = ContextMenu();
-        more.Click += (_, _) => { menu.PlacementTarget = more; menu.IsOpen = true; };
-        Grid row = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 4, Background = Brushes.Transparent, Width = double.NaN, ContextMenu = ContextMenu() };
+        // Each BuildMenu call builds a separate menu, because the button popup and the row's
+        // context menu each need their own instance.
+        ActionMenu menu = new() { actions = actions, owner = this, more = more };
+        menu.menu = menu.BuildMenu();
+        more.Click += menu.OnMoreClick;
+        Grid row = new() { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 4, Background = Brushes.Transparent, Width = double.NaN, ContextMenu = menu.BuildMenu() };
         row.Children.Add(content);
         Grid.SetColumn(more, 1);
         row.Children.Add(more);

@@ -78,7 +78,7 @@ public sealed record StageOutcome(string[] Remaining, string[] Blockers, string[
         return (parts[0], parts.Length > 1 ? parts[1] : "");
     }
 
-    public string Describe(int automaticPasses)
+    public string Describe(int automaticPasses = 0)
     {
         var lines = new List<string>();
         if (Blockers.Length > 0)
