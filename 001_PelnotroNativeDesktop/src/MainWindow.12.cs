@@ -349,9 +349,9 @@ sealed partial class MainWindow : Window
         // Each choice maps straight to a built-in template with no server call. The empty tried
         // list starts a fresh round.
         var choices = question.Choices.Select(choice => (Control)Button(choice.Label,
-            () => PickAsync(text, chat, [], _ => Task.FromResult(new Suggestion(
+            () => PickTeamSuggestionAsync(chat, text, _ => Task.FromResult(new Suggestion(
                 WorkflowTemplates.BuiltIn.First(item => item.Id == choice.WorkflowId), "",
-                "You chose: " + choice.Label + ".")))))
+                "You chose: " + choice.Label + ".")), [])))
             .ToList();
         choices.Add(Button("Let PELNOTRO decide", () => AskServerAsync(text, chat, [])));
         var wrap = new WrapPanel();
@@ -382,9 +382,21 @@ sealed partial class MainWindow : Window
                 return;
             this.store.SavePreference("suggestConsentFacts", "yes");
         }
-        await PickAsync(text, chat, tried, async token =>
+        await PickTeamSuggestionAsync(chat, text, async token =>
             await ModelSuggest.AskAsync(this.engine.Cloud, text, token,
-                context: await SuggestContextAsync(), tried: tried));
+                context: await SuggestContextAsync(), exclude: tried), tried);
+    }
+
+    /// <summary>
+    /// What a suggestion may know of the task besides its text: the linked tracker item's tracker,
+    /// type and title, and the project's facts. Paths, code and files are never part of it.
+    /// </summary>
+    private async Task<SuggestContext?> SuggestContextAsync()
+    {
+        var scope = new LinkScope { link = this.currentSession?.Tracker, folder = this.project.Text?.Trim() ?? "" };
+        var facts = await Task.Run(scope.ReadFacts);
+        var source = scope.link is null ? "" : this.engine.Trackers.Connections.FirstOrDefault(scope.IsLinked)?.Kind.ToString() ?? "";
+        return new SuggestContext(source, scope.link?.Type ?? "", scope.link?.Title ?? "", facts.Stack, facts.HasTests, facts.HasWebUi);
     }
 
     private void ShowSuggestion(Control content)
@@ -398,14 +410,14 @@ sealed partial class MainWindow : Window
     private async Task<RecommendedFlow> BuildFlowAsync(WorkflowTemplate template, string text, CancellationToken token)
     {
         var folder = this.project.Text?.Trim() ?? "";
-        var facts = await Task.Run(() => ProjectFacts.Read(folder), token);
-        // All agents are checked at the same time. Connected, limited and rate-limited agents all
-        // count as usable, and results without a state are left out.
-        var checks = await Task.WhenAll((Agent[])[Agent.Codex, Agent.Claude, Agent.CursorAgent, Agent.Starling, Agent.OpenCode, Agent.Ollama]
-            .Select(agent => store.ConnectionService.CheckAsync(agent, token)));
-        var connected = checks.Where(state => state?.State is ConnectionState.Connected or ConnectionState.LimitedProbe
-            or ConnectionState.RateLimited)
-            .Select(state => state.Agent)
+        var check = new LinkCheck { folder = folder, token = token, owner = this };
+        var facts = await Task.Run(check.ReadFacts, token);
+        // All agents are checked at the same time. Signed-in agents and installed ones whose
+        // sign-in cannot be probed count as usable, and results without a state are left out.
+        var checks = await Task.WhenAll(((Agent[])[Agent.Codex, Agent.Claude, Agent.OpenCode])
+            .Select(check.InspectAsync));
+        var connected = checks.Where(state => state?.State is ConnectionState.SignedIn or ConnectionState.Unverified)
+            .Select(state => state!.Agent)
             .ToHashSet();
         var tracker = this.currentSession?.Tracker;
         // The first pass runs without model lists only to learn which agents the flow uses. Models
@@ -413,7 +425,7 @@ sealed partial class MainWindow : Window
         var flow = FlowRecommender.Recommend(template, text, facts, connected, new Dictionary<Agent, AgentModels>(),
             tracker);
         var needed = flow.Stages.Select(stage => stage.Agent).Distinct().Where(connected.Contains).ToArray();
-        var modelInfo = await Task.WhenAll(needed.Select(agent => store.ConnectionService.ModelsAsync(agent, token)));
+        var modelInfo = await Task.WhenAll(needed.Select(check.LoadModelsAsync));
         // Agents that report no models are left out, so the recommender falls back to its defaults
         // for them.
         var models = needed.Zip(modelInfo).Where(pair => pair.Second?.Models?.Length > 0)
@@ -533,7 +545,9 @@ sealed partial class MainWindow : Window
                 tokenBudgetBox.Value = flow.TokenBudget / 1_000_000m;
             }
             else
-                Stage.ApplyTemplate(stages, template.Id);
+                // A template still missing its Figma link keeps its stages as they are until the
+                // picker below adds the link.
+                stages.AddRange(missingFigma ? template.Stages : WorkflowTemplates.Apply(template, figma ?? ""));
             if (missingFigma)
             {
                 this.notice.Text = $"Pick “{template.Name}” and paste your Figma link.";
@@ -550,9 +564,9 @@ sealed partial class MainWindow : Window
                 : $"PELNOTRO's flow “{flow.Template.Name}” is ready. Edit any stage in Stage configuration, then run it.";
         });
         var otherFlow = Button("Keep mine", () => { DropSuggestion(); return Task.CompletedTask; });
-        var another = Button("Try another", () => PickAsync(text, chat, tried, async token =>
+        var another = Button("Try another", () => PickTeamSuggestionAsync(chat, text, async token =>
             await ModelSuggest.AskAsync(engine.Cloud, text, token,
-                context: await SuggestContextAsync(), tried: tried)));
+                context: await SuggestContextAsync(), exclude: tried), tried));
         // Each "Try another" passes the workflows already tried. After 11 of them, the button is
         // turned off.
         another.IsEnabled = tried.Length < 11;

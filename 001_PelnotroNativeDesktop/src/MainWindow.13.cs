@@ -15,24 +15,24 @@ internal sealed partial class MainWindow : Window
 {
     private async Task ShowTemplatesAsync()
     {
-        // The dialog fills the shared cards, filter, agent and save fields, so opening it again
-        // replaces those from an earlier dialog.
+        // Each dialog gets its own cards, filter, agent and save fields, held by its TemplatesDialog.
         var dialog = new Window { Title = "Starter workflows", Width = 1040, Height = 740, WindowStartupLocation = WindowStartupLocation.CenterOwner };
-        cards = new StackPanel { Spacing = 12 };
+        var templates = new TemplatesDialog { owner = this, dialog = dialog };
+        templates.cards = new StackPanel { Spacing = 12 };
         // The filter list always starts with "All" and ends with "My templates" around the
         // built-in audiences; index 0 means no filtering.
         var audiences = new[] { "All" }.Concat(WorkflowTemplates.Audiences).Append("My templates").ToArray();
-        filter = new ComboBox { ItemsSource = audiences, SelectedIndex = 0, MinWidth = 200 };
+        templates.filter = new ComboBox { ItemsSource = audiences, SelectedIndex = 0, MinWidth = 200 };
         // Index 0 keeps each template's own agents; index n picks the n-th agent of the list below
         // for every stage, so the order here must match how the selection is read.
         var agentItems = new[] { "Agents as designed" }.Concat(new[] { Agent.Codex, Agent.Claude, Agent.Gemini }.Select(agent => $"Use {agent} for every stage")).ToArray();
-        agentBox = new ComboBox { ItemsSource = agentItems, SelectedIndex = 0, MinWidth = 260 };
-        saveName = new TextBox { PlaceholderText = "Name for your template, e.g. Team feature flow", MaxLength = 80, MinWidth = 320 };
-        saveAudience = new ComboBox { ItemsSource = WorkflowTemplates.Audiences, SelectedIndex = 0, MinWidth = 180 };
-        saveNotice = Text("", 12, Muted);
+        templates.agentBox = new ComboBox { ItemsSource = agentItems, SelectedIndex = 0, MinWidth = 260 };
+        templates.saveName = new TextBox { PlaceholderText = "Name for your template, e.g. Team feature flow", MaxLength = 80, MinWidth = 320 };
+        templates.saveAudience = new ComboBox { ItemsSource = WorkflowTemplates.Audiences, SelectedIndex = 0, MinWidth = 180 };
+        templates.saveNotice = Text("", 12, Muted);
         // The cards are drawn once now and again on every filter change.
-        filter.SelectionChanged += delegate { RenderTemplateCards(); };
-        RenderTemplateCards();
+        templates.filter.SelectionChanged += templates.FilterChanged;
+        templates.Render();
         var help = new Expander
         {
             Header = "How PELNOTRO workflows work (read this first)",
@@ -50,16 +50,16 @@ internal sealed partial class MainWindow : Window
                 Margin = new(6, 4)
             }
         };
-        var top = Stack(8, Text("Starter workflows", 22, Accent), Text("Pick a ready-made workflow for your role, use it as it is, or change it afterwards. Applying one replaces the stages of this chat; your history and project stay.", 13, Muted), help, Row(Text("Show", 12, Muted), filter, agentBox));
+        var top = Stack(8, Text("Starter workflows", 22, Accent), Text("Pick a ready-made workflow for your role, use it as it is, or change it afterwards. Applying one replaces the stages of this chat; your history and project stay.", 13, Muted), help, Row(Text("Show", 12, Muted), templates.filter, templates.agentBox));
         top.Margin = new(18, 16, 18, 8);
-        var save = Button("Save my current workflow as a template", SaveCurrentAsTemplateAsync);
+        var save = Button("Save my current workflow as a template", templates.SaveAsync);
         var saveBar = Stack(6,
-            Row(saveName, saveAudience, save),
-            saveNotice);
+            Row(templates.saveName, templates.saveAudience, save),
+            templates.saveNotice);
         saveBar.Margin = new(18, 8, 18, 14);
         // Horizontal scrolling is off so the cards wrap to the dialog width instead of growing
         // sideways.
-        var scroll = new ScrollViewer { Content = cards, Margin = new(18, 0), HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
+        var scroll = new ScrollViewer { Content = templates.cards, Margin = new(18, 0), HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled };
         // Top and bottom are docked before the scroll viewer is added, because a DockPanel's last
         // child fills the space left over.
         var root = new DockPanel();

@@ -420,7 +420,7 @@ internal sealed partial class MainWindow : Window
                     }));
                 }
 
-                cards.Children.Add(MainWindow.Frame(MainWindow.Stack(8.0, MainWindow.Text(template.Name, 18.0, MainWindow.Accent), MainWindow.Text((template.BuiltIn ? "For " : "Yours · ") + template.Audience, 11.0, MainWindow.Muted), MainWindow.Text(template.Summary), MainWindow.StagesPreview(template.Stages), expander, link, error, wrapPanel)));
+                cards.Children.Add(MainWindow.Frame(MainWindow.Stack(8.0, MainWindow.Text(template.Name, 18.0, MainWindow.Accent), MainWindow.Text((template.BuiltIn ? "For " : "Yours · ") + template.Audience, 11.0, MainWindow.Muted), MainWindow.Text(template.Summary, 13.0), MainWindow.StageChips(template.Stages), expander, link, error, wrapPanel)));
             }
         }
 

@@ -25,8 +25,8 @@ internal sealed partial class MainWindow : Window
         var dialog = new Window { Title = action, Width = 465, SizeToContent = SizeToContent.Height, CanResize = false, WindowStartupLocation = WindowStartupLocation.CenterOwner };
         var accountsBox = new ComboBox { MinWidth = 210 };
         SetAccounts(accountsBox, stage.Agent, stage.ProfileId);
-        var models = new ComboBox { MaxDropDownHeight = 300 };
-        var effortBox = new ComboBox();
+        var models = new ComboBox { MaxDropDownHeight = 300, ItemTemplate = ModelLabel };
+        var effortBox = new ComboBox { ItemTemplate = ModelLabel };
         var setupBox = new CheckBox { Content = "Allow project dependency setup", IsChecked = stage.AllowProjectSetup, IsVisible = stage.Role == StageRole.Implementation };
         var browserBox = new CheckBox { Content = "Enable isolated browser tests (Codex)", IsChecked = stage.BrowserTesting || BrowserTools.Suggested(SelectedRun()?.Current?.Report), IsVisible = stage.Role == StageRole.Implementation && stage.Agent == Agent.Codex };
         ToolTip.SetTip(browserBox, "Installs/checks private Playwright browser tools before a model request. Replaces the unavailable desktop browser host for this run only.");
@@ -34,100 +34,22 @@ internal sealed partial class MainWindow : Window
         var retryGuidance = MultiLine(70, "Optional instructions for this retry");
         retryGuidance.Text = guidance.Text;
         retryGuidance.MaxLength = 4000;
-        var generation = 0; AgentCatalog retryCatalog = null;
-        var chosenEffort = stage.Effort;
-        var settingEffort = false;
-        async Task LoadModelsAsync()
+        // The dialog's state and handlers live in its scope. The catalog load starts when the
+        // dialog opens and again on every account change; a newer load makes older ones stale.
+        var scope = new RetryDialogScope
         {
-            // Each call takes a new generation number; after the await, a result whose number is
-            // no longer current is dropped, so a slow catalog reply for an earlier account cannot
-            // overwrite the models of the account picked later.
-            var token = ++generation;
-            // Replacing the effort items raises SelectionChanged on effortBox; the flag makes
-            // EffortChanged ignore it so chosenEffort keeps the user's value.
-            settingEffort = true;
-            try { effortBox.ItemsSource = ModelDisplayCatalog.EffortChoices(); }
-            finally { settingEffort = false; }
-            // The selected account must still be among the visible accounts for this agent;
-            // otherwise the model list is emptied and no catalog is requested.
-            if (VisibleAccounts(stage.Agent).FirstOrDefault(item => item.Profile.Id == (accountsBox.SelectedItem as ComboItem<AccountProfile>)?.Profile.Id) is not ComboItem<AccountProfile> selected)
-            {
-                models.ItemsSource = (string[])[];
-                hint.Text = $"No {stage.Agent} account is connected or selected.";
-                return;
-            }
-            hint.Text = "Checking models…";
-            // forceRefresh asks for a fresh model list on every account change rather than reusing
-            // an earlier result.
-            var catalog = await engine.ListCatalogAsync(stage.Agent, CancellationToken.None, selected.Profile.Id, forceRefresh: true);
-            if (token != generation) return;
-            retryCatalog = catalog;
-            var selectableModels = catalog.Models.Where(model => model.Selectable).Select(model => new TextChoice<string>(ModelDisplayCatalog.DisplayName(model), model.Id)).ToArray();
-            models.ItemsSource = selectableModels;
-            // The index comes from catalog.Models, which also holds non-selectable models, while
-            // the list shows only selectable ones; the two line up only when every model before
-            // the match is selectable. "__global" picks the catalog default; a stage model not in
-            // the catalog falls back to the first entry.
-            if (stage.Model == "__global") models.SelectedIndex = catalog.Models.FindIndex(model => model.Id == catalog.DefaultModel);
-            else if (catalog.Models.FindIndex(model => model.Id == stage.Model) is var index and >= 0) models.SelectedIndex = index;
-            else if (models.ItemCount > 0) models.SelectedIndex = 0;
-            var current = models.SelectedItem as TextChoice<string>;
-            var model = current is null ? null : catalog.Models.FirstOrDefault(model => model.Id == current.Value);
-            // With no selectable model the effort control is left without a selection and the hint
-            // explains why.
-            if (models.ItemCount == 0) hint.Text = "No selectable coding model is available for this account.";
-            else RefreshEffortControl(model, chosenEffort);
-        }
-        // Syncs the model list, the normalized effort and the hint in one pass. The flag
-        // suppresses the SelectionChanged events these assignments raise, which would otherwise
-        // call back in here.
-        void RefreshEffortControl(AgentModel model, ModelEffort? selected)
-        {
-            settingEffort = true;
-            try
-            {
-                models.SelectedItem = (models.ItemsSource as IEnumerable<TextChoice<string>> ?? []).FirstOrDefault(item => item.Value == model?.Id);
-                // The requested effort is normalized against the model, so a level the model does
-                // not offer is replaced and chosenEffort always holds the adjusted value.
-                chosenEffort = ModelDisplayCatalog.NormalizedEffort(model, selected ?? chosenEffort);
-                effortBox.SelectedItem = (effortBox.ItemsSource as IEnumerable<TextChoice<string>> ?? []).FirstOrDefault(item => item.Value == chosenEffort.ToString());
-                hint.Text = model is null ? "Type a custom model id, or leave the field empty to use the account default." : $"Model {ModelDisplayCatalog.VersionDetail(model)} · {model.Description}";
-            }
-            finally { settingEffort = false; }
-        }
-        // async void is needed to match the event signature; LoadModelsAsync itself drops results
-        // from superseded calls.
-        async void AccountChanged(object sender, SelectionChangedEventArgs args) => await LoadModelsAsync();
-        async void EffortChanged(object sender, SelectionChangedEventArgs args)
-        {
-            // Ignores changes made by code while the flag is set, so only user picks update
-            // chosenEffort.
-            if (settingEffort) return;
-            var selected = effortBox.SelectedItem as TextChoice<string>; if (selected is null) return;
-            chosenEffort = Enum.Parse<ModelEffort>(selected.Value);
-            var model = retryCatalog?.Models.FirstOrDefault(item => item.Id == (models.SelectedItem as TextChoice<string>)?.Value);
-            // Only a model that declares effort settings gets a re-normalization pass; otherwise
-            // the raw pick is kept as is.
-            if (model?.Effort is not null) RefreshEffortControl(model, chosenEffort);
-            await Task.CompletedTask;
-        }
-        void ModelChanged(object sender, SelectionChangedEventArgs args)
-        {
-            if (settingEffort) return;
-            var selected = models.SelectedItem as TextChoice<string>;
-            var model = retryCatalog?.Models.FirstOrDefault(item => item.Id == selected?.Value);
-            RefreshEffortControl(model, chosenEffort);
-        }
-        // The effort and model handlers are attached before the first load so its assignments go
-        // through the suppression flag. The account handler is attached after the first load has
-        // started, so filling the account box cannot start a second load.
-        effortBox.SelectionChanged += EffortChanged; models.SelectionChanged += ModelChanged;
-        _ = LoadModelsAsync();
-        accountsBox.SelectionChanged += AccountChanged;
+            window = this, dialog = dialog, stage = stage, accountsBox = accountsBox, models = models, effortBox = effortBox,
+            setupBox = setupBox, browserBox = browserBox, hint = hint, retryGuidance = retryGuidance, chosenEffort = stage.Effort
+        };
+        scope.SeedModels();
+        scope.RefreshEfforts();
+        effortBox.SelectionChanged += scope.OnEffortChanged; models.SelectionChanged += scope.OnModelChanged;
+        dialog.Opened += scope.OnOpened;
+        accountsBox.SelectionChanged += scope.OnAccountChanged;
         var panel = Stack(14,
             Text($"{stage.Name} uses {stage.Agent}. Choose the account and coding model for this stage. Completed stages stay saved.", 15),
             accountsBox, models, Text("Reasoning effort", 12, Muted), effortBox, setupBox, browserBox, hint, retryGuidance,
-            Row(Button(action, async () => { var account = accountsBox.SelectedItem as ComboItem<AccountProfile>; var model = models.SelectedItem as TextChoice<string>; dialog.Close(new RetryChoice(account?.Profile, model?.Value, stage.Role == StageRole.Implementation && setupBox.IsChecked == true, stage.Role == StageRole.Implementation ? browserBox.IsChecked == true : null, chosenEffort, retryGuidance.Text)); }), Button("Cancel", () => { dialog.Close(null); return Task.CompletedTask; })));
+            Row(Button(action, scope.Confirm), Button("Cancel", scope.Cancel)));
         // The dialog may grow to 60 below the owner's height but never below 400, so a small main
         // window still leaves room for the retry form.
         panel.Margin = new Thickness(20); dialog.MaxHeight = Math.Max(400, Bounds.Height - 60);

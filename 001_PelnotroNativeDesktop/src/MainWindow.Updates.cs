@@ -390,7 +390,7 @@ internal sealed partial class MainWindow : Window
 
     Control BuildChanges()
     {
-        RunRecord? run = SelectedRun();
+        WorkflowRun? run = SelectedRun();
         FileChange[] changes = [];
 
         TextBox filter = new() { PlaceholderText = "Filter files…" };
@@ -400,11 +400,13 @@ internal sealed partial class MainWindow : Window
         StackPanel diffHost = new() { Spacing = 0 };
         TextBlock diffTitle = Text("Select a file to see its diff", 13, Muted);
         TextBlock summary = Text(run is null ? "Choose a chat with recorded changes." : "Loading changes…", 13, Muted);
-        Panel totals = Row();
+        WrapPanel totals = Row();
+        // The review draws the file rows and loads a file's diff when its row is clicked.
+        FileReview review = new() { owner = this, run = run, list = list, filter = filter, diffHost = diffHost, diffTitle = diffTitle, summary = summary, totals = totals };
 
         async Task RefreshAsync()
         {
-            RunRecord? record = SelectedRun();
+            WorkflowRun? record = SelectedRun();
             if (record is null)
             {
                 changes = [];
@@ -413,13 +415,14 @@ internal sealed partial class MainWindow : Window
             }
             // The git scan runs on a pool thread so the window stays responsive. The code after
             // the await resumes on the UI thread, where the controls are touched.
-            IReadOnlyList<FileChange> loaded = await Task.Run(() => GitChanges.ForWorkspace(record.RunFolder));
+            IReadOnlyList<FileChange> loaded = await Task.Run(() => engine.ReviewFilesAsync(record, windowLifetime.Token));
             // The user may pick another chat while the git scan runs off the UI thread. A result
             // for a run that is no longer selected is dropped, so an older scan never overwrites
             // the newer chat's list.
             if (record.Id != selectedRunId)
                 return;
             changes = loaded.ToArray();
+            review.run = record;
             RenderChanges();
         }
 
@@ -450,7 +453,7 @@ internal sealed partial class MainWindow : Window
             }
             // For example, files with 3/1 and 10/0 lines added/deleted give totals of "+13" and
             // "-1".
-            int added = changes.Sum(c => c.Added), deleted = changes.Sum(c => c.Deleted);
+            int added = changes.Sum(c => c.Added), deleted = changes.Sum(c => c.Removed);
             summary.Text = $"{changes.Length} file(s) changed";
             totals.Children.Add(new Border
             {
@@ -466,12 +469,10 @@ internal sealed partial class MainWindow : Window
                 Background = RemovedBack,
                 Child = Text($"-{deleted}", 13, Red)
             });
-            foreach (FileChange change in shown)
-            {
-                // The diff is started fire-and-forget. Its task is discarded on purpose, so the
-                // click handler returns at once.
-                list.Children.Add(FileRow(change, () => _ = ShowDiffAsync(change)));
-            }
+            // The rows are the review's, one for each change the filter keeps; a click loads that
+            // file's diff.
+            review.changes = changes;
+            review.Rebuild();
             if (shown.Length == 0)
                 list.Children.Add(Text("No file matches the filter.", 13, Muted));
         }

@@ -21,7 +21,7 @@ internal sealed partial class MainWindow : Window
         previewSignature = signature;
         // Reads the selected path before previewImages is replaced, because the index is only
         // meaningful against the old array.
-        var selected = previewFiles.SelectedIndex >= 0 && previewFiles.SelectedIndex < previewImages.Length ? previewImages[previewFiles.SelectedIndex].Path : null;
+        PreviewSelection selection = new() { owner = this, selected = previewFiles.SelectedIndex >= 0 && previewFiles.SelectedIndex < previewImages.Length ? previewImages[previewFiles.SelectedIndex].Path : "" };
         // Compared before previewRunId is overwritten on the next line. Null equals null, so
         // refreshing with no run counts as the same run.
         bool sameRun = previewRunId == run?.Id;
@@ -31,7 +31,7 @@ internal sealed partial class MainWindow : Window
         // Keeps the previously selected screenshot when the same run is refreshed. FindIndex
         // returns -1 when that file is gone, and Math.Max turns that into the first image. A
         // different run always starts at index 0.
-        previewFiles.SelectedIndex = images.Length == 0 ? -1 : sameRun ? Math.Max(0, Array.FindIndex(images, i => i.Path == selected)) : 0;
+        previewFiles.SelectedIndex = images.Length == 0 ? -1 : sameRun ? Math.Max(0, Array.FindIndex(images, selection.IsSelected)) : 0;
         ShowPreviewImage();
         previewResults.Children.Clear();
         if (run is null) { previewResults.Children.Add(Text("Start a workflow to collect evidence.", 13, Muted)); return; }
@@ -46,7 +46,7 @@ internal sealed partial class MainWindow : Window
                 previewResults.Children.Add(Text("Figma · agent-reported artifact", 11, Muted));
                 // The link is checked again when the button is clicked, before the URI is
                 // launched. The handler does nothing for a link that fails ValidUrl.
-                previewResults.Children.Add(Button("Open design in Figma ↗", async () => { if (FigmaTools.ValidUrl(link)) await Launcher.LaunchUriAsync(new Uri(link)); }));
+                previewResults.Children.Add(Button("Open design in Figma ↗", new PreviewLink { link = link, selection = selection }.OpenAsync));
             }
             Expander report = new() { Header = "Agent-reported results", Content = Text(result.Report, 12) };
             previewResults.Children.Add(report);
@@ -57,6 +57,35 @@ internal sealed partial class MainWindow : Window
         foreach (var activity in run.Activities.Where(a => a.Kind is "Verification" or "Attention" || a.Kind == "Tool" && (a.Message.Contains("failed", StringComparison.OrdinalIgnoreCase) || a.Message.Contains("error", StringComparison.OrdinalIgnoreCase))).TakeLast(10))
             previewResults.Children.Add(Text($"{activity.Kind} · {activity.Message}", 12));
         if (images.Length == 0) previewResults.Children.Add(Text("No captured screenshots yet. Browser readiness does not establish that the application passed its smoke tests.", 12, Muted));
+    }
+
+    /// <summary>
+    /// Shows the screenshot selected in the list, decoded at most 1600 pixels wide. The bitmap it
+    /// replaces is disposed, and nothing is shown for a file that is not a safe image.
+    /// </summary>
+    private void ShowPreviewImage()
+    {
+        var i = previewFiles.SelectedIndex;
+        var previous = previewBitmap;
+        previewBitmap = null;
+        if (i >= 0 && i < previewImages.Length && PreviewEvidence.SafeImage(previewImages[i].Path))
+        {
+            try
+            {
+                using var stream = File.OpenRead(previewImages[i].Path);
+                previewBitmap = Avalonia.Media.Imaging.Bitmap.DecodeToWidth(stream, 1600, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
+            {
+                previewCaption.Text = error.Message;
+            }
+        }
+        previewImage.Source = previewBitmap;
+        if (previewBitmap is not null)
+            previewCaption.Text = $"Stage {previewImages[i].StageIndex + 1} · {Path.GetFileName(previewImages[i].Path)} · {previewImages[i].Modified.ToLocalTime():HH:mm:ss}";
+        else if (i < 0)
+            previewCaption.Text = "Screenshots appear here when browser checks capture evidence.";
+        previous?.Dispose();
     }
 
     private async Task ExpandScreenshotAsync()
@@ -88,6 +117,7 @@ internal sealed partial class MainWindow : Window
         SetAccounts(account, Agent.Codex);
         TextBox reference = new() { PlaceholderText = "Paste a Figma file or frame link", MaxLength = 2048 };
         TextBlock status = Text("Connect Figma using the official Codex OAuth flow. Figma permissions are checked before a model starts.", 12, Muted);
+        FigmaSetup figma = new() { owner = this, account = account, status = status, reference = reference };
         return Frame(Stack(10,
             Text("Figma design connection", 18, Accent),
             Text("Codex account", 12, Muted), account,
@@ -120,14 +150,7 @@ internal sealed partial class MainWindow : Window
             status,
             Text("Plan and Review stages read designs. Design stages can edit the canvas when enabled. Figma access and seat permissions apply.", 12, Muted),
             reference,
-            Button("Use Figma design workflow", async () =>
-            {
-                string url = reference.Text?.Trim() ?? "";
-                // The link is validated before any stages are replaced, so an invalid link leaves
-                // the current workflow as it is.
-                if (!FigmaTools.ValidUrl(url)) { status.Text = "Enter a figma.com design or board link."; return; }
-                FlushSession(); currentSession.Stages = [new("Plan", Agent.Codex, FigmaTools.AddTask("Plan the requested change from only this exact Figma target:\n" + url, "Identify the intended Figma source, frame and states. Do not inspect a different board, page or frame except as explicit read-only context. Ask for a narrower target when an editing stage is otherwise ambiguous."), UsesFigmaTools: true, Gate: "After reporting the exact plan, ask whether to continue before making design changes."), new("Design", Agent.Codex, FigmaTools.DesignTask(url, "Make the minimal requested Figma design changes. Preserve existing file, page and frame names and do not rename objects. Verify the intended result and do not disturb unrelated work."), UsesFigmaTools: true), new("Code", Agent.Codex, FigmaTools.CodeTask(url, "Implement the approved design in this project. Preserve the repository's structure, naming, state handling, responsiveness, accessibility and tests. Do not copy generated visual structure blindly."), UsesFigmaTools: true), new("Visual Review", Agent.Claude, FigmaTools.ReviewTask(url, "Compare current code against the intended Figma target. Check layout, spacing, type, colour, component usage, states and responsive behaviour, then make only safe focused fixes and run relevant tests.", "after implementation and verification"))]; ApplyWorkflowSettings(); IsPlanMode = false; StartButton.IsVisible = true; AddFigmaButton.IsVisible = Location.Get(Preference.FigmaMcpUrl) == "https://mcp.figma.com/mcp"; StageEditor.Build(); UpdateFlow(); await ShowAsync("Figma workflow", FigmaTools.RulesContext(url)); await SaveAsync(); status.Text = "Staged. Run it to test Codex's account-level Figma access."; ShowConversation();
-            })
+            Button("Use Figma design workflow", figma.ApplyAsync)
         ));
     }
 
