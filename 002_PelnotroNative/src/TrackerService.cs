@@ -34,7 +34,7 @@ public sealed class TrackerService
     public ITrackerClient Client(TrackerConnection connection) => connection.Kind switch
     {
         TrackerKind.Jira => new JiraClient(http, connection, token => CredentialAsync(connection, token)),
-        TrackerKind.Trello => new TrelloClient(http, token => CredentialAsync(connection, token)),
+        TrackerKind.Trello => new TrelloClient(http, connection, token => CredentialAsync(connection, token)),
         TrackerKind.GitHub => new GitHubClient(http, connection, token => CredentialAsync(connection, token)),
         _ => new GitLabClient(http, connection, token => CredentialAsync(connection, token)),
     };

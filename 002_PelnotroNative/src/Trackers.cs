@@ -92,3 +92,98 @@ public sealed class TrackerException(string message, HttpStatusCode status = 0) 
     /// <summary>The HTTP status, where there was one.</summary>
     public HttpStatusCode Status { get; } = status;
 }
+
+/// <summary>What each tracker kind is called, where it lives and how its addresses are checked.</summary>
+public static class Trackers
+{
+    public static string Label(TrackerKind kind) => kind switch
+    {
+        TrackerKind.Jira => "Jira",
+        TrackerKind.Trello => "Trello",
+        TrackerKind.GitHub => "GitHub",
+        _ => "GitLab",
+    };
+
+    /// <summary>The provider id the PELNOTRO cloud broker signs in and refreshes under.</summary>
+    public static string CloudId(TrackerKind kind) => kind.ToString().ToLowerInvariant();
+
+    /// <summary>The public site of a kind; Jira has none, every site is the customer's own.</summary>
+    public static string DefaultBaseUrl(TrackerKind kind) => kind switch
+    {
+        TrackerKind.Jira => "",
+        TrackerKind.Trello => "https://trello.com",
+        TrackerKind.GitHub => "https://github.com",
+        _ => "https://gitlab.com",
+    };
+
+    /// <summary>
+    /// Accepts only an absolute https address (plain http for a loopback host), with no embedded
+    /// credentials and no query. The path is kept, without a trailing slash, for servers under a context path.
+    /// </summary>
+    public static string NormalizeUrl(string url)
+    {
+        if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || uri.UserInfo.Length > 0 || uri.Query.Length > 0)
+            throw new ArgumentException("Enter the tracker's https address, for example https://acme.atlassian.net.");
+        var isLoopback = uri.Scheme == Uri.UriSchemeHttp && (uri.IsLoopback || uri.Host == "localhost");
+        if (uri.Scheme != Uri.UriSchemeHttps && !isLoopback)
+            throw new ArgumentException("The tracker address must use https.");
+        return uri.GetLeftPart(UriPartial.Path).TrimEnd('/');
+    }
+
+    /// <summary>
+    /// The kind of a GitHub or GitLab issue: GitHub's issue type, GitLab's issue_type, or else the
+    /// first label that names one; "" when nothing does.
+    /// </summary>
+    public static string ItemType(JsonElement issue)
+    {
+        if (issue.ValueKind != JsonValueKind.Object) return "";
+        if (issue.TryGetProperty("type", out var type) && type.ValueKind == JsonValueKind.Object
+            && type.TryGetProperty("name", out var typeName) && typeName.ValueKind == JsonValueKind.String)
+            return typeName.GetString()!;
+        if (issue.TryGetProperty("issue_type", out var issueType) && issueType.ValueKind == JsonValueKind.String
+            && issueType.GetString() is { Length: > 0 } gitLabType && gitLabType != "issue")
+            return gitLabType;
+        if (!issue.TryGetProperty("labels", out var labels) || labels.ValueKind != JsonValueKind.Array) return "";
+        // GitHub labels are objects with a name, GitLab's are plain strings.
+        return labels.EnumerateArray()
+            .Select(label => label.ValueKind == JsonValueKind.String ? label.GetString()
+                : label.ValueKind == JsonValueKind.Object && label.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString() : null)
+            .FirstOrDefault(name => name?.ToLowerInvariant() is "bug" or "feature" or "enhancement" or "task" or "story" or "documentation") ?? "";
+    }
+
+    /// <summary>Where the user creates the token the API-token method asks for.</summary>
+    public static string TokenPage(TrackerKind kind, string baseUrl = "") => kind switch
+    {
+        TrackerKind.Jira when baseUrl.Length > 0 && !baseUrl.Contains(".atlassian.net", StringComparison.OrdinalIgnoreCase)
+            => baseUrl + "/secure/ViewProfile.jspa?selectedTab=com.atlassian.pats.pats-plugin:jira-user-personal-access-tokens",
+        TrackerKind.Jira => "https://id.atlassian.com/manage-profile/security/api-tokens",
+        TrackerKind.Trello => "https://trello.com/power-ups/admin/",
+        TrackerKind.GitHub => (baseUrl.Length > 0 ? baseUrl : DefaultBaseUrl(kind)) + "/settings/personal-access-tokens/new",
+        _ => (baseUrl.Length > 0 ? baseUrl : DefaultBaseUrl(kind)) + "/-/user_settings/personal_access_tokens",
+    };
+
+    /// <summary>One line on what the API-token method of a kind needs.</summary>
+    public static string ApiKindNote(TrackerKind kind) => kind switch
+    {
+        TrackerKind.Jira => "Jira takes an API token with its Atlassian e-mail (Cloud) or a personal access token (Data Center).",
+        TrackerKind.Trello => "Trello takes a Power-Up API key and a token created for it.",
+        TrackerKind.GitHub => "GitHub takes a fine-grained personal access token with Issues read and write.",
+        _ => "GitLab takes a personal access token with the api scope.",
+    };
+
+    /// <summary>A plain-text account of a run, to post back to the item it worked on.</summary>
+    public static string RunSummary(WorkflowRun run)
+    {
+        var lines = new List<string> { $"PELNOTRO Agents Hub run: {run.Status}", "Task: " + run.Task.Trim().Split('\n')[0].Trim() };
+        if (run.Detail.Length > 0) lines.Add(run.Detail.Trim());
+        foreach (var stage in run.Completed)
+            lines.Add($"- {stage.Name} ({stage.Agent}): {stage.Changes.Length} file(s) changed");
+        var files = run.Completed.SelectMany(stage => stage.Changes).Select(change => change.Path).Distinct().ToArray();
+        if (files.Length > 0)
+            lines.Add("Files: " + string.Join(", ", files.Take(30)) + (files.Length > 30 ? $" and {files.Length - 30} more" : ""));
+        if (run.Outcome is { IsEmpty: false } outcome) lines.Add(outcome.Describe(0));
+        if (run.Completed.LastOrDefault() is { Report.Length: > 0 } last)
+            lines.Add("Last report:\n" + (last.Report.Length > 8000 ? last.Report[..8000] + "…" : last.Report.Trim()));
+        return string.Join("\n", lines);
+    }
+}
