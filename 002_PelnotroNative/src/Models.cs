@@ -50,10 +50,10 @@ public sealed record WorkflowRun(
         : StageIndex;
 
     /// <summary>
-    /// Only failed or cancelled runs can be retried, and never when recovery calls for restarting
-    /// the whole workflow.
+    /// Only failed, cancelled or interrupted runs can be retried, and never when recovery calls for
+    /// restarting the whole workflow.
     /// </summary>
-    public bool CanRetry => Status is RunStatus.Failed or RunStatus.Cancelled
+    public bool CanRetry => Status is RunStatus.Failed or RunStatus.Cancelled or RunStatus.Interrupted
         && Recovery != Recovery.RestartWorkflow;
 }
 
