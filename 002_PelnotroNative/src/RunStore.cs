@@ -25,9 +25,6 @@ public sealed class RunStore(string directory) : IDisposable
     readonly Lock gate = new();
     readonly List<string> warnings = [];
 
-    /// <summary>The directory named by <c>PELNOTRO_NATIVE_DATA_DIR</c>, else <see cref="DefaultDirectory"/>.</summary>
-    public RunStore() : this(AgentSetup.DataDirectory) { }
-
     public string DataDirectory { get; } = Directory.CreateDirectory(directory).FullName;
     public string CacheDirectory => Path.Combine(DataDirectory, "cache");
     // AgentSetup.ManagedBins hard-codes DataDirectory/tools, so this must stay the same path.
@@ -225,7 +222,12 @@ public sealed class RunStore(string directory) : IDisposable
 
     // User templates (the built-in ones live in WorkflowTemplates.BuiltIn).
     public IEnumerable<WorkflowTemplate> ReadTemplates() => ReadList<WorkflowTemplate>("templates.json");
-    public void SaveTemplate(WorkflowTemplate template) => Upsert("templates.json", template, value => value.Id == template.Id);
+    public void SaveTemplate(WorkflowTemplate template)
+    {
+        // The desktop shows an ArgumentException's message next to the template form.
+        if (template.Name.Trim().Length == 0) throw new ArgumentException("Enter a name for the template.");
+        Upsert("templates.json", template, value => value.Id == template.Id);
+    }
     public void DeleteTemplate(string id) => RemoveWhere<WorkflowTemplate>("templates.json", template => template.Id == id);
 
     // Tracker connections (no secrets), approval grants and worktrees.
