@@ -45,13 +45,13 @@ public sealed class AntigravitySetup
         }
     }
 
-    /// <summary>Lists the installed release directories, newest version first.</summary>
+    /// <summary>Lists the installed releases' command directories, newest version first.</summary>
     public static IEnumerable<string> Bins(string tools)
     {
         var root = Path.Combine(tools, "agents", "antigravity");
         return Directory.Exists(root)
             ? Directory.EnumerateDirectories(root).Where(path => Version.TryParse(Path.GetFileName(path), out _))
-                .OrderByDescending(path => Version.Parse(Path.GetFileName(path)))
+                .OrderByDescending(path => Version.Parse(Path.GetFileName(path))).Select(path => Path.Combine(path, "package", "bin"))
             : [];
     }
 
@@ -82,9 +82,9 @@ public sealed class AntigravitySetup
             || expectedChecksum.Any(c => !Uri.IsHexDigit(c))) throw new InvalidOperationException("Antigravity returned an invalid or untrusted download.");
 
         var target = Path.Combine(store.ToolsDirectory, "agents", "antigravity", releaseVersion.ToString(4));
-        // The agy file in the version directory is used as a marker that this release was already
-        // installed, so nothing is downloaded again.
-        if (File.Exists(System.IO.Path.Combine(target, OperatingSystem.IsWindows() ? "agy.exe" : "agy")))
+        // The extracted agy file is used as a marker that this release was already installed, so
+        // nothing is downloaded again.
+        if (File.Exists(System.IO.Path.Combine(target, "package", "bin", OperatingSystem.IsWindows() ? "agy.exe" : "agy")))
             return "Antigravity is ready. Continue with official sign-in.";
         var local = Path.Combine(store.ToolsDirectory, "downloads");
         Directory.CreateDirectory(local);

@@ -249,7 +249,7 @@ public sealed partial class WorkflowEngine
         var result = await commands.RunAsync(accounts.Scope(AgentCli.For(
             new Stage("Connection test", StageRole.Plan, agent, "", "", false, false, "", null, false, "", true, false, "", false),
             prompt, null), profile),
-            Path.GetTempPath(), TimeSpan.FromSeconds(90), agent is Agent.Claude or Agent.Antigravity ? prompt : null,
+            Path.GetTempPath(), TimeSpan.FromSeconds(90), agent is Agent.Claude or Agent.Codex ? prompt : null,
             report.Read, token);
         // Exit code 0 is not enough on its own. The report must also have parsed no failure and
         // captured some reply text, because a CLI can exit 0 after an auth error.
