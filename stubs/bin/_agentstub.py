@@ -213,8 +213,7 @@ def work(prompt, writable, cwd, task="", approve=None, step=None):
 
 
 def check_model(agent, model):
-    known = [m["model"] for m in CODEX_MODELS] if agent == "codex" else [m["value"] for m in CLAUDE_MODELS] + ["sonnet"] \
-        if agent == "claude" else list(LINE_MODELS[agent])
+    known = {"codex": [m["model"] for m in CODEX_MODELS], "claude": [m["value"] for m in CLAUDE_MODELS]}.get(agent) or list(LINE_MODELS[agent])
     if model and model not in known: raise Cannot(f"The model '{model}' is not available to this account. Choose one of: {', '.join(known)}.")
 
 
