@@ -1,0 +1,84 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Automation;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Pelnotro.Native.Desktop;
+using Xunit;
+
+namespace Pelnotro.Native.Desktop.Tests;
+
+/// <summary>The window is built as the program builds it, under the headless platform.</summary>
+public sealed class DesktopShellTests : IDisposable
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(DesktopShellTests));
+    readonly string root = Directory.CreateTempSubdirectory("pelnotro-desktop-").FullName;
+
+    public void Dispose() => Directory.Delete(root, recursive: true);
+
+    static T Field<T>(MainWindow window, string name) =>
+        (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+
+    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    (RunStore Store, ChatSession First, ChatSession Second) TwoChats()
+    {
+        var store = new RunStore(root);
+        var first = store.CreateSession(WorkflowSettings.Default with { Project = "/work/app" }) with { Title = "Login page" };
+        var second = store.CreateSession(WorkflowSettings.Default with { Project = "/work/site" }) with { Title = "Landing page" };
+        store.SaveSession(first);
+        store.SaveSession(second);
+        store.SaveSelectedSession(first.Id);
+        return (store, first, second);
+    }
+
+    [Fact]
+    public void TreeSelectionSwitchesChatsAndPicksTheProjectForNewChats() => Session.Dispatch(() =>
+    {
+        var (store, first, second) = TwoChats();
+        var window = new MainWindow(store);
+        var tree = Field<TreeView>(window, "sessionTree");
+        var projects = tree.ItemsSource!.Cast<TreeViewItem>().ToArray();
+        Assert.Equal(["/work/app", "/work/site"], projects.Select(item => item.Tag).Order());
+        var chat = projects.SelectMany(item => item.ItemsSource!.Cast<TreeViewItem>()).Single(item => item.Tag is Guid id && id == second.Id);
+
+        tree.SelectedItem = chat;
+        Assert.Equal(second.Id, store.ReadSelectedSession());
+        Assert.Equal("Landing page", Field<TextBox>(window, "chatTitle").Text);
+
+        // A picked project row is where "New chat" puts the next chat.
+        tree.SelectedItem = projects.Single(item => (string)item.Tag! == "/work/app");
+        Click(Field<Control>(window, "sidebarPanel").GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "+  New chat"));
+        var created = store.ReadSessions().Single(session => session.Id != first.Id && session.Id != second.Id);
+        Assert.Equal(("/work/app", created.Id), (created.Settings.Project, store.ReadSelectedSession()));
+    }, CancellationToken.None);
+
+    [Fact]
+    public void SelectingAStageOpensItsEditorWhichWritesTheStageBack() => Session.Dispatch(() =>
+    {
+        var (store, _, _) = TwoChats();
+        var window = new MainWindow(store);
+        var list = Field<ListBox>(window, "stageList");
+        var stages = Field<List<Stage>>(window, "stages");
+        var editor = Field<ContentControl>(window, "stageEditor");
+
+        list.SelectedIndex = 2;
+        var name = editor.GetLogicalDescendants().OfType<TextBox>().First(box => box.Text == "Review");
+        name.Text = "Security review";
+        Assert.Equal("Security review", stages[2].Name);
+        Assert.Equal(StageRole.Review, stages[2].Role);
+
+        // The stage tools act on the selected stage, and the editor follows the selection.
+        var tools = Field<Control>(window, "stageActions").GetLogicalDescendants().OfType<Button>().ToArray();
+        Click(tools.Single(button => AutomationProperties.GetName(button) == "Move stage up"));
+        Assert.Equal(["Planning", "Security review", "Implementation"], stages.Select(stage => stage.Name));
+        Assert.Contains(editor.GetLogicalDescendants().OfType<TextBox>(), box => box.Text == "Security review");
+        Click(tools.Single(button => AutomationProperties.GetName(button) == "Remove stage"));
+        Assert.Equal(["Planning", "Implementation"], stages.Select(stage => stage.Name));
+        Assert.Equal(1, list.SelectedIndex);
+    }, CancellationToken.None);
+}
