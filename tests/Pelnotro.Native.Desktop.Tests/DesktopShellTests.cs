@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Pelnotro.Native.Desktop;
 using Xunit;
 
@@ -37,7 +38,7 @@ public sealed class DesktopShellTests : IDisposable
     }
 
     [Fact]
-    public void TreeSelectionSwitchesChatsAndPicksTheProjectForNewChats() => Session.Dispatch(() =>
+    public Task TreeSelectionSwitchesChatsAndPicksTheProjectForNewChats() => Session.Dispatch(() =>
     {
         var (store, first, second) = TwoChats();
         var window = new MainWindow(store);
@@ -58,7 +59,7 @@ public sealed class DesktopShellTests : IDisposable
     }, CancellationToken.None);
 
     [Fact]
-    public void SelectingAStageOpensItsEditorWhichWritesTheStageBack() => Session.Dispatch(() =>
+    public Task SelectingAStageOpensItsEditorWhichWritesTheStageBack() => Session.Dispatch(() =>
     {
         var (store, _, _) = TwoChats();
         var window = new MainWindow(store);
@@ -69,6 +70,8 @@ public sealed class DesktopShellTests : IDisposable
         list.SelectedIndex = 2;
         var name = editor.GetLogicalDescendants().OfType<TextBox>().First(box => box.Text == "Review");
         name.Text = "Security review";
+        // TextBox raises TextChanged through the dispatcher.
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal("Security review", stages[2].Name);
         Assert.Equal(StageRole.Review, stages[2].Role);
 
