@@ -58,11 +58,12 @@ sealed partial class MainWindow : Window
         }
 
         var events = run?.Activities ?? [];
+        var progress = new StageProgress { owner = this, events = events };
         // Event nodes are keyed by the activity itself. Any node whose activity no longer appears
         // in the run is detached from every group, so no stale entries remain after the run's
         // activity list changes.
         foreach (var obsolete in this.eventNodes.Keys
-            .Where(item => !events.Contains(item)).ToArray())
+            .Where(progress.IsNew).ToArray())
         {
             foreach (var stageNode in this.stageNodes)
                 foreach (var group in stageNode.Children)
@@ -74,6 +75,7 @@ sealed partial class MainWindow : Window
         {
             var stage = stageSource[index];
             var stageNode = this.stageNodes[index];
+            var inStage = new StageFilter { i = index };
             // Stages below Completed.Length have finished and have a stored result. The running
             // stage shows the live Current result, and later stages have none yet.
             var result = run is not null && index < run.Completed.Length
@@ -92,7 +94,7 @@ sealed partial class MainWindow : Window
                       + $"State: {state}\n";
             // The stage detail is rebuilt from scratch on each refresh, from the setup lines and
             // all of this stage's activities, so the appended report text below does not pile up.
-            stageNode.Detail = setup + "\n" + FormatActivities(events.Where(item => item.StageIndex == index));
+            stageNode.Detail = setup + "\n" + FormatActivities(events.Where(inStage.IsInStage));
 
             if (result is not null)
             {
@@ -106,7 +108,7 @@ sealed partial class MainWindow : Window
             if (run?.StageIndex == index && run.Outcome is { IsEmpty: false })
                 stageNode.Detail += "\n\nOpen items\n" + run.Outcome.Describe();
 
-            foreach (var activity in events.Where(item => item.StageIndex == index))
+            foreach (var activity in events.Where(inStage.BelongsToStage))
             {
                 var category = activity.Kind switch
                 {
@@ -127,7 +129,7 @@ sealed partial class MainWindow : Window
                 this.eventNodes.Add(activity, eventNode);
                 // Every stage node gets all four groups when it is built, and the category switch
                 // only yields those four kinds, so First always finds a group here.
-                stageNode.Children.First(group => group.Kind == category).Children.Add(eventNode);
+                stageNode.Children.First(new CategoryFilter { category = category }.Matches).Children.Add(eventNode);
             }
             }
 
@@ -163,7 +165,7 @@ sealed partial class MainWindow : Window
 
         // This clamps the active stage to the built nodes. For example, StageIndex 5 with 3 nodes
         // gives 2, and no run gives 0.
-        var current = Math.Min(run?.StageIndex ?? 0, Math.Max(0, this.stageNodes.Count - 1));
+        var current = progress.current = Math.Min(run?.StageIndex ?? 0, Math.Max(0, this.stageNodes.Count - 1));
         if (this.stageNodes.Count > 0)
         {
             // Keep the active stage in view while following it, or when nothing is selected.
@@ -180,12 +182,7 @@ sealed partial class MainWindow : Window
                     // This is posted at Background priority so the tree has created its item
                     // containers first. Until then ContainerFromIndex returns nothing. Only the
                     // active stage is left expanded.
-                    Dispatcher.UIThread.Post(() =>
-                    {
-                        for (var index = 0; index < this.stageNodes.Count; index++)
-                            if (this.stageTree.ContainerFromIndex(index) is TreeViewItem item)
-                                item.IsExpanded = index == current;
-                    }, DispatcherPriority.Background);
+                    Dispatcher.UIThread.Post(progress.ExpandCurrent, DispatcherPriority.Background);
                 }
             }
         }
