@@ -1,5 +1,4 @@
 using System.Reflection;
-using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -11,12 +10,10 @@ using Xunit;
 
 namespace Pelnotro.Native.Desktop.Tests;
 
-/// <summary>The window is built as the program builds it, under the headless platform.</summary>
+/// <summary>The window is built as the program builds it, on the headless UI thread.</summary>
 public sealed class DesktopShellTests : IDisposable
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-
-    static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(DesktopShellTests));
+    static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopShellTests).Assembly);
     readonly string root = Directory.CreateTempSubdirectory("pelnotro-desktop-").FullName;
 
     public void Dispose() => Directory.Delete(root, recursive: true);
