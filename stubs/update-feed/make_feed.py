@@ -4,15 +4,16 @@
 Writes release.json ({"version", "sizes": {suffix: bytes}}), SHA256SUMS ("<sha256>  <file>") and a
 stand-in installer per platform (a small text file, not a real package) into FOLDER, for a version
 newer than the program's. With --serve PORT it then serves FOLDER on loopback with Python's
-http.server; type http://127.0.0.1:PORT/ into the Updates tab.
+http.server (0 = any free port) and prints the address to type into the Updates tab.
 
 Usage: python3 stubs/update-feed/make_feed.py FOLDER [--version 1.1.0] [--serve PORT]
 """
 import argparse
+import functools
 import hashlib
 import json
 import os
-import sys
+from http.server import SimpleHTTPRequestHandler, ThreadingHTTPServer
 
 SUFFIXES = ("linux-x64.deb", "win-x64.exe", "osx-arm64.dmg", "osx-x64.dmg")
 
@@ -42,9 +43,14 @@ def main():
     make_feed(args.folder, args.version)
     print(f"Update feed for version {args.version} written to {args.folder}", flush=True)
     if args.serve is not None:
-        print(f"Type http://127.0.0.1:{args.serve}/ into the Updates tab.", flush=True)
-        os.execvp(sys.executable, [sys.executable, "-m", "http.server", "--bind", "127.0.0.1",
-                                   "--directory", args.folder, str(args.serve)])
+        handler = functools.partial(SimpleHTTPRequestHandler, directory=args.folder)
+        server = ThreadingHTTPServer(("127.0.0.1", args.serve), handler)
+        # Port 0 takes any free port; the address printed is the one to type into the Updates tab.
+        print(f"Update feed serving on http://127.0.0.1:{server.server_address[1]}/", flush=True)
+        try:
+            server.serve_forever()
+        except KeyboardInterrupt:
+            pass
 
 
 if __name__ == "__main__":
