@@ -232,7 +232,7 @@ public sealed partial class WorkflowEngine
                     guidance = "";
                     continue;
                 }
-                if (implementation && stage.RequireChanges && changes.Length == 0)
+                if (implementation && stage.RequireChanges && changes.Length == 0 && outcome.Blockers.Length == 0)
                     return Stop(RunStatus.Failed, Recovery.RunStage, $"{stage.Name} finished without changing any file, but this stage requires changes.", index);
                 var verificationFailed = false;
                 if (Verification.Commands.TryGetValue(stage.Verification, out var check))

@@ -89,6 +89,23 @@ public sealed class WorkflowExecuteTests : IDisposable
     }
 
     [Fact]
+    public async Task AReviewFixWithoutLoopsLeftStopsAndTheRetryRerunsImplementationWithTheFindings()
+    {
+        var stages = settings.Stages.ToArray();
+        stages[2] = stages[2] with { FixLoops = 0 };
+        var paused = await Execute(engine.Create(settings with { Stages = stages }, "Add a login page"));
+        File.Delete(Path.Combine(settings.Project, "NOTES.md"));
+
+        var rejected = await Execute(paused, continueToReview: true);
+        Assert.Equal((RunStatus.Failed, Recovery.ReviewFix, 1), (rejected.Status, rejected.Recovery, rejected.RetryStageIndex));
+
+        var fixedRun = await Execute(rejected);
+        Assert.Equal((Recovery.ReviewApproved, 2), (fixedRun.Recovery, fixedRun.StageIndex));
+        Assert.Contains("PELNOTRO_REVIEW_VERDICT: FIX", fixedRun.ReviewFeedback!.Report);
+        Assert.True(File.Exists(Path.Combine(settings.Project, "NOTES.md")));
+    }
+
+    [Fact]
     public async Task ABlockerStopsTheStageForTheUser()
     {
         // The stand-in answers a Design stage with a PELNOTRO_BLOCKER line.
