@@ -45,6 +45,52 @@ public sealed class TestDatabaseStandInTests
         Assert.NotEqual(0, (await Query(database.Environment)).ExitCode);
     }
 
+    [Fact]
+    public async Task ARunGivesTheDockerStageAgentTheDatabaseEnvironmentAndNoteAndRemovesItAfter()
+    {
+        var root = Directory.CreateTempSubdirectory("pelnotro-db-run-").FullName;
+        if (Environment.GetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR") is null) Environment.SetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR", Path.Combine(root, "cli"));
+        var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
+        foreach (var args in new[] { new[] { "init", "-q" }, ["-c", "user.name=t", "-c", "user.email=t@t", "commit", "-q", "--allow-empty", "-m", "start"] })
+            Assert.Equal(0, (await runner.RunAsync(new Command("git", args), project, TimeSpan.FromSeconds(20))).ExitCode);
+        var agent = new Recorder(runner, Query);
+        using var store = new RunStore(Path.Combine(root, "data"));
+        var engine = new WorkflowEngine(store, agent);
+        var stage = WorkflowSettings.Default.Stages[1] with { RequiresDocker = true };
+
+        try
+        {
+            var run = await engine.ExecuteAsync(engine.Create(new WorkflowSettings(project, [stage]), "Add a PostgreSQL table for invoices"), "", _ => { }, _ => { }, default);
+
+            Assert.Equal(RunStatus.Completed, run.Status);
+            var (environment, prompt, live) = Assert.Single(agent.Agents);
+            Assert.Equal(0, live.ExitCode);
+            var db = new TestDatabase(environment["PELNOTRO_TEST_DB_KIND"], environment["PELNOTRO_TEST_DB_HOST"], int.Parse(environment["PELNOTRO_TEST_DB_PORT"]),
+                environment["PELNOTRO_TEST_DB_NAME"], environment["PELNOTRO_TEST_DB_USER"], environment["PELNOTRO_TEST_DB_PASSWORD"], "");
+            Assert.Equal("postgres", db.Kind);
+            Assert.Contains(db.PromptNote, prompt);
+            Assert.NotEqual(0, (await Query(db.Environment)).ExitCode);
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
+    // Hands every command to the real runner; for an agent command that carries a test database it
+    // keeps the environment and the prompt, and queries the database while the agent runs.
+    sealed class Recorder(ICommandRunner inner, Func<IReadOnlyDictionary<string, string>, Task<CommandResult>> query) : ICommandRunner
+    {
+        public readonly List<(IReadOnlyDictionary<string, string>, string, CommandResult)> Agents = [];
+
+        public async Task<CommandResult> RunAsync(Command command, string project, TimeSpan timeout, string? input = null, Action<string>? line = null, CancellationToken cancellation = default)
+        {
+            if (command.Executable != "docker" && command.Environment?.ContainsKey("PELNOTRO_TEST_DB_PORT") == true)
+            {
+                var environment = command.Environment.Where(pair => pair.Key.StartsWith("PELNOTRO_TEST_DB_")).ToDictionary(pair => pair.Key, pair => pair.Value!);
+                Agents.Add((environment, input ?? string.Join(" ", command.Arguments), await query(environment)));
+            }
+            return await inner.RunAsync(command, project, timeout, input, line, cancellation);
+        }
+    }
+
     Task<CommandResult> Query(IReadOnlyDictionary<string, string> db)
     {
         var command = db["PELNOTRO_TEST_DB_KIND"] == "mysql"
