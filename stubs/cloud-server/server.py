@@ -84,11 +84,20 @@ class Handler(BaseHTTPRequestHandler):
         self.reply(status, {"error": code, "message": message})
 
     def body(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        if length == 0:
+        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
+            # .NET's JsonContent sends its body in chunks, without a Content-Length.
+            data = b""
+            while (size := int(self.rfile.readline().split(b";")[0], 16)) > 0:
+                data += self.rfile.read(size)
+                self.rfile.readline()
+            while self.rfile.readline() not in (b"\r\n", b"\n", b""):
+                pass
+        else:
+            data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        if not data:
             return {}
         try:
-            value = json.loads(self.rfile.read(length))
+            value = json.loads(data)
         except ValueError:
             return None
         return value if isinstance(value, dict) else None
