@@ -560,10 +560,10 @@ sealed partial class MainWindow : Window
                 ? "Workflow ready. Edit the stages first: select one and use ✨ Suggest, or change its agent, model, effort and prompt. Then run it."
                 : $"PELNOTRO's flow “{flow.Template.Name}” is ready. Edit any stage in Stage configuration, then run it.";
         });
-        var otherFlow = Button("Keep mine", () => { DropSuggestion(); return Task.CompletedTask; });
-        var another = Button("Try another", () => PickTeamSuggestionAsync(chat, text, async token =>
-            await ModelSuggest.AskAsync(engine.Cloud, text, token,
-                context: await SuggestContextAsync(), exclude: tried), tried));
+        var scope = new RecommendationScope { owner = this, chat = chat, template = template, figma = figma, text = text, tried = tried, flow = flow! };
+        var otherFlow = Button("Keep mine", scope.DismissAsync);
+        // Another round asks the server again, leaving out every workflow already tried.
+        var another = Button("Try another", scope.AskAgainAsync);
         // Each "Try another" passes the workflows already tried. After 11 of them, the button is
         // turned off.
         another.IsEnabled = tried.Length < 11;
