@@ -8,7 +8,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using System.Linq;
 using ControlNs = Avalonia.Controls;
 using Path = System.IO.Path;

@@ -9,7 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using SkiaSharp;
 using Path = Avalonia.Controls.Shapes.Path;
 

@@ -12,14 +12,12 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 
 namespace Pelnotro.Native.Desktop;
 
 internal sealed partial class MainWindow : Window
 {
-    private sealed record RetryChoice(Guid? Id, string Model, string Effort, bool AllowProjectSetup, bool BrowserTesting);
-
     private sealed class UniformGridColumns : Grid
     {
         public UniformGridColumns(params Control[] columns)

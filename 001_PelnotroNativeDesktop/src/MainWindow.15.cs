@@ -8,7 +8,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 
 namespace Pelnotro.Native.Desktop;
 

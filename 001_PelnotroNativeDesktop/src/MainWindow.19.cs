@@ -4,7 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using Animation = Avalonia.Animation.Animation;
 using Avalonia.Threading;
 using Avalonia.Styling;

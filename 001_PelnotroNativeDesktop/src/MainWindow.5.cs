@@ -3,7 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using System;
 using System.Collections.Generic;
 using System.Linq;

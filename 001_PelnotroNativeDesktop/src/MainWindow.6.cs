@@ -14,7 +14,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 
 namespace Pelnotro.Native.Desktop;
 

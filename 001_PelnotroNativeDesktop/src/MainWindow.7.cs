@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;

@@ -2,7 +2,7 @@
 
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 using System.ComponentModel;
 using System.IO;
 using System.Text.Json;

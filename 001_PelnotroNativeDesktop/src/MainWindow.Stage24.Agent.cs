@@ -1,7 +1,7 @@
 #pragma warning disable CS1591, SpawnAgentNative001
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Pelnotro.Native.Core;
+using Pelnotro.Native;
 namespace Pelnotro.Native.Desktop;
 internal sealed partial class MainWindow
 {
