@@ -190,8 +190,7 @@ internal sealed partial class MainWindow : Window
         var registerTab = new Button { Content = "Create account", HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center };
         var submit = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center, Padding = new Thickness(12, 11) };
         submit.Classes.Add("primary");
-        // Nothing shown here sets this to false, so the closed-registration branches in UpdateMode
-        // and the catch block depend on it changing elsewhere.
+        // Open until the server's status says otherwise (CheckConnectionAsync).
         var registrationOpen = true;
         var codeText = new TextBlock { FontSize = 34, FontWeight = FontWeight.Bold, Foreground = Accent, HorizontalAlignment = HorizontalAlignment.Center, LetterSpacing = 4 };
         var waitingText = Text("", 13);
@@ -228,71 +227,17 @@ internal sealed partial class MainWindow : Window
             registerTab.Classes.Set("primary", register);
         }
         UpdateMode(registerMode);
-        bool restart = false;
-        submit.Click += async (_, _) =>
+        // The submit half of this form is SignInState, which signs in through cloud.SignInAsync.
+        var signIn = new SignInState
         {
-            // A fresh submit clears restart, because a resend sets it to true to stop the old
-            // polling loop before this handler runs again.
-            restart = false;
-            var address = email.Text?.Trim() ?? "";
-            signInEmail = address;
-            signInName = name.Text?.Trim() ?? "";
-            status.Text = registerMode ? "Creating your account…" : "Sending your sign-in e-mail…";
-            submit.IsEnabled = false;
-            try
-            {
-                var attempt = registerMode
-                    ? await cloud.RegisterAsync(address, signInName, terms.IsChecked == true)
-                    : await cloud.RequestSignInAsync(address);
-                var e = attempt.Earliest.ToLocalTime();
-                // If the e-mail box was edited while the request was in flight, the result belongs
-                // to an address no longer shown, so the form is left as it is.
-                var leave = email.Text?.Trim() != address;
-                if (leave) { return; }
-                // The countdown is rounded down and then 1 is added, so it never shows 0 while
-                // time remains. For example, 41.7 s left shows "~42 seconds", and a time already
-                // passed shows "~1".
-                status.Text = $"The e-mail is on its way. No email comes within ~{Math.Max(0, (int)(e - DateTimeOffset.Now).TotalSeconds) + 1} seconds (delivery rules), then you may send a new one at {e:HH:mm:ss} at the latest. You do not need to stay on this page.";
-                submit.IsEnabled = true;
-                codeText.Text = attempt.Code;
-                waitingText.Text = $"E-mail sent to {address}. Complete the sign-in there.";
-                waiting.IsVisible = true;
-                form.IsVisible = false;
-                // Polls until the confirmation is seen, the resend window opens, or restart is set
-                // by "Use a different e-mail" or "Send a new e-mail". Each pass waits at most 3 s,
-                // so a change of mind is noticed within about 3 s.
-                while (!restart)
-                {
-                    if (await cloud.CheckAttemptAsync(attempt.Token))
-                    {
-                        await RefreshOverviewAfterLoginAsync();
-                        return;
-                    }
-                    var wait = e - DateTimeOffset.Now;
-                    if (wait <= TimeSpan.Zero) { break; }
-                    await Task.Delay(wait > TimeSpan.FromSeconds(3) ? TimeSpan.FromSeconds(3) : wait);
-                }
-                // Reached when the resend time has passed without confirmation. Submit stays
-                // disabled here, so the waiting panel's buttons are the way to send again.
-                if (!restart)
-                {
-                    status.Text = "The sign-in e-mail is still open. Open it and select Confirm; PELNOTRO continues by itself.";
-                    submit.IsEnabled = false;
-                }
-            }
-            catch (Exception ex)
-            {
-                status.Text = SignInMessages.Friendly(ex);
-                // After a failure, submit is enabled again under the same rule UpdateMode uses:
-                // registering needs registration to be open, and signing in is always allowed.
-                submit.IsEnabled = registrationOpen || !registerMode;
-            }
+            owner = this, cloud = cloud, email = email, name = name, terms = terms, server = server, status = status,
+            submit = submit, waitingText = waitingText, codeText = codeText, waiting = waiting, form = form, render = UpdateMode
         };
-        useDifferentEmail.Click += (_, _) => { restart = true; WorkspaceChanged("Sign in"); };
-        // Setting restart stops the running loop at its next check. The short delay lets that loop
-        // leave before the new click starts another, and the click is raised back on the UI thread
-        // because ContinueWith runs off it.
-        resend.Click += (_, _) => { restart = true; _ = Task.Delay(200).ContinueWith(_ => RunOnUiThread(() => submit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)))); };
+        submit.Click += async (_, _) => await signIn.SubmitAsync();
+        // Cancelling the attempt in flight brings the form back; with restart set, SubmitAsync
+        // starts a new attempt at once, which sends a new e-mail.
+        useDifferentEmail.Click += (_, _) => pelnotroSignIn?.Cancel();
+        resend.Click += (_, _) => { signIn.restart = true; pelnotroSignIn?.Cancel(); };
         void SubmitOnEnter(object? sender, Avalonia.Input.KeyEventArgs e)
         {
             if (e.Key == Avalonia.Input.Key.Enter) { submit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); }
@@ -302,13 +247,26 @@ internal sealed partial class MainWindow : Window
         async Task CheckConnectionAsync()
         {
             connection.Text = "Checking…";
-            var address = TrustedLogin.NormalizeServer(server.Text);
+            // A server is real when it answers its status request; that answer also says whether
+            // it takes new accounts.
+            async Task<bool> CheckProductAsync(string address)
+            {
+                try { registrationOpen = (await cloud.Client(address).StatusAsync(windowLifetime.Token)).RegistrationOpen; }
+                catch (Exception error) when (error is InvalidOperationException or OperationCanceledException) { return false; }
+                UpdateMode(registerMode);
+                return true;
+            }
             var real = false;
             // Tries the entered server first, then falls back to the default server. The second
-            // check is skipped when both are the same address. The message shows cloud.BaseUrl
-            // rather than the typed address.
-            real = await cloud.CheckProductAsync(address)
-                || (address != PelnotroCloudClient.DefaultServer && await cloud.CheckProductAsync(PelnotroCloudClient.DefaultServer));
+            // check is skipped when both are the same address, or when the typed one is unusable.
+            // The message shows cloud.BaseUrl rather than the typed address.
+            try
+            {
+                var address = PelnotroCloudClient.Normalize(server.Text ?? "");
+                real = await CheckProductAsync(address)
+                    || (address != PelnotroCloudClient.DefaultBaseUrl && await CheckProductAsync(PelnotroCloudClient.DefaultBaseUrl));
+            }
+            catch (ArgumentException) { }
             connection.Text = real ? $"● Real PELNOTRO server at {cloud.BaseUrl} — ready to sign in" : $"✗ {cloud.BaseUrl} is not a real PELNOTRO server.";
             connection.Foreground = real ? Brush.Parse("#7FCF9A") : Brush.Parse("#E29A9A");
         }
@@ -326,6 +284,7 @@ internal sealed partial class MainWindow : Window
         // Started without awaiting, so building the form does not wait on the network. The status
         // line shows "Contacting…" until the check finishes.
         _ = CheckConnectionAsync();
+        Control BuyLink(string caption, string path) => Button(caption, new SignInPage { path = path, signIn = signIn }.OpenAsync);
         return Stack(10, connection, form, waiting, status,
             Row(BuyLink("Plans and account on the web", "/account"), BuyLink("Create account on the web", "/register")), advanced);
     }

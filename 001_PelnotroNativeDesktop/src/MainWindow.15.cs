@@ -14,6 +14,9 @@ namespace Pelnotro.Native.Desktop;
 
 internal sealed partial class MainWindow : Window
 {
+	/// <summary>Set while an agent sign-in runs; a second sign-in from any card is ignored until it ends.</summary>
+	private bool busy;
+
 	private async Task LoginProfileAsync(Agent provider, ComboBox profiles, TextBox name, TextBlock badge, TextBlock result, Button? verifyButton, Button? addAccount = null)
 	{
 		// Only one sign-in runs at a time; a second request while busy is ignored, not queued, and
@@ -91,7 +94,7 @@ internal sealed partial class MainWindow : Window
 		result.Text = "Checking agent connection…";
 		try
 		{
-			var status = await engine.InspectConnectionAsync(provider, selected);
+			var status = await engine.InspectConnectionAsync(provider, selected, default);
 			// The check is not cancelable, so the selection guard is the only thing preventing a
 			// stale status from reaching the badge.
 			if (SelectedAccount(profiles) == selected) ApplyConnection(provider, badge, result, verifyButton, status);
@@ -160,13 +163,13 @@ internal sealed partial class MainWindow : Window
 	{
 		// A successful stored check only counts while the status is Installed and the check is
 		// under 7 days old; for example, a check 8 days old falls back to the plain state label.
-		var verified = status.State == ConnectionState.Installed && status.LastCheck is { Ok: true } check && DateTimeOffset.Now - check.At < TimeSpan.FromDays(7) ? status.LastCheck : null;
+		var verified = status.State == ConnectionState.Unverified && status.LastCheck is { Ok: true } check && DateTimeOffset.Now - check.At < TimeSpan.FromDays(7) ? status.LastCheck : null;
 		var (icon, label, color) = verified is not null ? ("✓", "Verified " + Ago(verified.At), "#7FCF9A")
 			: status.State switch
 			{
 				ConnectionState.SignedIn => ("✓", "Signed in", "#7FCF9A"),
 				ConnectionState.Verified => ("✓", "Verified", "#7FCF9A"),
-				ConnectionState.Installed => ("●", "Installed · sign-in not verified", "#E3C26B"),
+				ConnectionState.Unverified => ("●", "Installed · sign-in not verified", "#E3C26B"),
 				ConnectionState.SignedOut => ("✗", "Signed out", "#ED8D8E"),
 				ConnectionState.Failed => ("✗", "Check failed", "#ED8D8E"),
 				_ => ("○", "Not installed", "#91A0AF"),
@@ -178,14 +181,14 @@ internal sealed partial class MainWindow : Window
 		result.Text = verified is null ? status.Summary : status.Version + " · " + verified.Detail;
 		// The verify button stays hidden for Codex and Claude Code even when the status allows
 		// verification.
-		if (verifyButton is not null) verifyButton.IsVisible = status.CanVerify && provider is not (Agent.Codex or Agent.ClaudeCode);
+		if (verifyButton is not null) verifyButton.IsVisible = status.CanVerify && provider is not (Agent.Codex or Agent.Claude);
 	}
 
 	private Task RemoveProfileAsync(ComboBox profiles, Agent provider, TextBlock result)
 	{
 		var selected = SelectedAccount(profiles);
 		if (selected is not Guid id) return Task.CompletedTask;
-		return RemoveProfileAsync(provider, id, () => SetAccounts(profiles, provider, null), text => result.Text = text);
+		return RemoveAccountAsync(id, provider, () => SetAccounts(profiles, provider, null), text => result.Text = text);
 	}
 
 	private static void SetModelFallback(ComboBox model, string id)

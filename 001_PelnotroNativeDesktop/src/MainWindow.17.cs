@@ -53,9 +53,9 @@ internal sealed partial class MainWindow : Window
         Grid.SetColumn(registerTab, 1);
         panel.Children.Add(tabs);
         status = new TextBlock { Foreground = Muted, TextWrapping = TextWrapping.Wrap };
-        var server = new TextBox { Text = ServerUri.AbsoluteUri, Classes = { "rounded" }, Width = 480, Height = 46 };
+        var server = new TextBox { Text = engine.Cloud.BaseUrl, Classes = { "rounded" }, Width = 480, Height = 46 };
         var connection = new TextBlock { Text = "● Checking the server…", Foreground = Muted, FontSize = 11, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
-        var cloud = new PelnotroCloud();
+        var cloud = engine.Cloud;
         async Task Connect()
         {
             try
@@ -112,11 +112,11 @@ internal sealed partial class MainWindow : Window
             var attempt = CancellationTokenSource.CreateLinkedTokenSource(windowLifetime.Token);
             pelnotroSignIn = attempt;
             signInEmail = email.Text?.Trim() ?? "";
-            SetBusy(true);
+            submit.IsEnabled = false;
             try
             {
                 // The name is sent only in register mode; a null name makes the request a sign-in.
-                await cloud.SignInAsync(server.Text ?? "", signInEmail, attempt.Token, DisplayCode, registerMode ? name.Text : null);
+                await cloud.SignInAsync(signInEmail, registerMode ? name.Text : null, registerMode && terms.IsChecked == true, CurrentVersion, DisplayCode, attempt.Token);
                 var signedInPanel = new StackPanel { Width = 420, Spacing = 14, Children =
                 {
                     new TextBlock { Text = "Signed in", FontSize = 22, FontWeight = FontWeight.SemiBold, TextAlignment = TextAlignment.Center },
@@ -139,7 +139,7 @@ internal sealed partial class MainWindow : Window
             }
             finally
             {
-                SetBusy(false);
+                submit.IsEnabled = true;
                 form.IsVisible = true; waiting.IsVisible = false;
                 PresentMode(registerMode);
             }
@@ -166,7 +166,7 @@ internal sealed partial class MainWindow : Window
         // Started without awaiting so the dialog opens at once; the connection line reports the
         // outcome when the status call finishes.
         _ = Connect();
-        await Open(new PelnotroDialog("Account · cloud identity", frame, "Back", [])); SetPage("Settings");
+        await Open(new PelnotroDialog("Account · cloud identity", frame, "Back", [])); Navigate("Connections");
     }
 
     private Avalonia.Controls.Button PelnotroTab(string caption) => new()
@@ -176,6 +176,33 @@ internal sealed partial class MainWindow : Window
         BorderBrush = Avalonia.Media.Brush.Parse("#2E4358"), BorderThickness = new Thickness(0, 0, 0, 2),
         Foreground = Avalonia.Media.Brush.Parse("#C9D3E2"),
     };
+
+    /// <summary>A form label; a link label is coloured like the app's links.</summary>
+    private static TextBlock FieldText(string text, bool link = false, double size = 13) => Text(text, size, link ? Blue : null);
+
+    private static WrapPanel Row(double spacing, params Control[] controls)
+    {
+        var panel = Row(controls);
+        foreach (var control in controls) control.Margin = new Thickness(0, 0, spacing, 6);
+        return panel;
+    }
+
+    /// <summary>Makes the button open the address in the preferred browser.</summary>
+    private void BoundTo<T>(Button button, T address) => button.Click += (_, _) => OpenInBrowser(address?.ToString() ?? "");
+
+    private sealed record PelnotroDialog(string Title, Control Content, string CloseText, Button[]? Actions);
+
+    /// <summary>Shows the dialog over this window until its close button or the window is closed.</summary>
+    private async Task Open(PelnotroDialog dialog)
+    {
+        var window = new Window { Title = dialog.Title, SizeToContent = SizeToContent.WidthAndHeight, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+        var close = new Button { Content = dialog.CloseText };
+        close.Click += (_, _) => window.Close();
+        var body = Stack(14, dialog.Content, Row([.. dialog.Actions ?? [], close]));
+        body.Margin = new Thickness(18);
+        window.Content = body;
+        await window.ShowDialog(this);
+    }
 
     private void SelectStage(int index)
     {

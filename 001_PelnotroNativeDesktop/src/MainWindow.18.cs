@@ -10,6 +10,17 @@ internal sealed partial class MainWindow : Window
 {
     private sealed partial class SignInState
     {
+        // The controls and state of the SignInForm that created this.
+        public MainWindow owner = null!;
+        public PelnotroCloud cloud = null!;
+        public TextBox email = null!, name = null!, server = null!;
+        public CheckBox terms = null!;
+        public TextBlock status = null!, waitingText = null!, codeText = null!;
+        public Button submit = null!;
+        public StackPanel waiting = null!, form = null!;
+        public Action<bool> render = null!;
+        public bool restart;
+
         /// <summary>
         /// Only one sign-in may be in flight: a non-null pelnotroSignIn marks a request already
         /// running, so a second submit returns without touching the form.
@@ -68,7 +79,7 @@ internal sealed partial class MainWindow : Window
                     var relay = PelnotroCloudClient.Normalize(server.Text ?? "");
                     // The relay address is saved as an empty preference when it equals the
                     // default, so only a custom server is remembered.
-                    owner.store.SavePreference("pelnotroServer", relay == "https://relay.example" ? "" : relay);
+                    owner.store.SavePreference("pelnotroServer", relay == PelnotroCloudClient.DefaultBaseUrl ? "" : relay);
                     // The callback can fire off the UI thread, so the switch to the waiting view
                     // is posted to the dispatcher. A successful return means the link was
                     // confirmed.

@@ -106,7 +106,8 @@ internal sealed partial class MainWindow : Window
 
     private async Task RemoveAccountAsync(Guid id, Agent provider, Action refresh, Action<string> report)
     {
-        AccountProfile? profile = store.ReadProfiles().FirstOrDefault(entry => entry.Id == id);
+        var scope = new AccountScope { id = id, owner = this };
+        AccountProfile? profile = store.ReadProfiles().FirstOrDefault(scope.IsAccount);
         // A profile already gone only needs the list refreshed.
         if (profile is null)
         {
@@ -116,7 +117,7 @@ internal sealed partial class MainWindow : Window
 
         // Deletion is refused while any run uses this profile, since its sign-in folder would
         // vanish underneath it.
-        if (runs.Any(run => RunUsesProfile(run, id)))
+        if (runs.Any(scope.IsActiveRunUsingAccount))
         {
             report($"“{profile.Name}” is used by a running chat. Stop that run first.");
             return;
@@ -155,7 +156,7 @@ internal sealed partial class MainWindow : Window
         {
             // Re-read from the store so the current session reflects the deletion; falls back to
             // the old object if it is no longer stored.
-            currentSession = store.ReadSessions().FirstOrDefault(session => session.Id == currentSession.Id) ?? currentSession;
+            currentSession = store.ReadSessions().FirstOrDefault(scope.IsCurrentSession) ?? currentSession;
         }
 
         refresh();

@@ -39,110 +39,24 @@ sealed partial class MainWindow : Window
             command.IsReadOnly = true;
             command.IsVisible = false;
             SetAccounts(profiles, provider, null);
-            profiles.SelectionChanged += (_, _) => SelectionTask(Refresh);
             Button? verifyButton = null;
+            profiles.SelectionChanged += (_, _) => SelectionTask(Refresh);
             connectionChecks.Add(Refresh);
-            async Task Sign()
-            {
-                // Sign shares the busy flag with Refresh so a recheck started while the sign-in
-                // terminal is opening is skipped.
-                busy = true;
-                var setup = AgentCatalog.ConnectionCommand(provider, SelectedAccount(profiles));
-                if (setup is null)
-                {
-                    busy = false;
-                    return;
-                }
-                var status = await agentSetup.StatusAsync(provider, default);
-                if (!status.Installed)
-                {
-                    result.Text = "Install this tool before signing in.";
-                    command.Text = "Install the official CLI first, then use Set up & sign in.";
-                    command.IsVisible = true;
-                    busy = false;
-                    return;
-                }
-                result.Text = "Opening " + (provider == Agent.claude ? "Claude Code" : provider == Agent.gemini ? "Gemini CLI" : "Kilo") + " sign-in…";
-                result.Foreground = Accent;
-                // Only providers that can switch accounts get an isolated sign-in folder prepared;
-                // others sign in to the default CLI account.
-                if (AccountProfiles.CanSwitchAccounts(provider)) AccountProfiles.PrepareForSignIn(provider, SelectedAccount(profiles));
-                SignInTerminal.Open(AccountProfiles.SignInCommand(provider));
-                result.Text = (AccountProfiles.CanSwitchAccounts(provider) ? "Account isolated. " : "") + "Use the opened browser, return here, and press Recheck.";
-                busy = false;
-            }
-            async Task Verify()
-            {
-                var id = SelectedAccount(profiles);
-                result.Text = "Sending a tiny test to " + provider + "…";
-                result.Foreground = Muted;
-                var home = AccountProfiles.IsolatedIdentityHome(provider, id);
-                // The test message runs on a worker thread so a slow CLI answer does not block the
-                // UI thread.
-                var text = await Task.Run(() => agentChecker.VerifyIdentityAsync(provider, home, default));
-                result.Text = text;
-                // The result text decides both colour and the verified timestamp; only text
-                // beginning "Working" counts as success.
-                result.Foreground = text.StartsWith("Working") ? OkBrush : Danger;
-                if (text.StartsWith("Working")) checkTokens[provider] = DateTimeOffset.Now;
-            }
+            // Sign-in, the test message and the check are the card methods of MainWindow.15.cs.
+            // Sign-in runs one at a time window-wide and ends with its own check.
+            Task Sign() => LoginProfileAsync(provider, profiles, name, badge, result, verifyButton, addAccount);
+            Task Verify() => VerifySelectedConnectionAsync(provider, profiles, badge, result, verifyButton);
             async Task Refresh()
             {
                 // Selection changes, Recheck and Recheck all can fire together; the busy flag
-                // drops overlapping refreshes, so every early return below must clear it or the
-                // card never refreshes again.
+                // drops overlapping refreshes, and it is always cleared so the card can refresh
+                // again.
                 if (busy) return;
                 busy = true;
-                var id = SelectedAccount(profiles);
-                var home = AccountProfiles.IsolatedIdentityHome(provider, id);
-                var status = await agentSetup.StatusAsync(provider, home, default);
-                if (status.Installed)
-                    badge.Text = "✓  " + status.Version;
-                else
-                    badge.Text = "Not found on this computer";
-                // Green means fully ready, red means installed but not ready, and muted means not
-                // installed.
-                badge.Foreground = status.State is InstallationState.Ready ? OkBrush : status.Installed ? Danger : Muted;
-                // When the tool is missing and a connection command exists, the command is shown
-                // so it can be copied and run by hand.
-                if (!status.Installed && AccountProfiles.ConnectionCommand(provider) is { Length: > 0 } connect)
-                {
-                    result.Text = "Install the official tool, sign in with its browser flow, then press Recheck.";
-                    result.Foreground = Muted;
-                    command.Text = connect;
-                    command.IsVisible = true;
-                    busy = false;
-                    return;
-                }
-                if (!status.Installed) { result.Text = "This tool is not available yet."; result.Foreground = Muted; busy = false; return; }
-                if (status.State is InstallationState.RuntimeMissing)
-                { result.Text = "This CLI needs a newer Node.js. Use Set up & update after installing Node.js."; result.Foreground = Muted; busy = false; return; }
-                if (status.State is InstallationState.PackageMissing or InstallationState.VersionUnknown)
-                { result.Text = "This CLI or its required module is incomplete. Use Set up & sign in to install or update it."; result.Foreground = Muted; busy = false; return; }
-                result.Text = "Checking sign-in…"; result.Foreground = Muted;
-                var text = await agentChecker.CheckAsync(provider, home, null, default);
-                result.Text = text;
-                var signed = text.StartsWith("Signed in");
-                var configured = text.StartsWith("Configured");
-                // Billing failures are recognised by substring only, so any checker message
-                // containing "403", "credit", "balance" or "forbidden" is shown as needing account
-                // credits.
-                var billingBlocked = text.Contains("balance") || text.Contains("credit") || text.Contains("forbidden") || text.Contains("403");
-                result.Foreground = signed ? OkBrush : configured ? Accent : billingBlocked ? Danger : Muted;
-                // A successful Verify stamps checkTokens, so a sign-in counts as exercised for six
-                // hours after it; a provider that was never verified gets the default timestamp
-                // and always reads as not exercised.
-                if (signed && DateTimeOffset.Now - checkTokens.GetValueOrDefault(provider) > TimeSpan.FromHours(6))
-                    result.Text = "✓  " + status.Version + " · Working · Not exercised";
-                else if (signed) result.Text = "✓  " + status.Version + " · Working · Exercised";
-                else if (configured) result.Text = "✓  " + status.Version + " · Configured · Not exercised";
-                else result.Text = "✓  " + status.Version + " · " + (billingBlocked ? "Needs account credits" : signed ? "Working" : configured ? "Configured locally" : "Needs sign-in");
-                busy = false;
-                // The badge mirrors only the part of the status before the first '·' separator, so
-                // the card header shows the short form while the full text stays below.
-                badge.Text = result.Text.Split('·').FirstOrDefault()?.Trim() ?? result.Text;
+                try { await InspectConnectionAsync(provider, profiles, badge, result, verifyButton); }
+                finally { busy = false; }
             }
-            var installed = provider switch { Agent.claude => "Claude Code", Agent.kilo => "Kilo Code", Agent.gemini => "Gemini CLI", _ => provider.ToString() };
+            var installed = provider switch { Agent.Claude => "Claude Code", Agent.Kilo => "Kilo Code", Agent.Gemini => "Gemini CLI", _ => provider.ToString() };
             var title = Text(installed, 21, Accent);
             var badgeFrame = new Border
             {
@@ -167,18 +81,17 @@ sealed partial class MainWindow : Window
             {
                 var accountRow = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
                 accountRow.Children.Add(profiles);
-                var removeProfile = IconButton("Remove account", "remove", RemoveSelectedAccountAsync);
+                var removeProfile = IconButton("Remove account", "remove", () => RemoveProfileAsync(profiles, provider, result));
                 removeProfile.IsEnabled = false;
                 ToolTip.SetTip(removeProfile, "Delete this added account profile and its private sign-in folder from PELNOTRO. The default CLI account cannot be removed here.");
-                // Only added profiles can be removed; the default entry has a null id and never
-                // matches a stored profile.
-                profiles.SelectionChanged += (_, _) => removeProfile.IsEnabled = SelectedAccount(profiles) is { } id && AccountProfiles.Profiles().Any(p => p.Id == id);
+                // Only added profiles can be removed; the default entry has a null id.
+                profiles.SelectionChanged += (_, _) => UpdateRemoveProfile(removeProfile, profiles);
                 Grid.SetColumn(removeProfile, 1);
                 accountRow.Children.Add(removeProfile);
                 options.Children.Add(accountRow);
                 var newRow = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 8 };
                 newRow.Children.Add(name);
-                addAccount = IconButton("Add & sign in", "plus", AddProfileAsync);
+                addAccount = IconButton("Add & sign in", "plus", () => AddProfileAsync(provider, profiles, name, badge, result, verifyButton, addAccount));
                 Grid.SetColumn(addAccount, 1);
                 newRow.Children.Add(addAccount);
                 options.Children.Add(newRow);
@@ -188,27 +101,12 @@ sealed partial class MainWindow : Window
             ToolTip.SetTip(verifyButton, "Sends one short read-only message (a few thousand tokens) through this CLI to prove it can answer. Nothing is edited.");
             result.MaxLines = 3;
             result.TextTrimming = TextTrimming.CharacterEllipsis;
-            // The Verify button's label, visibility and enabled state are derived from the wording
-            // of the status text, so changing the messages above changes which button appears.
-            result.PropertyChanged += (_, e) =>
-            {
-                if (e.Property != TextBlock.TextProperty || result.Text is null) return;
-                var working = result.Text.Contains("Working", StringComparison.OrdinalIgnoreCase);
-                var configured = result.Text.Contains("Configured", StringComparison.OrdinalIgnoreCase);
-                var checking = result.Text.Contains("Checking", StringComparison.OrdinalIgnoreCase);
-                // "Checking" is excluded so the transient "Checking sign-in…" text does not
-                // surface a button mid-check.
-                var authRequired = !checking && (result.Text.Contains("not signed", StringComparison.OrdinalIgnoreCase) || result.Text.Contains("Recheck", StringComparison.OrdinalIgnoreCase) ||
-                    result.Text.Contains("not available", StringComparison.OrdinalIgnoreCase));
-                verifyButton.IsVisible = working || configured || authRequired;
-                verifyButton.Content = working ? "Check sign-in" : configured ? "Run readiness test" : "Refresh status";
-                // Verify is enabled only for a working sign-in that has not been exercised in the
-                // last six hours, so repeated test messages are not sent within that window.
-                verifyButton.IsEnabled = working && DateTimeOffset.Now - checkTokens.GetValueOrDefault(provider) > TimeSpan.FromHours(6);
-            };
+            // The full status stays readable in a tooltip; ApplyConnection decides whether Verify
+            // is shown.
+            result.PropertyChanged += (_, e) => ShowResultTip(result, e);
             content.Children.Add(result);
             content.Children.Add(Row(IconButton("Set up & sign in", "external", Sign, true), IconButton("Recheck", "refresh", Refresh), verifyButton));
-            options.Children.Add(Row(Button("Show sign-in command", ShowSignIn), Button("Copy command", CopySignIn)));
+            options.Children.Add(Row(Button("Show sign-in command", () => ShowCommandAsync(provider, profiles, command)), Button("Copy command", () => CopyCommandAsync(provider, profiles))));
             options.Children.Add(command);
             content.Children.Add(new Expander
             {
@@ -227,14 +125,12 @@ sealed partial class MainWindow : Window
         grid.SizeChanged += (_, e) => LayoutCards(grid, e.NewSize.Width);
         var recheckAll = IconButton("Recheck all", "refresh", () =>
         {
-            // Recheck all clears the saved checks, the check times and the verified timestamps, so
-            // every card starts unverified before the checks run again.
+            // Recheck all clears the saved test-message results, so every card starts unverified
+            // before the checks run again.
             store.SaveAgentChecks(null);
-            checkedAt.Clear();
-            checkTokens.Clear();
-            // Checks are started without awaiting them, so all providers refresh in parallel and
-            // this handler returns at once.
-            foreach (var check in connectionChecks) _ = Task.Run(check);
+            // Checks are started on the UI thread, which their cards belong to, without awaiting
+            // them, so all providers refresh in parallel and this handler returns at once.
+            foreach (var check in connectionChecks) _ = GuardAsync(check);
             return Task.CompletedTask;
         });
         var tabs = new TabControl
@@ -253,6 +149,23 @@ sealed partial class MainWindow : Window
         page.Children.Add(header);
         page.Children.Add(tabs);
         return page;
+    }
+
+    /// <summary>Starts async work from an event handler; its errors reach the notices like a button's.</summary>
+    private void SelectionTask(Func<Task> action) => _ = GuardAsync(action);
+
+    /// <summary>Two columns of cards from 860 px wide, one column below that.</summary>
+    private static void LayoutCards(Grid grid, double width)
+    {
+        var columns = width >= 860 ? 2 : 1;
+        grid.ColumnDefinitions = new ColumnDefinitions(columns == 2 ? "*,*" : "*");
+        grid.RowDefinitions = new RowDefinitions();
+        for (var index = 0; index < grid.Children.Count; index++)
+        {
+            if (index % columns == 0) grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+            Grid.SetColumn(grid.Children[index], index % columns);
+            Grid.SetRow(grid.Children[index], index / columns);
+        }
     }
     private static string Ago(DateTimeOffset when)
     {
