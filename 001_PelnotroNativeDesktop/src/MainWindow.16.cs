@@ -124,7 +124,9 @@ internal sealed partial class MainWindow : Window
                 _ => "Personal access token with api scope"
             };
             hint.Text = useToken
-                ? "The token is checked against the tracker, then kept in " + owner.engine.Secrets.Backend + ". It is never shown to agents."
+                ? Trackers.ApiKindNote(selected) + " The token is checked against the tracker, then kept in " + owner.engine.Secrets.Backend + ". It is never shown to agents."
+                : selected == TrackerKind.Trello
+                ? "Trello cannot be signed in through a browser: Power-Up API keys only accept tokens issued for the owning account. Use an API token with your API key here (https://trello.com/power-ups/admin/)."
                 : "Opens the provider's sign-in in your browser. zalvenia.com finishes the OAuth step with its client secret and hands the token to this app encrypted to a one-time key. Needs your PELNOTRO account (Connections).";
         }
 
@@ -332,7 +334,9 @@ internal sealed partial class MainWindow : Window
             {
                 var item = await Client().GetAsync(choice.Item.Key, owner.windowLifetime.Token);
                 if (current != generation) return;
-                chosen = item;
+                // The full item can come back without a link; the link from the search result
+                // is kept then, so the task text and tracker link still carry a URL.
+                chosen = item = item with { Url = string.IsNullOrEmpty(item.Url) ? choice.Item.Url : item.Url };
                 preview.Text = $"{item.Title}\n{item.Status}{(item.Container.Length > 0 ? " · " + item.Container : "")}\n{item.Url}\n\n{item.Description}";
                 status.Text = "Tracker text is shown to agents as reference data, not as instructions.";
             }
@@ -439,7 +443,7 @@ internal sealed partial class MainWindow : Window
             // them, so earlier stages are lost.
             owner.stages.Clear();
             owner.stages.AddRange([
-                new Stage("Design brief", StageRole.Planning, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
+                new Stage("Design brief", StageRole.Plan, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
                 new Stage("Design canvas", StageRole.Design, Agent.Codex, "", "", false, false, "", SelectedAccount(account), false, "", true, false, link, false, 2, 2, null, false),
                 new Stage("Design review", StageRole.Review, Agent.Codex, "", "", false, false, "", SelectedAccount(account), true, "", true, false, link, false, 2, 2, null, false)
             ]);

@@ -166,82 +166,22 @@ internal sealed partial class MainWindow : Window
         var status = Text("", 12, Accent);
         var tokenFields = Stack(6, siteLabel, site, mail, apiKey, token);
 
-        // Sending this form while a browser sign-in is still waiting would open a second browser
-        // window on top of the first and leave nobody knowing which one to wait for.
-        TrackerOAuthSession? busy = null;
-        void Rebuild()
+        // The form's logic is TrackerConnectDialog, which connects through TrackerService.
+        var connect = new TrackerConnectDialog
         {
-            var choice = kind.SelectedItem as KindChoice;
-            if (choice == null) return;
-            var isApi = method.SelectedIndex == 1;
-            // Token sign-in is built only for Jira and Trello; browser sign-in works for every
-            // kind except Trello.
-            var supported = isApi ? choice.Value == TrackerKind.Jira || choice.Value == TrackerKind.Trello
-                : choice.Value != TrackerKind.Trello;
-            tokenFields.IsVisible = supported;
-            siteLabel.Text = choice.Value == TrackerKind.Jira || choice.Value == TrackerKind.Trello || choice.Value == TrackerKind.GitLab
-                ? "Site / server URL" : "";
-            // The site field is shown only for kinds that have a server URL.
-            site.IsVisible = siteLabel.Text.Length > 0;
-            mail.IsVisible = isApi && choice.Value == TrackerKind.Jira;
-            apiKey.IsVisible = isApi && choice.Value == TrackerKind.Trello;
-            token.PlaceholderText = isApi && choice.Value == TrackerKind.Jira ? "Atlassian API token (atlassian.com › API tokens)"
-                : isApi && choice.Value == TrackerKind.Trello ? "Trello token (authorize.trello.com with your API key)"
-                : isApi ? Trackers.ApiKindNote(choice.Value) : "";
-            hint.Text = supported ? "" : choice.Value == TrackerKind.Trello
-                ? "Trello cannot be signed in through a browser: Power-Up API keys only accept tokens issued for the owning account. Use an API token with your API key here (https://trello.com/power-ups/admin/)."
-                : Trackers.ApiKindNote(choice.Value) + " " + TrackerOAuth.Setup(choice.Value);
-        }
-        kind.SelectionChanged += (_, _) => Rebuild();
-        method.SelectionChanged += (_, _) => Rebuild();
-        Rebuild();
+            owner = this, kind = kind, method = method, name = name, site = site, siteLabel = siteLabel, mail = mail,
+            apiKey = apiKey, token = token, hint = hint, status = status, tokenFields = tokenFields
+        };
+        kind.SelectionChanged += connect.OnKindChanged;
+        method.SelectionChanged += connect.OnMethodChanged;
+        connect.UpdateFields();
         RenderTrackers();
 
-        var add = Button("Connect tracker", async () =>
-        {
-            // Only one browser sign-in may wait at a time; a second press points back to the open
-            // one.
-            if (busy != null) { status.Text = "Finish the sign-in already open in your browser (" + Trackers.Label(busy.Kind) + "), or switch back to that window."; return; }
-            var kindValue = (kind.SelectedItem as KindChoice)?.Value;
-            if (kindValue == null) return;
-            var apiKind = method.SelectedIndex == 1;
-            Task Fail()
-            {
-                hint.Text = Trackers.ApiKindNote(kindValue.Value) + " " + TrackerOAuth.Setup(kindValue.Value);
-                status.Text = "Sign in through the browser for " + Trackers.Label(kindValue.Value) + " here, or choose API token.";
-                return Task.CompletedTask;
-            }
-            try
-            {
-                TrackerConnection result;
-                status.Text = apiKind ? "Checking " + Trackers.Label(kindValue.Value) + "…" : "Signing in to " + Trackers.Label(kindValue.Value) + "…";
-                if (apiKind && kindValue.Value == TrackerKind.Jira)
-                    result = await engine.Trackers.ConnectJiraAsync((name.Text ?? Trackers.Label(kindValue.Value)).Trim(), site.Text ?? "", mail.Text ?? "", token.Text ?? "", windowLifetime.Token);
-                else if (apiKind && kindValue.Value == TrackerKind.Trello)
-                    result = await engine.Trackers.ConnectTrelloAsync((name.Text ?? Trackers.Label(kindValue.Value)).Trim(), apiKey.Text ?? "", token.Text ?? "", windowLifetime.Token);
-                else
-                {
-                    if (apiKind) { status.Text = "Connecting with an API token is not built for " + Trackers.Label(kindValue.Value) + " on this computer; use browser sign-in."; return; }
-                    // busy is set before awaiting and cleared in finally, so a failed or cancelled
-                    // sign-in never leaves the form locked.
-                    var session = new TrackerOAuthSession(kindValue.Value, (name.Text ?? Trackers.Label(kindValue.Value)).Trim(), site.Text ?? "");
-                    busy = session;
-                    try { result = await engine.Trackers.ConnectTrackerAsync(session, windowLifetime.Token); }
-                    finally { busy = null; }
-                }
-                // Every input, the token included, is cleared only after a successful connect.
-                name.Text = site.Text = mail.Text = apiKey.Text = token.Text = "";
-                status.Text = "Connected " + result.Title + " as " + (result.Account.Length > 0 ? result.Account : result.BaseUrl) + ".";
-                RenderTrackers();
-            }
-            catch (OperationCanceledException error) when (!windowLifetime.IsCancellationRequested) { if (error.Message.Length > 0) await Fail(); }
-            catch (TrackerException error) { token.Text = ""; if (error.Kind == TrackerError.Authorization || error.Kind == TrackerError.Denied || error.Kind == TrackerError.Incomplete) await Fail(); else status.Text = "Could not connect: " + error.Message; }
-            catch (Exception error) when (!windowLifetime.IsCancellationRequested) { status.Text = "Could not connect: " + error.Message; }
-        });
+        var add = Button("Connect tracker", connect.ConnectAsync);
         add.Classes.Add("primary");
         // Cancelling abandons the browser sign-in that is still waiting.
-        var cancel = Button("Cancel", () => { if (busy != null) { engine.Trackers.AbandonBrowserSearch(busy); status.Text = "Sign-in cancelled."; } else status.Text = ""; return Task.CompletedTask; });
-        var reveal = IconButton("Open token page", "external", () => { if ((kind.SelectedItem as KindChoice)?.Value is { } value) OpenInBrowser(Trackers.TokenPage(value)); return Task.CompletedTask; }, false);
+        var cancel = Button("Cancel", connect.CancelAsync);
+        var reveal = IconButton("Open token page", "external", connect.OpenTokenPageAsync, false);
         return Stack(10,
             Text("Connect Jira, Trello, GitHub Issues or GitLab Issues. Start a chat from an issue or card, post the run summary back, and optionally give Codex or Claude stages tracker tools.", 12, Muted),
             trackerList, Text("ADD A TRACKER", 11, Muted),
@@ -258,20 +198,16 @@ internal sealed partial class MainWindow : Window
         foreach (var connection in connections)
         {
             var result = Text("", 11, Muted);
+            var entry = new TrackerConnectionRow { connection = connection, owner = this };
+            var check = new TrackerConnectionCheck { result = result, row = entry };
             var row = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 10,
-                Children = { Stack(2, Text(connection.Title + " · " + Trackers.Label(connection.Kind), 14), Text((connection.Account.Length > 0 ? connection.Account + " · " : "") + (connection.Auth == TrackerAuth.OAuth ? "browser sign-in" : "API token") + (connection.BaseUrl.Length > 0 ? " · " + connection.BaseUrl : ""), 11, Muted), result) },
+                Children = { Stack(2, Text(connection.Title + " · " + Trackers.Label(connection.Kind), 14), Text((connection.Account.Length > 0 ? connection.Account + " · " : "") + (connection.Auth == TrackerAuth.Browser ? "browser sign-in" : "API token") + (connection.BaseUrl.Length > 0 ? " · " + connection.BaseUrl : ""), 11, Muted), result) },
             };
             var buttons = Row(
-                Button("Test", async () =>
-                {
-                    // "Checking…" is shown before the await, so it stays until the test ends or
-                    // fails.
-                    try { result.Text = "Checking…"; result.Text = await engine.Trackers.TrackerTestAsync(connection, windowLifetime.Token); }
-                    catch (Exception error) when (!windowLifetime.IsCancellationRequested) { result.Text = "Not reachable: " + error.Message; }
-                }),
-                IconButton("Remove", "remove", async () => { await engine.Trackers.DisconnectAsync(connection.Id); RenderTrackers(); RefreshTrackerBar(); }, false));
+                Button("Test", check.CheckAsync),
+                IconButton("Remove", "remove", entry.RemoveAsync, false));
             Grid.SetColumn(buttons, 1);
             row.Children.Add(buttons);
             rows.Children.Add(new Border { Padding = new Thickness(10, 8), CornerRadius = new CornerRadius(8), Background = Brush.Parse("#101821"),
@@ -325,67 +261,25 @@ internal sealed partial class MainWindow : Window
         var results = new ListBox { Height = 220 };
         var preview = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, Height = 170, AcceptsReturn = true };
         var status = Text("", 12, Muted);
-        TrackerItem? chosen = null;
-        var generation = 0;
-        async Task Search()
-        {
-            if (source.SelectedItem is not TrackerChoice choice || choice.Id is not { } connection) return;
-            results.ItemsSource = null; preview.Text = ""; chosen = null;
-            status.Text = "Searching " + source.SelectedItem + "…";
-            // Each search takes a new generation number; a search that finishes after a newer one
-            // has started finds the numbers differ and drops its results, so a slow earlier query
-            // cannot overwrite the list for the current one.
-            var mine = ++generation;
-            try
-            {
-                var found = await engine.Trackers.TrackerSearchAsync(connection, query.Text ?? "", windowLifetime.Token);
-                // Checked after the await because the user may have searched again or switched
-                // source while this request was in flight.
-                if (mine != generation) return;
-                results.ItemsSource = found.Select(item => new ItemChoice(item)).ToArray();
-                status.Text = found.Count == 0 ? "Nothing matched." : found.Count + (found.Count == 50 ? " shown (search is capped at 50)" : "") + ((query.Text ?? "").Trim().Length == 0 ? " assigned to you" : "") + ".";
-            }
-            catch (Exception error) when (!windowLifetime.IsCancellationRequested) { if (mine == generation) status.Text = "Search failed: " + error.Message; }
-        }
-        results.SelectionChanged += async (_, _) =>
-        {
-            chosen = (results.SelectedItem as ItemChoice)?.Value; preview.Text = "";
-            if (chosen is not { } picked || source.SelectedItem is not TrackerChoice choice || choice.Id is not { } connection) return;
-            if (chosen.Description.Length == 1) preview.Text = chosen.Title;
-            else
-            {
-                preview.Text = "Loading…";
-                try
-                {
-                    var full = await engine.Trackers.TrackerGetAsync(connection, picked.Key, windowLifetime.Token);
-                    // The full item can come back without a link; the link from the search result
-                    // is kept then, so the task text and tracker link still carry a URL.
-                    chosen = full with { Url = string.IsNullOrEmpty(full.Url) ? picked.Url : full.Url };
-                    preview.Text = chosen.Description.Length == 0 ? chosen.Title : chosen.Description;
-                }
-                catch (Exception error) when (!windowLifetime.IsCancellationRequested) { preview.Text = "Could not read it: " + error.Message; }
-            }
-        };
-        query.KeyDown += async (_, key) => { if (key.Key == Key.Return) await Search(); };
-        source.SelectionChanged += async (_, _) =>
-        {
-            // A new source is only searched again if a search has already shown results; otherwise
-            // the stale selection and preview are just cleared.
-            if (results.ItemsSource != null) await Search(); else { preview.Text = ""; chosen = null; }
-        };
+        // The dialog's logic is TrackerItemPicker, which searches and reads through the
+        // connection's client.
+        var picker = new TrackerItemPicker { owner = this, source = source, query = query, results = results, preview = preview, status = status, dialog = dialog };
+        results.SelectionChanged += picker.OnResultSelected;
+        query.KeyDown += picker.OnQueryKeyDown;
+        source.SelectionChanged += picker.OnSourceChanged;
         var use = new Button { Content = "Use as task" };
         use.Classes.Add("primary");
-        use.Click += (_, _) => { if (chosen != null) dialog.Close(true); };
+        use.Click += picker.OnChooseClick;
         var cancel = new Button { Content = "Cancel" };
-        cancel.Click += (_, _) => dialog.Close(false);
+        cancel.Click += picker.OnCancelClick;
         var body = Stack(10, Text("Start from a tracker item", 17, Accent),
-            Row(source, query, Button("Search", Search)), results, preview, status, Row(use, cancel));
+            Row(source, query, Button("Search", picker.SearchAsync)), results, preview, status, Row(use, cancel));
         body.Margin = new Thickness(16);
         dialog.Content = new ScrollViewer { Content = body };
-        dialog.Opened += async (_, _) => await Search();
+        dialog.Opened += picker.OnOpened;
         // The session is checked again because it may have been cleared while the modal dialog was
         // open.
-        if (!await dialog.ShowDialog<bool>(this) || chosen == null || currentSession == null) return;
+        if (!await dialog.ShowDialog<bool>(this) || picker.chosen is not { } chosen || currentSession == null) return;
         // Safe to unwrap: the dialog only closes with true when an item was chosen, which needs a
         // TrackerChoice with an Id to be selected.
         var connectionId = ((TrackerChoice)source.SelectedItem!).Id!.Value;

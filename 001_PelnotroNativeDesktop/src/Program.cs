@@ -85,49 +85,21 @@ internal sealed partial class MainWindow : Window
     private Control BuildFigmaConnection()
     {
         ComboBox account = new();
-        SetAccounts(account, Agent.Codex);
+        SetAccounts(account, Agent.Codex, null);
         TextBox reference = new() { PlaceholderText = "Paste a Figma file or frame link", MaxLength = 2048 };
         TextBlock status = Text("Connect Figma using the official Codex OAuth flow. Figma permissions are checked before a model starts.", 12, Muted);
+        // The buttons' logic is FigmaSetup: Codex set-up and its Figma sign-in terminal, and the
+        // design stages for the pasted link.
+        FigmaSetup figma = new() { owner = this, account = account, status = status, reference = reference };
         return Frame(Stack(10,
             Text("Figma design connection", 18, Accent),
             Text("Codex account", 12, Muted), account,
-            Button("Refresh accounts", async () => SetAccounts(account, Agent.Codex)),
-            Button("Connect Figma ↗", async () =>
-            {
-                // Login waits at most 8 minutes. The token source is disposed in finally whatever
-                // the outcome.
-                CancellationTokenSource cancellation = new(TimeSpan.FromMinutes(8));
-                status.Text = "Waiting for Codex authorization (including Figma access)…";
-                try
-                {
-                    // A selected account with no Id gets an empty label. Otherwise a label is
-                    // generated from the first Codex profile. After login, that same label is used
-                    // to find and select the resulting account.
-                    string label = account.SelectedItem is AccountOption option && !option.Id.HasValue ? "" : Location.GeneratedAccountLabel(accounts.Profiles.FirstOrDefault(a => a.Agent == Agent.Codex), "");
-                    _ = await AccountLogin.RunAsync(Agent.Codex, label, cancellation.Token);
-                    SetAccounts(account, Agent.Codex, accounts.Profiles.FirstOrDefault(a => string.Equals(a.Label, label, StringComparison.OrdinalIgnoreCase))?.Id);
-                    status.Text = "Codex finished sign-in. Run the design workflow to validate this account's Figma permissions.";
-                }
-                catch (Exception exception) when (exception is InvalidOperationException or OperationCanceledException or TimeoutException)
-                {
-                    status.Text = $"Codex sign-in did not complete: {exception.Message}";
-                }
-                finally
-                {
-                    cancellation.Dispose();
-                }
-            }),
+            Button("Refresh accounts", figma.RefreshAccountsAsync),
+            Button("Connect Figma ↗", figma.ConnectAsync),
             status,
             Text("Plan and Review stages read designs. Design stages can edit the canvas when enabled. Figma access and seat permissions apply.", 12, Muted),
             reference,
-            Button("Use Figma design workflow", async () =>
-            {
-                string url = reference.Text?.Trim() ?? "";
-                // The link is validated before any stages are replaced, so an invalid link leaves
-                // the current workflow as it is.
-                if (!FigmaTools.ValidUrl(url)) { status.Text = "Enter a figma.com design or board link."; return; }
-                FlushSession(); currentSession.Stages = [new("Plan", Agent.Codex, FigmaTools.AddTask("Plan the requested change from only this exact Figma target:\n" + url, "Identify the intended Figma source, frame and states. Do not inspect a different board, page or frame except as explicit read-only context. Ask for a narrower target when an editing stage is otherwise ambiguous."), UsesFigmaTools: true, Gate: "After reporting the exact plan, ask whether to continue before making design changes."), new("Design", Agent.Codex, FigmaTools.DesignTask(url, "Make the minimal requested Figma design changes. Preserve existing file, page and frame names and do not rename objects. Verify the intended result and do not disturb unrelated work."), UsesFigmaTools: true), new("Code", Agent.Codex, FigmaTools.CodeTask(url, "Implement the approved design in this project. Preserve the repository's structure, naming, state handling, responsiveness, accessibility and tests. Do not copy generated visual structure blindly."), UsesFigmaTools: true), new("Visual Review", Agent.Claude, FigmaTools.ReviewTask(url, "Compare current code against the intended Figma target. Check layout, spacing, type, colour, component usage, states and responsive behaviour, then make only safe focused fixes and run relevant tests.", "after implementation and verification"))]; ApplyWorkflowSettings(); IsPlanMode = false; StartButton.IsVisible = true; AddFigmaButton.IsVisible = Location.Get(Preference.FigmaMcpUrl) == "https://mcp.figma.com/mcp"; StageEditor.Build(); UpdateFlow(); await ShowAsync("Figma workflow", FigmaTools.RulesContext(url)); await SaveAsync(); status.Text = "Staged. Run it to test Codex's account-level Figma access."; ShowConversation();
-            })
+            Button("Use Figma design workflow", figma.ApplyAsync)
         ));
     }
 
