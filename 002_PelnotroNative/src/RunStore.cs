@@ -255,6 +255,12 @@ public sealed class RunStore(string directory) : IDisposable
         }
     }
 
+    /// <summary>Replaces every saved check by agent and profile; null forgets them all.</summary>
+    public void SaveAgentChecks(Dictionary<string, ConnectionCheck>? checks)
+    {
+        lock (gate) WriteJson(Named("connection-checks.json"), checks ?? []);
+    }
+
     /// <summary>Nothing stays open between calls: every read and write opens and closes its file.</summary>
     public void Dispose() { }
 }
