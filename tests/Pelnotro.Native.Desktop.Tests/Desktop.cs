@@ -1,0 +1,82 @@
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Pelnotro.Native.Desktop;
+
+[assembly: AvaloniaTestApplication(typeof(App))]
+
+namespace Pelnotro.Native.Desktop.Tests;
+
+/// <summary>
+/// The program's window over a fresh data directory, driven on the headless UI thread. The agent
+/// stand-ins (stubs/bin) come first on PATH, before a terminal program that runs its command in
+/// place, without a window, and presses Enter once.
+/// </summary>
+sealed class Desktop : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    public readonly string Data = Directory.CreateTempSubdirectory("pelnotro-desktop-").FullName;
+    public readonly RunStore Store;
+
+    static Desktop()
+    {
+        var terminal = Directory.CreateTempSubdirectory("pelnotro-terminal-bin-").FullName;
+        File.WriteAllText(Path.Combine(terminal, "x-terminal-emulator"), "#!/bin/sh\nshift\nprintf '\\n' | \"$@\"\n");
+        File.SetUnixFileMode(Path.Combine(terminal, "x-terminal-emulator"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, Path.Combine(Root, "stubs", "bin"), terminal, Environment.GetEnvironmentVariable("PATH")));
+    }
+
+    public Desktop(string server = "http://127.0.0.1:9")
+    {
+        Store = new RunStore(Data);
+        // Nothing listens on port 9, so the cloud calls the window makes fail at once.
+        Store.SavePreference("pelnotroServer", server);
+    }
+
+    static string FindRoot()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("stubs/bin");
+        return root;
+    }
+
+    /// <summary>Runs a test body on the UI thread of the headless application.</summary>
+    public static Task Run(Func<Task> body) =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly).Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
+
+    public MainWindow Open()
+    {
+        var window = new MainWindow(Store);
+        window.Show();
+        return window;
+    }
+
+    /// <summary>A page the shell builds, read from the window's field of that name.</summary>
+    public static Control Page(MainWindow window, string field) =>
+        (Control)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+
+    public static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+
+    /// <summary>Clicks the button showing this caption, as text or as an icon button's label.</summary>
+    public static void Click(ILogical root, string caption) =>
+        All<Button>(root).First(button => button.Content as string == caption || All<TextBlock>(button).Any(text => text.Text == caption))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Waits up to 20 s for a text under root that starts with the given one.</summary>
+    public static async Task<string> WaitFor(ILogical root, string start)
+    {
+        for (var tries = 0; tries < 200; tries++)
+        {
+            if (All<TextBlock>(root).FirstOrDefault(text => text.Text?.StartsWith(start) == true) is { } found) return found.Text!;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("No text starting with “" + start + "” appeared. Texts: " + string.Join(" | ", All<TextBlock>(root).Select(text => text.Text)));
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Data, true); } catch (IOException) { }
+    }
+}

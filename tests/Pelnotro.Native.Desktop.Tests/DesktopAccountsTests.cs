@@ -1,0 +1,68 @@
+using Avalonia.Controls;
+using Avalonia.LogicalTree;
+using Pelnotro.Native.Desktop;
+using Xunit;
+
+namespace Pelnotro.Native.Desktop.Tests;
+
+/// <summary>The gate, the agent cards' sign-in through the terminal, and the terminal script itself.</summary>
+public class DesktopAccountsTests
+{
+    [Fact]
+    public async Task Sign_in_returns_the_exit_status_the_terminal_script_wrote()
+    {
+        using var desktop = new Desktop();
+        Assert.Equal(3, await LoginFlow.RunAsync("sh -c 'exit 3'", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task The_receipt_reaches_a_folder_whose_name_holds_a_quote_and_a_space()
+    {
+        using var desktop = new Desktop();
+        var receipt = Path.Combine(Directory.CreateTempSubdirectory("pelnotro it's ").FullName, "result");
+        SignInTerminal.Open(LoginFlow.Script("true", receipt, false), true);
+        for (var tries = 0; tries < 100 && !File.Exists(receipt); tries++) await Task.Delay(100);
+        Assert.Equal("0", File.ReadAllText(receipt));
+    }
+
+    [Theory]
+    [InlineData(false, "Welcome to PELNOTRO Agents Hub")]
+    [InlineData(true, "PELNOTRO is locked on this computer")]
+    public Task Without_a_valid_licence_only_the_gate_shows(bool signedIn, string title) => Desktop.Run(() =>
+    {
+        using var desktop = new Desktop();
+        if (signedIn)
+        {
+            // Signed in, but the licence this device holds is not one the production key signed.
+            new SecretStore(desktop.Data, fileOnly: true).Set(PelnotroCloud.SecretKey, "device-secret");
+            RunStore.WriteJson(Path.Combine(desktop.Data, "pelnotro-account.json"),
+                new PelnotroAccount("http://127.0.0.1:9", Guid.NewGuid(), "a@example.com", "A", "pro", DateTimeOffset.Now));
+            File.WriteAllText(Path.Combine(desktop.Data, "pelnotro-license.jwt"), "e30.e30.c2ln");
+        }
+        var window = desktop.Open();
+        Assert.Contains(title, Desktop.All<TextBlock>(window).Select(text => text.Text));
+        Assert.Equal(signedIn, Desktop.All<Button>(window).Any(button => Desktop.All<TextBlock>(button).Any(text => text.Text == "Check again")));
+        Assert.DoesNotContain(Desktop.All<Button>(window), button => button.Content as string == "Run workflow");
+        window.Close();
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task Add_and_sign_in_signs_the_new_account_in_through_the_terminal_then_checks_it() => Desktop.Run(async () =>
+    {
+        using var desktop = new Desktop();
+        var window = desktop.Open();
+        var card = Desktop.All<TextBlock>(Desktop.Page(window, "connectionContent")).First(text => text.Text == "Codex" && text.FontSize == 21)
+            .GetLogicalAncestors().OfType<Border>().First();
+        Desktop.All<TextBox>(card).First(box => box.PlaceholderText == "Account name, e.g. Work").Text = "Work";
+
+        Desktop.Click(card, "Add & sign in");
+
+        // The stand-in codex signs the profile's own CODEX_HOME in, and its status command reads it back.
+        await Desktop.WaitFor(card, "✓  Signed in");
+        var profile = Assert.Single(desktop.Store.ReadProfiles());
+        Assert.Equal(("Work", Agent.Codex), (profile.Name, profile.Agent));
+        Assert.True(File.Exists(Path.Combine(desktop.Store.EnsureProfileDirectory(profile), "auth.json")));
+        window.Close();
+    });
+}
