@@ -6,6 +6,7 @@ using Avalonia.LogicalTree;
 using Pelnotro.Native.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(App))]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace Pelnotro.Native.Desktop.Tests;
 
@@ -57,7 +58,12 @@ sealed class Desktop : IDisposable
     public static Control Page(MainWindow window, string field) =>
         (Control)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
 
-    public static IEnumerable<T> All<T>(ILogical root) => root.GetLogicalDescendants().OfType<T>();
+    /// <summary>Every control under root, the items of lists and tabs included, built or not yet shown.</summary>
+    public static IEnumerable<T> All<T>(ILogical root) => Walk(root).Distinct().OfType<T>();
+
+    static IEnumerable<ILogical> Walk(ILogical node) =>
+        node.LogicalChildren.Concat(node is ItemsControl { ItemsSource: System.Collections.IEnumerable items } ? items.OfType<ILogical>() : [])
+            .SelectMany(child => Walk(child).Prepend(child));
 
     /// <summary>Clicks the button showing this caption, as text or as an icon button's label.</summary>
     public static void Click(ILogical root, string caption) =>
