@@ -41,7 +41,8 @@ public class DesktopAccountsTests
         }
         var window = desktop.Open();
         Assert.Contains(title, Desktop.All<TextBlock>(window).Select(text => text.Text));
-        Assert.Equal(signedIn, Desktop.All<Button>(window).Any(button => Desktop.All<TextBlock>(button).Any(text => text.Text == "Check again")));
+        // Only a signed-in computer has a licence to check again.
+        Assert.Equal(signedIn, Desktop.All<Button>(window).Single(button => Desktop.All<TextBlock>(button).Any(text => text.Text == "Check again")).IsVisible);
         Assert.DoesNotContain(Desktop.All<Button>(window), button => button.Content as string == "Run workflow");
         window.Close();
         return Task.CompletedTask;
