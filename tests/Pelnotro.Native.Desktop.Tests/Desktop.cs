@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -46,6 +47,13 @@ sealed class Desktop : IDisposable
     /// <summary>Runs a test body on the UI thread of the headless application.</summary>
     public static Task Run(Func<Task> body) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly).Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
+
+    /// <summary>Starts a Python stand-in from stubs/ on a free loopback port and reads its address.</summary>
+    public static (Process Server, string Url) StandIn(string script)
+    {
+        var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Root, "stubs", script), "0"]) { RedirectStandardOutput = true })!;
+        return (server, server.StandardOutput.ReadLine()!.Split(' ').Last());
+    }
 
     public MainWindow Open()
     {
