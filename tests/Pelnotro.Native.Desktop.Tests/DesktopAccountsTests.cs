@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Pelnotro.Native.Desktop;
 using Xunit;
@@ -46,6 +47,32 @@ public class DesktopAccountsTests
         Assert.DoesNotContain(Desktop.All<Button>(window), button => button.Content as string == "Run workflow");
         window.Close();
         return Task.CompletedTask;
+    });
+
+    [Fact]
+    public Task Signing_in_on_the_gate_shows_the_code_then_the_refusal_and_the_gate_stays() => Desktop.Run(async () =>
+    {
+        var (server, url) = Desktop.StandIn("cloud-server/server.py");
+        using var desktop = new Desktop(url);
+        try
+        {
+            var window = desktop.Open();
+            Desktop.All<TextBox>(window).Single(box => box.PlaceholderText == "you@example.com").Text = "someone@example.com";
+            // The form's submit button comes after the "Sign in" tab.
+            Desktop.All<Button>(window).Last(button => button.Content as string == "Sign in").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+            // The stand-in pairs the device and takes the e-mail request, then issues no licence.
+            await Desktop.WaitFor(window, "This PELNOTRO server issues no licence");
+            Assert.Matches("^[A-Z]{4}-[A-Z]{4}$", Desktop.All<TextBlock>(window).Single(text => text.FontSize == 34).Text);
+            Assert.Equal(url, desktop.Store.ReadPreference("pelnotroServer"));
+            Assert.Contains("Welcome to PELNOTRO Agents Hub", Desktop.All<TextBlock>(window).Select(text => text.Text));
+            window.Close();
+        }
+        finally
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
     });
 
     [Fact]
