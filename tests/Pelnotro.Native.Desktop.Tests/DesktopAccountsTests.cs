@@ -1,3 +1,4 @@
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -92,5 +93,31 @@ public class DesktopAccountsTests
         Assert.Equal(("Work", Agent.Codex), (profile.Name, profile.Agent));
         Assert.True(File.Exists(Path.Combine(desktop.Store.EnsureProfileDirectory(profile), "auth.json")));
         window.Close();
+    });
+
+    [Fact]
+    public Task The_Figma_workflow_takes_only_a_figma_link_and_gives_its_design_stages_a_workspace() => Desktop.Run(() =>
+    {
+        using var desktop = new Desktop();
+        var window = desktop.Open();
+        var page = Desktop.Page(window, "connectionContent");
+        var link = Desktop.All<TextBox>(page).Single(box => box.PlaceholderText == "Paste a Figma file or frame link");
+        var stages = (List<Stage>)typeof(MainWindow).GetField("stages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var before = stages.ToArray();
+
+        link.Text = "https://example.com/design/AbC123/Home";
+        Desktop.Click(page, "Use Figma design workflow");
+        Assert.Equal(before, stages);
+        Assert.Contains("Paste a valid https://www.figma.com/design/… file or frame link first.", Desktop.All<TextBlock>(page).Select(text => text.Text));
+
+        link.Text = "https://www.figma.com/design/AbC123/Home";
+        Desktop.Click(page, "Use Figma design workflow");
+        Assert.Equal(["Design brief", "Design canvas", "Design review"], stages.Select(stage => stage.Name));
+        Assert.All(stages, stage => Assert.Equal(link.Text, stage.FigmaUrl));
+        var workspace = Path.Combine(desktop.Store.WorktreeDirectory, "design-workspaces", "Figma-AbC123");
+        Assert.Equal(workspace, ((TextBox)Desktop.Page(window, "project")).Text);
+        Assert.True(Directory.Exists(workspace));
+        window.Close();
+        return Task.CompletedTask;
     });
 }
