@@ -28,7 +28,8 @@ internal static class SignInTerminal
         {
             var file = Path.Combine(folder.FullName, "sign-in.ps1");
             File.WriteAllText(file, "Remove-Item -LiteralPath (Split-Path -Parent $PSCommandPath) -Recurse -Force -ErrorAction SilentlyContinue\r\n" + script + "\r\n");
-            start = new ProcessStartInfo("powershell.exe") { UseShellExecute = true };
+            // A console program started from this windowed one gets a console window of its own.
+            start = new ProcessStartInfo("powershell.exe") { UseShellExecute = false };
             foreach (var argument in new[] { "-NoProfile", "-ExecutionPolicy", "Bypass" }) start.ArgumentList.Add(argument);
             if (!closeWhenDone) start.ArgumentList.Add("-NoExit");
             start.ArgumentList.Add("-File");
