@@ -91,7 +91,33 @@ public class DesktopAccountsTests
         await Desktop.WaitFor(card, "✓  Signed in");
         var profile = Assert.Single(desktop.Store.ReadProfiles());
         Assert.Equal(("Work", Agent.Codex), (profile.Name, profile.Agent));
-        Assert.True(File.Exists(Path.Combine(desktop.Store.EnsureProfileDirectory(profile), "auth.json")));
+        var home = Path.Combine(desktop.Data, "profiles", profile.Id.ToString("N"));
+        Assert.True(File.Exists(Path.Combine(home, "auth.json")));
+
+        // Removing the account asks first, then deletes the profile with its sign-in folder.
+        Desktop.Click(card, "Remove account");
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        Desktop.Click(window.OwnedWindows.Single(), "Remove account");
+        await Desktop.WaitFor(card, "Removed “Work”.");
+        Assert.Empty(desktop.Store.ReadProfiles());
+        Assert.False(Directory.Exists(home));
+        window.Close();
+    });
+
+    [Fact]
+    public Task Verify_sends_the_test_message_and_keeps_its_result() => Desktop.Run(async () =>
+    {
+        using var desktop = new Desktop();
+        var window = desktop.Open();
+        var card = Desktop.All<TextBlock>(Desktop.Page(window, "connectionContent")).First(text => text.Text == "Gemini CLI")
+            .GetLogicalAncestors().OfType<Border>().First();
+        // Gemini has no sign-in status command, so its check offers the test message.
+        Desktop.Click(card, "Recheck");
+        await Desktop.WaitFor(card, "●  Installed · sign-in not verified");
+
+        Desktop.Click(card, "Verify with a test message");
+        await Desktop.WaitFor(card, "✓  Verified");
+        Assert.True(desktop.Store.ReadConnectionCheck(Agent.Gemini, null)?.Ok);
         window.Close();
     });
 
