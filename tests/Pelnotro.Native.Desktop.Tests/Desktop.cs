@@ -1,9 +1,16 @@
 using System.Diagnostics;
+using System.Buffers.Text;
 using System.Reflection;
+using System.Text;
+using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
 using Pelnotro.Native.Desktop;
 
 [assembly: AvaloniaTestApplication(typeof(App))]
@@ -60,6 +67,35 @@ sealed class Desktop : IDisposable
         var window = new MainWindow(Store);
         window.Show();
         return window;
+    }
+
+    /// <summary>
+    /// Passes the gate the way a test may: the window's engine gets a cloud whose verifier holds a key
+    /// pair made here, and an account with a licence signed by it. Nothing in the program can do this.
+    /// </summary>
+    public void Licensed(MainWindow window)
+    {
+        var engine = (WorkflowEngine)typeof(MainWindow).GetField("engine", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var generator = new Ed25519KeyPairGenerator();
+        generator.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
+        var pair = generator.GenerateKeyPair();
+        var cloud = new PelnotroCloud(Store, engine.Secrets, engine.Http) { Verifier = new LicenseVerifier(((Ed25519PublicKeyParameters)pair.Public).GetEncoded()) };
+        typeof(WorkflowEngine).GetField("cloud", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(engine, cloud);
+        var device = Guid.NewGuid();
+        engine.Secrets.Set(PelnotroCloud.SecretKey, "device-secret");
+        RunStore.WriteJson(Path.Combine(Store.DataDirectory, "pelnotro-account.json"), new PelnotroAccount("https://cloud.example", device, "dev@example.test", "Dev", "pro", DateTimeOffset.Now));
+        static string Part(byte[] bytes) => Base64Url.EncodeToString(bytes);
+        var body = Part(JsonSerializer.SerializeToUtf8Bytes(new { alg = "EdDSA", typ = "JWT" })) + "." + Part(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            deviceId = device, plan = "pro", exp = DateTimeOffset.Now.AddDays(14).ToUnixTimeSeconds(),
+            entitlements = new { maxDevices = 3, features = new Dictionary<string, bool> { ["automaticLoops"] = true } }
+        }));
+        var signer = new Ed25519Signer();
+        signer.Init(true, pair.Private);
+        signer.BlockUpdate(Encoding.ASCII.GetBytes(body), 0, body.Length);
+        File.WriteAllText(Path.Combine(Store.DataDirectory, "pelnotro-license.jwt"), body + "." + Part(signer.GenerateSignature()));
+        typeof(MainWindow).GetMethod("ApplyAccess", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null);
+        if (!cloud.Access().Allowed) throw new InvalidOperationException("The test licence did not pass the gate.");
     }
 
     /// <summary>A page the shell builds, read from the window's field of that name.</summary>

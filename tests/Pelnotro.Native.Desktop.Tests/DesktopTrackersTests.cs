@@ -14,6 +14,7 @@ public class DesktopTrackersTests
         try
         {
             var window = desktop.Open();
+            desktop.Licensed(window);
             var page = Desktop.Page(window, "workflowContent");
             Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "GitHub")).SelectedIndex = 2;
             Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "API token")).SelectedIndex = 1;
