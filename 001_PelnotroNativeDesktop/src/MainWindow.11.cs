@@ -245,19 +245,21 @@ internal sealed partial class MainWindow : Window
         async Task CheckConnectionAsync()
         {
             connection.Text = "Checking…";
+            var answered = (server.Text ?? "").Trim();
             // A server is real when it answers its status request; that answer also says whether
             // it takes new accounts.
             async Task<bool> CheckProductAsync(string address)
             {
                 try { registrationOpen = (await cloud.Client(address).StatusAsync(windowLifetime.Token)).RegistrationOpen; }
                 catch (Exception error) when (error is InvalidOperationException or OperationCanceledException) { return false; }
+                answered = address;
                 UpdateMode(registerMode);
                 return true;
             }
             var real = false;
             // Tries the entered server first, then falls back to the default server. The second
             // check is skipped when both are the same address, or when the typed one is unusable.
-            // The message shows cloud.BaseUrl rather than the typed address.
+            // The message names the server that answered, else the typed address.
             try
             {
                 var address = PelnotroCloudClient.Normalize(server.Text ?? "");
@@ -265,7 +267,7 @@ internal sealed partial class MainWindow : Window
                     || (address != PelnotroCloudClient.DefaultBaseUrl && await CheckProductAsync(PelnotroCloudClient.DefaultBaseUrl));
             }
             catch (ArgumentException) { }
-            connection.Text = real ? $"● Real PELNOTRO server at {cloud.BaseUrl} — ready to sign in" : $"✗ {cloud.BaseUrl} is not a real PELNOTRO server.";
+            connection.Text = real ? $"● Real PELNOTRO server at {answered} — ready to sign in" : $"✗ {answered} is not a real PELNOTRO server.";
             connection.Foreground = real ? Brush.Parse("#7FCF9A") : Brush.Parse("#E29A9A");
         }
         var advanced = new Expander

@@ -55,11 +55,13 @@ sealed class Desktop : IDisposable
     public static Task Run(Func<Task> body) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly).Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
-    /// <summary>Starts a Python stand-in from stubs/ on a free loopback port and reads its address.</summary>
-    public static (Process Server, string Url) StandIn(string script)
+    /// <summary>Starts a Python stand-in from stubs/ (by default on a free loopback port) and reads the address it prints.</summary>
+    public static (Process Server, string Url) StandIn(string script, params string[] arguments)
     {
-        var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Root, "stubs", script), "0"]) { RedirectStandardOutput = true })!;
-        return (server, server.StandardOutput.ReadLine()!.Split(' ').Last());
+        var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Root, "stubs", script), .. arguments.Length > 0 ? arguments : ["0"]]) { RedirectStandardOutput = true })!;
+        string line;
+        while (!(line = server.StandardOutput.ReadLine()!).Contains("http://")) { }
+        return (server, line.Split(' ').Last());
     }
 
     public MainWindow Open()
