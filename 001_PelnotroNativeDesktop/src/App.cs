@@ -29,14 +29,17 @@ internal sealed class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            var directory = AgentSetup.DataDirectory;
-            var window = new MainWindow(new RunStore(directory));
-            desktop.MainWindow = window;
-            var instance = new DesktopInstance(directory, () => Dispatcher.UIThread.Post(window.Activate));
-            desktop.Exit += (_, _) => instance.Dispose();
-        }
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) Start(desktop);
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Opens the window over the data directory and answers later starts until the lifetime exits.</summary>
+    internal void Start(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        var directory = AgentSetup.DataDirectory;
+        var window = new MainWindow(new RunStore(directory));
+        desktop.MainWindow = window;
+        var instance = new DesktopInstance(directory, () => Dispatcher.UIThread.Post(window.Activate));
+        desktop.Exit += (_, _) => instance.Dispose();
     }
 }
