@@ -137,7 +137,7 @@ internal sealed partial class MainWindow : Window
             var cardFrame = Frame(card); if (running) cardFrame.BorderBrush = Accent;
             runView.Children.Add(cardFrame);
 
-            if (r?.StageIndex == i && (r.Status is RunStatus.NeedsAttention or RunStatus.Interrupted))
+            if (r?.StageIndex == i && (r.Status is RunStatus.NeedsAttention or RunStatus.Failed or RunStatus.Interrupted))
             {
                 bool blocked = r.Recovery == Recovery.BlockedUser;
                 (recoveryPanel!.Parent as Panel)?.Children.Remove(recoveryPanel);
@@ -187,7 +187,7 @@ internal sealed partial class MainWindow : Window
         var (label, brush) = r?.Status switch
         {
             RunStatus.Running => ($"Running (Stage {r.StageIndex + 1})", Accent),
-            RunStatus.NeedsAttention => ("Needs Attention", Amber),
+            RunStatus.NeedsAttention or RunStatus.Failed => ("Needs Attention", Amber),
             RunStatus.Interrupted => ("Interrupted", Amber),
             RunStatus.Completed => ("Completed", Green),
             RunStatus.Cancelled => ("Stopped", Muted),

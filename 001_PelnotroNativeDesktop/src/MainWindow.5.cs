@@ -317,9 +317,9 @@ sealed partial class MainWindow : Window
     {
         if (SessionIsRunning()) return;
         var run = SelectedRun();
-        if (run is null || !run.CanRetry || run.Recovery == Recovery.ReviewApproved) return;
         // A handoff run is continued through the manual report dialog, not a new agent call.
-        if (run.Recovery == Recovery.HumanHandoffRequired) { await CompleteHandoffAsync(run); return; }
+        if (run?.Recovery == Recovery.HumanHandoffRequired) { await CompleteHandoffAsync(run); return; }
+        if (run is null || !run.CanRetry || run.Recovery == Recovery.ReviewApproved) return;
         if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
         // A plain continue reuses the stage as it is; other recoveries first ask for the account
         // and options to retry with.

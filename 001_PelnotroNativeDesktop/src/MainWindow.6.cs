@@ -175,7 +175,7 @@ internal sealed partial class MainWindow : Window
         // For a pass rejection the run button already reads "Continue to review", so the retry
         // button is hidden.
         retryButton.IsVisible = run is null || run.Recovery != Recovery.PassRejected;
-        retryButton.IsEnabled = !SessionIsRunning() && run?.CanRetry == true;
+        retryButton.IsEnabled = !SessionIsRunning() && (run?.CanRetry == true || run?.Recovery == Recovery.HumanHandoffRequired);
         reviewFilesButton.IsEnabled = !SessionIsRunning() && run is not null;
         continueReviewButton.IsVisible = run?.CanRetry == true && run.Recovery is Recovery.PassRejected or Recovery.ReviewFix;
         continueReviewButton.IsEnabled = !SessionIsRunning();
