@@ -339,9 +339,9 @@ sealed partial class MainWindow : Window
     {
         if (SessionIsRunning()) return;
         var run = SelectedRun();
-        // Only runs waiting on a review outcome can continue to review, and they resume at the
-        // current stage, not at the retry stage.
-        if (run is null || !run.CanRetry || run.Recovery is not (Recovery.ReviewWithNotes or Recovery.ReviewApproved)) return;
+        // Only runs waiting on a review outcome, or stopped before it by a pass rejection, can
+        // continue to review, and they resume at the current stage, not at the retry stage.
+        if (run is null || !run.CanRetry || run.Recovery is not (Recovery.ReviewWithNotes or Recovery.ReviewApproved or Recovery.PassRejected)) return;
         if (!string.IsNullOrWhiteSpace(task.Text)) guidance.Text = task.Text.Trim();
         var selection = await ConfirmRetryAsync(run.Stages[run.StageIndex], "Continue to review");
         if (selection is null) return;
