@@ -12,16 +12,7 @@ public sealed class AgentStandInTests : IDisposable
     readonly WorkflowEngine engine;
     readonly string project;
 
-    static AgentStandInTests()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(directory.FullName, "stubs", "bin"))) directory = directory.Parent!;
-        var stubs = Path.Combine(directory.FullName, "stubs", "bin");
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(stubs + Path.PathSeparator)) Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
-        if (Environment.GetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR") is null)
-            Environment.SetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR", Directory.CreateTempSubdirectory("pelnotro-data-").FullName);
-    }
+    static AgentStandInTests() => StandIn.OnPath();
 
     public AgentStandInTests()
     {

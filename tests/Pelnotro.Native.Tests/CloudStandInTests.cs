@@ -1,42 +1,8 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using Pelnotro.Native;
 using Xunit;
 
 namespace Pelnotro.Native.Tests;
-
-/// <summary>Starts one of the Python stand-ins under stubs/ and reads the loopback address it prints.</summary>
-sealed class StandIn : IDisposable
-{
-    readonly Process process;
-    public string Url { get; }
-
-    public StandIn(string script, params string[] args)
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs"))) root = root.Parent!;
-        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(root.FullName, "stubs", script));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        process = Process.Start(start)!;
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginErrorReadLine();
-        string? line;
-        while ((line = process.StandardOutput.ReadLine()) is not null)
-        {
-            var match = Regex.Match(line, @"http://127\.0\.0\.1:\d+");
-            if (match.Success) { Url = match.Value; return; }
-        }
-        throw new InvalidOperationException("The stand-in " + script + " did not start.");
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-        process.WaitForExit();
-        process.Dispose();
-    }
-}
 
 public class CloudStandInTests
 {

@@ -6,21 +6,9 @@ namespace Pelnotro.Native.Tests;
 // TestDatabases drives `docker`; stubs/bin/docker stands in for it with Debian's servers.
 public sealed class TestDatabaseStandInTests
 {
-    static readonly string Stubs = Path.Combine(Root(), "stubs", "bin");
     readonly ICommandRunner runner = new ProcessRunner();
 
-    public TestDatabaseStandInTests()
-    {
-        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
-        if (!path.StartsWith(Stubs + Path.PathSeparator)) Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + path);
-    }
-
-    static string Root()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "stubs", "bin", "docker"))) directory = directory.Parent!;
-        return directory.FullName;
-    }
+    static TestDatabaseStandInTests() => StandIn.OnPath();
 
     [Theory]
     [InlineData("Add a PostgreSQL table for invoices", "postgres", "PostgreSQL")]

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
@@ -17,19 +16,13 @@ namespace Pelnotro.Native.Tests;
 public sealed class TrackerStandInTests : IDisposable
 {
     const string Token = "standin-token-0001", TrelloKey = "standin-trello-key-0001";
-    readonly Process server;
-    readonly string url, directory = Directory.CreateTempSubdirectory("pelnotro-trackers-").FullName;
+    readonly StandIn server = new("tracker-server/server.py", "0");
+    readonly string directory = Directory.CreateTempSubdirectory("pelnotro-trackers-").FullName;
     readonly HttpClient http = new();
     readonly TrackerService service;
 
     public TrackerStandInTests()
     {
-        var script = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(script, "stubs", "tracker-server", "server.py")))
-            script = Path.GetDirectoryName(script) ?? throw new FileNotFoundException("stubs/tracker-server/server.py");
-        server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(script, "stubs", "tracker-server", "server.py"), "0"])
-            { RedirectStandardOutput = true })!;
-        url = server.StandardOutput.ReadLine()!.Split(' ').Last();
         var store = new RunStore(directory);
         var secrets = new SecretStore(directory, fileOnly: true);
         service = new TrackerService(store, secrets, new PelnotroCloud(store, secrets, http), http);
@@ -38,8 +31,7 @@ public sealed class TrackerStandInTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("PELNOTRO_TRELLO_API_URL", null);
-        server.Kill();
-        server.WaitForExit();
+        server.Dispose();
         http.Dispose();
         Directory.Delete(directory, true);
     }
@@ -47,7 +39,7 @@ public sealed class TrackerStandInTests : IDisposable
     // The stand-in's own count of comments on an item, read outside the client.
     async Task<string> RawAsync(string path)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, url + path);
+        using var request = new HttpRequestMessage(HttpMethod.Get, server.Url + path);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         return await (await http.SendAsync(request)).Content.ReadAsStringAsync();
     }
@@ -61,15 +53,15 @@ public sealed class TrackerStandInTests : IDisposable
         string move, string moved, string raw, string commented)
     {
         // Trello's address is fixed, so the API root comes from its override; the others take the typed address.
-        if (kind is TrackerKind.Trello) Environment.SetEnvironmentVariable("PELNOTRO_TRELLO_API_URL", url);
+        if (kind is TrackerKind.Trello) Environment.SetEnvironmentVariable("PELNOTRO_TRELLO_API_URL", server.Url);
         string email = kind is TrackerKind.Jira ? "dev@example.test" : "", apiKey = kind is TrackerKind.Trello ? TrelloKey : "";
 
         // A refused token leaves neither a connection nor its secret behind.
-        await Assert.ThrowsAsync<TrackerException>(() => service.AddTokenAsync(kind, "", url, email, "wrong-token-0001", apiKey, default));
+        await Assert.ThrowsAsync<TrackerException>(() => service.AddTokenAsync(kind, "", server.Url, email, "wrong-token-0001", apiKey, default));
         Assert.Empty(service.Connections);
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(directory, "secrets")));
 
-        var connection = await service.AddTokenAsync(kind, "", url, email, Token, apiKey, default);
+        var connection = await service.AddTokenAsync(kind, "", server.Url, email, Token, apiKey, default);
         Assert.Equal(kind is TrackerKind.Jira ? "dev@example.test" : "dev", connection.Account);
         var client = service.Client(service.Find(connection.Id));
 
@@ -90,7 +82,7 @@ public sealed class TrackerStandInTests : IDisposable
     [Fact]
     public async Task Bridge_serves_tracker_tools_and_writes_only_the_linked_item()
     {
-        var connection = await service.AddTokenAsync(TrackerKind.GitHub, "Work", url, "", Token, "", default);
+        var connection = await service.AddTokenAsync(TrackerKind.GitHub, "Work", server.Url, "", Token, "", default);
         using var bridge = new TrackerBridge(service);
         var grant = bridge.Open(connection, "acme/app#1");
         var id = 0;
