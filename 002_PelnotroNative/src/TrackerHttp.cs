@@ -60,7 +60,7 @@ internal abstract class TrackerHttp(HttpClient http, Func<CancellationToken, Tas
             JsonElement root = default;
             if (text.Length > 0)
             {
-                try { root = JsonDocument.Parse(text).RootElement.Clone(); }
+                try { using var document = JsonDocument.Parse(text); root = document.RootElement.Clone(); }
                 catch (JsonException)
                 {
                     if (response.IsSuccessStatusCode)
