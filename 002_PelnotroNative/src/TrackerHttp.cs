@@ -86,8 +86,7 @@ internal abstract class TrackerHttp(HttpClient http, Func<CancellationToken, Tas
     }
 
     /// <summary>A string property, or "" when it is missing or not a string.</summary>
-    protected static string Str(JsonElement element, string name)
-        => Obj(element, name) is { ValueKind: JsonValueKind.String } value ? value.GetString()! : "";
+    protected static string Str(JsonElement element, string name) => AgentCli.ReadString(element, name);
 
     /// <summary>A property of an object, or an Undefined element when there is none.</summary>
     protected static JsonElement Obj(JsonElement element, string name)

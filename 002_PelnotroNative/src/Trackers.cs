@@ -140,14 +140,11 @@ public static class Trackers
         if (issue.TryGetProperty("type", out var type) && type.ValueKind == JsonValueKind.Object
             && type.TryGetProperty("name", out var typeName) && typeName.ValueKind == JsonValueKind.String)
             return typeName.GetString()!;
-        if (issue.TryGetProperty("issue_type", out var issueType) && issueType.ValueKind == JsonValueKind.String
-            && issueType.GetString() is { Length: > 0 } gitLabType && gitLabType != "issue")
-            return gitLabType;
+        if (AgentCli.ReadString(issue, "issue_type") is { Length: > 0 } gitLabType and not "issue") return gitLabType;
         if (!issue.TryGetProperty("labels", out var labels) || labels.ValueKind != JsonValueKind.Array) return "";
         // GitHub labels are objects with a name, GitLab's are plain strings.
         return labels.EnumerateArray()
-            .Select(label => label.ValueKind == JsonValueKind.String ? label.GetString()
-                : label.ValueKind == JsonValueKind.Object && label.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String ? name.GetString() : null)
+            .Select(label => label.ValueKind == JsonValueKind.String ? label.GetString() : AgentCli.ReadString(label, "name"))
             .FirstOrDefault(name => name?.ToLowerInvariant() is "bug" or "feature" or "enhancement" or "task" or "story" or "documentation") ?? "";
     }
 
