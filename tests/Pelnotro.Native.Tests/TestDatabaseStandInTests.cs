@@ -37,7 +37,6 @@ public sealed class TestDatabaseStandInTests
     public async Task ARunGivesTheDockerStageAgentTheDatabaseEnvironmentAndNoteAndRemovesItAfter()
     {
         var root = Directory.CreateTempSubdirectory("pelnotro-db-run-").FullName;
-        if (Environment.GetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR") is null) Environment.SetEnvironmentVariable("PELNOTRO_NATIVE_DATA_DIR", Path.Combine(root, "cli"));
         var project = Directory.CreateDirectory(Path.Combine(root, "project")).FullName;
         foreach (var args in new[] { new[] { "init", "-q" }, ["-c", "user.name=t", "-c", "user.email=t@t", "commit", "-q", "--allow-empty", "-m", "start"] })
             Assert.Equal(0, (await runner.RunAsync(new Command("git", args), project, TimeSpan.FromSeconds(20))).ExitCode);
