@@ -306,8 +306,8 @@ internal sealed partial class MainWindow : Window
         var railContent = Stack(8,
             stageList, stageActions,
             Button("Starter workflows…", ShowTemplatesAsync));
-        // The rail and the stage editor both sit in split, and ApplyLayout places them according
-        // to width.
+        // The rail and the stage editor both sit in split, and InstallAdaptiveWideLayout places
+        // them according to width.
         rail = railContent;
         var tokenBudgetSetting = Stack(4, Text("Token budget (millions, 0 = no limit)", 11, Muted), tokenBudgetBox);
         railContent.Children.Add(tokenBudgetSetting);
@@ -329,11 +329,8 @@ internal sealed partial class MainWindow : Window
         };
         split.Children.Add(rail);
         split.Children.Add(stageEditor);
-        // Clearing wide before ApplyLayout(0) makes the first call lay out the narrow arrangement.
-        // After that, SizeChanged lays it out again at the real width.
-        wide = null;
-        ApplyLayout(0);
-        split.SizeChanged += (_, _) => ApplyLayout(split.Bounds.Width);
+        // SizeChanged lays them out at the real width.
+        InstallAdaptiveWideLayout(split, stageEditor);
 
         var editor = Stack(14, nameArea, split, new Expander
         {

@@ -4,26 +4,9 @@ namespace Pelnotro.Native.Desktop;
 
 internal sealed partial class MainWindow
 {
-    // The workflow page's stage rail and stage editor, and whether they last stood side by side.
+    // The workflow page's stage rail and the grid it shares with the stage editor.
     Control rail;
     Grid split;
-    bool? wide;
-
-    /// <summary>
-    /// Puts the stage editor beside the rail when the split is at least 420 wide, and under it
-    /// otherwise, by the rule InstallAdaptiveWideLayout uses. The layout is rebuilt only when the
-    /// mode flips.
-    /// </summary>
-    void ApplyLayout(double width)
-    {
-        var next = width >= 420d;
-        if (wide == next) return;
-        wide = next;
-        split.ColumnDefinitions = new(next ? "*,*" : "*");
-        Grid.SetColumn(rail, 0);
-        Grid.SetColumn(stageEditor, next ? 1 : 0);
-        Grid.SetRow(stageEditor, next ? 0 : 1);
-    }
 
     /// <summary>
     /// Shows two columns when the grid is at least 420 wide and stacks into one column otherwise.
