@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Buffers.Text;
 using System.Reflection;
 using System.Text;
@@ -20,12 +19,11 @@ namespace Pelnotro.Native.Desktop.Tests;
 
 /// <summary>
 /// The program's window over a fresh data directory, driven on the headless UI thread. The agent
-/// stand-ins (stubs/bin) come first on PATH, before a terminal program that runs its command in
-/// place, without a window, and presses Enter once.
+/// stand-ins (stubs/bin, by StandIn.OnPath) come first on PATH, before a terminal program that runs
+/// its command in place, without a window, and presses Enter once.
 /// </summary>
 sealed class Desktop : IDisposable
 {
-    public static readonly string Root = FindRoot();
     public readonly string Data = Directory.CreateTempSubdirectory("pelnotro-desktop-").FullName;
     public readonly RunStore Store;
 
@@ -34,35 +32,20 @@ sealed class Desktop : IDisposable
         var terminal = Directory.CreateTempSubdirectory("pelnotro-terminal-bin-").FullName;
         File.WriteAllText(Path.Combine(terminal, "x-terminal-emulator"), "#!/bin/sh\nshift\nprintf '\\n' | \"$@\"\n");
         File.SetUnixFileMode(Path.Combine(terminal, "x-terminal-emulator"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, Path.Combine(Root, "stubs", "bin"), terminal, Environment.GetEnvironmentVariable("PATH")));
+        Environment.SetEnvironmentVariable("PATH", terminal + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        StandIn.OnPath();
     }
 
-    public Desktop(string server = "http://127.0.0.1:9")
+    public Desktop()
     {
         Store = new RunStore(Data);
         // Nothing listens on port 9, so the cloud calls the window makes fail at once.
-        Store.SavePreference("pelnotroServer", server);
-    }
-
-    static string FindRoot()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "bin"))) root = Path.GetDirectoryName(root) ?? throw new DirectoryNotFoundException("stubs/bin");
-        return root;
+        Store.SavePreference("pelnotroServer", "http://127.0.0.1:9");
     }
 
     /// <summary>Runs a test body on the UI thread of the headless application.</summary>
     public static Task Run(Func<Task> body) =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(Desktop).Assembly).Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
-
-    /// <summary>Starts a Python stand-in from stubs/ (by default on a free loopback port) and reads the address it prints.</summary>
-    public static (Process Server, string Url) StandIn(string script, params string[] arguments)
-    {
-        var server = Process.Start(new ProcessStartInfo("python3", [Path.Combine(Root, "stubs", script), .. arguments.Length > 0 ? arguments : ["0"]]) { RedirectStandardOutput = true })!;
-        string line;
-        while (!(line = server.StandardOutput.ReadLine()!).Contains("http://")) { }
-        return (server, line.Split(' ').Last());
-    }
 
     public MainWindow Open()
     {

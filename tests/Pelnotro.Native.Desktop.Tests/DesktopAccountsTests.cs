@@ -53,32 +53,25 @@ public class DesktopAccountsTests
     [Fact]
     public Task Signing_in_on_the_gate_at_a_checked_address_shows_the_code_then_the_refusal_and_the_gate_stays() => Desktop.Run(async () =>
     {
-        var (server, url) = Desktop.StandIn("cloud-server/server.py");
+        using var server = new StandIn("cloud-server/server.py", "0");
+        var url = server.Url;
         using var desktop = new Desktop();
-        try
-        {
-            var window = desktop.Open();
-            // The saved address answers nothing; the typed one is the stand-in, and the check names it.
-            await Desktop.WaitFor(window, "✗ http://127.0.0.1:9 is not a real PELNOTRO server.");
-            Desktop.All<TextBox>(window).Single(box => box.Text == "http://127.0.0.1:9").Text = url;
-            Desktop.Click(window, "Check connection");
-            await Desktop.WaitFor(window, "● Real PELNOTRO server at " + url + " — ready to sign in");
-            Desktop.All<TextBox>(window).Single(box => box.PlaceholderText == "you@example.com").Text = "someone@example.com";
-            // The form's submit button comes after the "Sign in" tab.
-            Desktop.All<Button>(window).Last(button => button.Content as string == "Sign in").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var window = desktop.Open();
+        // The saved address answers nothing; the typed one is the stand-in, and the check names it.
+        await Desktop.WaitFor(window, "✗ http://127.0.0.1:9 is not a real PELNOTRO server.");
+        Desktop.All<TextBox>(window).Single(box => box.Text == "http://127.0.0.1:9").Text = url;
+        Desktop.Click(window, "Check connection");
+        await Desktop.WaitFor(window, "● Real PELNOTRO server at " + url + " — ready to sign in");
+        Desktop.All<TextBox>(window).Single(box => box.PlaceholderText == "you@example.com").Text = "someone@example.com";
+        // The form's submit button comes after the "Sign in" tab.
+        Desktop.All<Button>(window).Last(button => button.Content as string == "Sign in").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-            // The stand-in pairs the device and takes the e-mail request, then issues no licence.
-            await Desktop.WaitFor(window, "This PELNOTRO server issues no licence");
-            Assert.Matches("^[A-Z]{4}-[A-Z]{4}$", Desktop.All<TextBlock>(window).Single(text => text.FontSize == 34).Text);
-            Assert.Equal(url, desktop.Store.ReadPreference("pelnotroServer"));
-            Assert.Contains("Welcome to PELNOTRO Agents Hub", Desktop.All<TextBlock>(window).Select(text => text.Text));
-            window.Close();
-        }
-        finally
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        // The stand-in pairs the device and takes the e-mail request, then issues no licence.
+        await Desktop.WaitFor(window, "This PELNOTRO server issues no licence");
+        Assert.Matches("^[A-Z]{4}-[A-Z]{4}$", Desktop.All<TextBlock>(window).Single(text => text.FontSize == 34).Text);
+        Assert.Equal(url, desktop.Store.ReadPreference("pelnotroServer"));
+        Assert.Contains("Welcome to PELNOTRO Agents Hub", Desktop.All<TextBlock>(window).Select(text => text.Text));
+        window.Close();
     });
 
     [Fact]

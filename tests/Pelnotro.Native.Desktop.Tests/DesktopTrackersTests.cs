@@ -12,50 +12,44 @@ public class DesktopTrackersTests
     public Task A_tracker_connected_in_the_form_is_tested_then_gives_the_chat_its_task() => Desktop.Run(async () =>
     {
         using var desktop = new Desktop();
-        var (server, url) = Desktop.StandIn("tracker-server/server.py");
-        try
-        {
-            var window = desktop.Open();
-            desktop.Licensed(window);
-            var page = Desktop.Page(window, "workflowContent");
-            Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "GitHub")).SelectedIndex = 2;
-            Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "API token")).SelectedIndex = 1;
-            Desktop.All<TextBox>(page).First(box => box.PlaceholderText == "https://github.com").Text = url;
-            Desktop.All<TextBox>(page).First(box => box.PasswordChar == '•').Text = "standin-token-0001";
+        using var server = new StandIn("tracker-server/server.py", "0");
+        var url = server.Url;
+        var window = desktop.Open();
+        desktop.Licensed(window);
+        var page = Desktop.Page(window, "workflowContent");
+        Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "GitHub")).SelectedIndex = 2;
+        Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "API token")).SelectedIndex = 1;
+        Desktop.All<TextBox>(page).First(box => box.PlaceholderText == "https://github.com").Text = url;
+        Desktop.All<TextBox>(page).First(box => box.PasswordChar == '•').Text = "standin-token-0001";
 
-            Desktop.Click(page, "Connect tracker");
-            await Desktop.WaitFor(page, "Connected GitHub as dev.");
-            Desktop.Click(page, "Test");
-            await Desktop.WaitFor(page, "Working · signed in as dev");
+        Desktop.Click(page, "Connect tracker");
+        await Desktop.WaitFor(page, "Connected GitHub as dev.");
+        Desktop.Click(page, "Test");
+        await Desktop.WaitFor(page, "Working · signed in as dev");
 
-            // With no search text the picker lists the open items assigned to this account.
-            Desktop.Click(Desktop.Page(window, "chatContent"), "From tracker");
-            for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-            var dialog = window.OwnedWindows.Single();
-            var results = Desktop.All<ListBox>(dialog).Single();
-            for (var tries = 0; tries < 100 && results.ItemCount == 0; tries++) await Task.Delay(50);
-            results.SelectedIndex = 0;
-            await Desktop.WaitFor(dialog, "Tracker text is shown to agents");
-            Desktop.Click(dialog, "Use as task");
-            var task = (TextBox)Desktop.Page(window, "task");
-            for (var tries = 0; tries < 100 && string.IsNullOrEmpty(task.Text); tries++) await Task.Delay(50);
+        // With no search text the picker lists the open items assigned to this account.
+        Desktop.Click(Desktop.Page(window, "chatContent"), "From tracker");
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        var dialog = window.OwnedWindows.Single();
+        var results = Desktop.All<ListBox>(dialog).Single();
+        for (var tries = 0; tries < 100 && results.ItemCount == 0; tries++) await Task.Delay(50);
+        results.SelectedIndex = 0;
+        await Desktop.WaitFor(dialog, "Tracker text is shown to agents");
+        Desktop.Click(dialog, "Use as task");
+        var task = (TextBox)Desktop.Page(window, "task");
+        for (var tries = 0; tries < 100 && string.IsNullOrEmpty(task.Text); tries++) await Task.Delay(50);
 
-            Assert.EndsWith("Tracker item: acme/app#1 (" + url + "/acme/app/issues/1)", task.Text);
-            Assert.Equal("acme/app#1", desktop.Store.ReadSessions().Single().Tracker?.Key);
-            window.Close();
-        }
-        finally
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        Assert.EndsWith("Tracker item: acme/app#1 (" + url + "/acme/app/issues/1)", task.Text);
+        Assert.Equal("acme/app#1", desktop.Store.ReadSessions().Single().Tracker?.Key);
+        window.Close();
     });
 
     [Fact]
     public Task Jira_Trello_and_GitLab_connect_with_a_token_and_each_tests_as_the_signed_in_account() => Desktop.Run(async () =>
     {
         using var desktop = new Desktop();
-        var (server, url) = Desktop.StandIn("tracker-server/server.py");
+        using var server = new StandIn("tracker-server/server.py", "0");
+        var url = server.Url;
         var trelloApi = Environment.GetEnvironmentVariable("PELNOTRO_TRELLO_API_URL");
         Environment.SetEnvironmentVariable("PELNOTRO_TRELLO_API_URL", url);
         try
@@ -91,8 +85,6 @@ public class DesktopTrackersTests
         finally
         {
             Environment.SetEnvironmentVariable("PELNOTRO_TRELLO_API_URL", trelloApi);
-            server.Kill();
-            server.WaitForExit();
         }
     });
 
@@ -100,55 +92,48 @@ public class DesktopTrackersTests
     public Task Post_update_comments_on_and_moves_the_item_found_by_search() => Desktop.Run(async () =>
     {
         using var desktop = new Desktop();
-        var (server, url) = Desktop.StandIn("tracker-server/server.py");
-        try
-        {
-            var window = desktop.Open();
-            desktop.Licensed(window);
-            // Jira Data Center: a personal access token and no e-mail.
-            var page = Desktop.Page(window, "workflowContent");
-            Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "API token")).SelectedIndex = 1;
-            Desktop.All<TextBox>(page).First(box => box.PlaceholderText == "https://acme.atlassian.net").Text = url;
-            Desktop.All<TextBox>(page).First(box => box.PasswordChar == '•').Text = "standin-token-0001";
-            Desktop.Click(page, "Connect tracker");
-            await Desktop.WaitFor(page, "Connected Jira as dev@example.test.");
+        using var server = new StandIn("tracker-server/server.py", "0");
+        var url = server.Url;
+        var window = desktop.Open();
+        desktop.Licensed(window);
+        // Jira Data Center: a personal access token and no e-mail.
+        var page = Desktop.Page(window, "workflowContent");
+        Desktop.All<ComboBox>(page).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "API token")).SelectedIndex = 1;
+        Desktop.All<TextBox>(page).First(box => box.PlaceholderText == "https://acme.atlassian.net").Text = url;
+        Desktop.All<TextBox>(page).First(box => box.PasswordChar == '•').Text = "standin-token-0001";
+        Desktop.Click(page, "Connect tracker");
+        await Desktop.WaitFor(page, "Connected Jira as dev@example.test.");
 
-            // DEMO-2 is assigned to no one, so only a search finds it.
-            var chat = Desktop.Page(window, "chatContent");
-            Desktop.Click(chat, "From tracker");
-            for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-            var picker = window.OwnedWindows.Single();
-            Desktop.All<TextBox>(picker).First(box => box.PlaceholderText?.StartsWith("Search text") == true).Text = "csv";
-            Desktop.Click(picker, "Search");
-            var results = Desktop.All<ListBox>(picker).Single();
-            for (var tries = 0; tries < 100 && results.Items.OfType<object>().All(item => item.ToString()?.StartsWith("DEMO-2") != true); tries++) await Task.Delay(50);
-            results.SelectedIndex = 0;
-            await Desktop.WaitFor(picker, "Tracker text is shown to agents");
-            Desktop.Click(picker, "Use as task");
-            await Desktop.WaitFor(chat, "Linked: DEMO-2 · Export report as CSV");
+        // DEMO-2 is assigned to no one, so only a search finds it.
+        var chat = Desktop.Page(window, "chatContent");
+        Desktop.Click(chat, "From tracker");
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        var picker = window.OwnedWindows.Single();
+        Desktop.All<TextBox>(picker).First(box => box.PlaceholderText?.StartsWith("Search text") == true).Text = "csv";
+        Desktop.Click(picker, "Search");
+        var results = Desktop.All<ListBox>(picker).Single();
+        for (var tries = 0; tries < 100 && results.Items.OfType<object>().All(item => item.ToString()?.StartsWith("DEMO-2") != true); tries++) await Task.Delay(50);
+        results.SelectedIndex = 0;
+        await Desktop.WaitFor(picker, "Tracker text is shown to agents");
+        Desktop.Click(picker, "Use as task");
+        await Desktop.WaitFor(chat, "Linked: DEMO-2 · Export report as CSV");
 
-            Desktop.Click(chat, "Post update…");
-            for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-            var dialog = window.OwnedWindows.Single();
-            Assert.Equal("Update DEMO-2", dialog.Title);
-            var moves = Desktop.All<ComboBox>(dialog).Single();
-            for (var tries = 0; tries < 100 && moves.ItemCount < 2; tries++) await Task.Delay(50);
-            moves.SelectedItem = moves.Items.OfType<object>().Single(move => move.ToString() == "Done");
-            Desktop.All<TextBox>(dialog).Single(box => box.AcceptsReturn).Text = "Exported as CSV.";
-            Desktop.Click(dialog, "Post to DEMO-2");
-            await Desktop.WaitFor(window, "Updated DEMO-2.");
+        Desktop.Click(chat, "Post update…");
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        var dialog = window.OwnedWindows.Single();
+        Assert.Equal("Update DEMO-2", dialog.Title);
+        var moves = Desktop.All<ComboBox>(dialog).Single();
+        for (var tries = 0; tries < 100 && moves.ItemCount < 2; tries++) await Task.Delay(50);
+        moves.SelectedItem = moves.Items.OfType<object>().Single(move => move.ToString() == "Done");
+        Desktop.All<TextBox>(dialog).Single(box => box.AcceptsReturn).Text = "Exported as CSV.";
+        Desktop.Click(dialog, "Post to DEMO-2");
+        await Desktop.WaitFor(window, "Updated DEMO-2.");
 
-            using var http = new HttpClient();
-            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "standin-token-0001");
-            var issue = JsonDocument.Parse(await http.GetStringAsync(url + "/rest/api/2/issue/DEMO-2")).RootElement.GetProperty("fields");
-            Assert.Equal("Done", issue.GetProperty("status").GetProperty("name").GetString());
-            Assert.Equal(["Exported as CSV."], issue.GetProperty("comment").GetProperty("comments").EnumerateArray().Select(comment => comment.GetProperty("body").GetString()));
-            window.Close();
-        }
-        finally
-        {
-            server.Kill();
-            server.WaitForExit();
-        }
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "standin-token-0001");
+        var issue = JsonDocument.Parse(await http.GetStringAsync(url + "/rest/api/2/issue/DEMO-2")).RootElement.GetProperty("fields");
+        Assert.Equal("Done", issue.GetProperty("status").GetProperty("name").GetString());
+        Assert.Equal(["Exported as CSV."], issue.GetProperty("comment").GetProperty("comments").EnumerateArray().Select(comment => comment.GetProperty("body").GetString()));
+        window.Close();
     });
 }

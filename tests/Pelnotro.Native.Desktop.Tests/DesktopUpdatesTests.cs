@@ -11,7 +11,8 @@ public class DesktopUpdatesTests
     {
         using var desktop = new Desktop();
         var feed = Path.Combine(desktop.Data, "feed");
-        var (server, url) = Desktop.StandIn("update-feed/make_feed.py", feed, "--serve", "0");
+        using var server = new StandIn("update-feed/make_feed.py", feed, "--serve", "0");
+        var url = server.Url;
         string? saved = null;
         try
         {
@@ -35,8 +36,6 @@ public class DesktopUpdatesTests
         {
             // Without a Downloads folder the installer lands in the data directory, which goes with the test.
             if (saved != null && !saved.StartsWith(desktop.Data)) File.Delete(saved);
-            server.Kill();
-            server.WaitForExit();
         }
     });
 }
