@@ -14,9 +14,10 @@ namespace Pelnotro.Native.Desktop.Tests;
 public sealed class DesktopShellTests : IDisposable
 {
     static HeadlessUnitTestSession Session => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DesktopShellTests).Assembly);
-    readonly string root = Directory.CreateTempSubdirectory("pelnotro-desktop-").FullName;
+    // Its data directory, with the stand-ins on PATH before the windows run any agent CLI.
+    readonly Desktop desktop = new();
 
-    public void Dispose() => Directory.Delete(root, recursive: true);
+    public void Dispose() => desktop.Dispose();
 
     static T Field<T>(MainWindow window, string name) =>
         (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
@@ -25,7 +26,7 @@ public sealed class DesktopShellTests : IDisposable
 
     (RunStore Store, ChatSession First, ChatSession Second) TwoChats()
     {
-        var store = new RunStore(root);
+        var store = desktop.Store;
         var first = store.CreateSession(WorkflowSettings.Default with { Project = "/work/app" }) with { Title = "Login page" };
         var second = store.CreateSession(WorkflowSettings.Default with { Project = "/work/site" }) with { Title = "Landing page" };
         store.SaveSession(first);
