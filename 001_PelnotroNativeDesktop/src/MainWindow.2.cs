@@ -139,10 +139,10 @@ internal sealed partial class MainWindow : Window
         // The menu repeats the worktree and prepare actions that projectGroup also shows as
         // buttons.
         projectMenu.ItemsSource = new Control[] { worktreeNew, prepareBtn, new Separator(), deleteChat, removeProject };
-        var more = new Button { Content = "⋯" };
+        var more = chatActions.more = new Button { Content = "⋯" };
         ToolTip.SetTip(more, "Chat and project actions");
-        // The menu has no fixed owner, so it is anchored to the button before each open.
-        more.Click += (_, _) => { projectMenu.PlacementTarget = more; projectMenu.Open(); };
+        // The menu has no fixed owner, so it opens at the button.
+        more.Click += chatActions.OpenProjectMenu;
         Grid.SetColumn(more, 2);
         projectRow.Children.Add(more);
         var projectGroup = Row(

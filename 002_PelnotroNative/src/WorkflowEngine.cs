@@ -121,9 +121,9 @@ public sealed partial class WorkflowEngine
                     : string.Join("\n", previous.Completed.Append(previous.Current).OfType<StageResult>()
                         .Select(result => result.Name + ": " + AgentCli.Excerpt(result.Report, 500))))));
         // Tracker connections are only loaded when some stage uses an agent that can work with
-        // them. For any other agent the list stays empty, so a stage that names a connection then
-        // fails the check below.
-        var trackers = settings.Stages.Any(stage => stage.Agent is Agent.Claude or Agent.OpenCode or Agent.Kilo or Agent.Antigravity)
+        // them (Codex, Claude, OpenCode, Kilo or Antigravity). For any other agent the list stays
+        // empty, so a stage that names a connection then fails the check below.
+        var trackers = settings.Stages.Any(stage => stage.Agent is Agent.Codex or Agent.Claude or Agent.OpenCode or Agent.Kilo or Agent.Antigravity)
             ? store.ReadTrackers() : Array.Empty<TrackerConnection>();
         foreach (var stage in settings.Stages.Where(stage => stage.TrackerConnection is not null))
         {
@@ -147,10 +147,10 @@ public sealed partial class WorkflowEngine
     /// </summary>
     TrackerGrant OpenTracker(WorkflowRun run, Stage stage, Action<string> log)
     {
-        // Only Claude and Antigravity stages get a tracker grant. Every other agent, or a stage
-        // with no connection, gets null.
+        // Only Codex, Claude and Antigravity stages get a tracker grant. Every other agent, or a
+        // stage with no connection, gets null.
         if (stage.TrackerConnection is not { } id
-            || stage.Agent is not (Agent.Claude or Agent.Antigravity)) return null;
+            || stage.Agent is not (Agent.Codex or Agent.Claude or Agent.Antigravity)) return null;
         var connection = Trackers.Find(id);
         // The key is empty unless the stage may write and the run's ticket is bound to this same
         // connection id. A read-only stage or a different connection gets the bridge without the

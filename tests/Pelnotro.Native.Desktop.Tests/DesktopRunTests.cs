@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Xunit;
 
 namespace Pelnotro.Native.Desktop.Tests;
@@ -80,6 +82,28 @@ public class DesktopRunTests
         await Desktop.WaitFor(Desktop.Page(window, "statusPill"), "Needs Attention");
         await Desktop.WaitFor(Desktop.Page(window, "runView"), "Paused before Review.");
         Assert.Equal("- Add a login page\n", File.ReadAllText(Path.Combine(project, "NOTES.md")));
+        window.Close();
+    });
+
+    [Fact]
+    public Task The_chat_menu_opens_at_its_button_and_deletes_the_chat_after_asking() => Desktop.Run(async () =>
+    {
+        using var desktop = new Desktop();
+        var (window, chat, _) = ChatOnProject(desktop);
+        var deleted = desktop.Store.ReadSelectedSession();
+
+        ContextMenu? menu = null;
+        using var opened = MenuBase.OpenedEvent.AddClassHandler<ContextMenu>((opening, _) => menu = opening);
+        // The page is laid out first, as it is before a user can click.
+        Dispatcher.UIThread.RunJobs();
+        Desktop.Click(chat, "⋯");
+        Assert.NotNull(menu);
+        menu!.Items.OfType<MenuItem>().Single(item => item.Header as string == "Delete this chat…").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        Desktop.Click(window.OwnedWindows.Single(), "Delete chat");
+
+        for (var tries = 0; tries < 100 && desktop.Store.ReadSessions().Any(session => session.Id == deleted); tries++) await Task.Delay(50);
+        Assert.DoesNotContain(desktop.Store.ReadSessions(), session => session.Id == deleted);
         window.Close();
     });
 }

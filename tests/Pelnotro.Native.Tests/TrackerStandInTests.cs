@@ -122,4 +122,38 @@ public sealed class TrackerStandInTests : IDisposable
         late.Headers.Authorization = new AuthenticationHeaderValue("Bearer", grant.Token);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(late)).StatusCode);
     }
+
+    [Fact]
+    public async Task A_codex_workflow_with_a_tracker_stage_runs_and_its_command_carries_the_tracker_server_and_token()
+    {
+        StandIn.OnPath();
+        var project = Directory.CreateDirectory(Path.Combine(directory, "project")).FullName;
+        var runner = new Recording(new ProcessRunner());
+        foreach (var args in new[] { new[] { "init", "-q" }, ["-c", "user.name=t", "-c", "user.email=t@t", "commit", "-q", "--allow-empty", "-m", "start"] })
+            Assert.Equal(0, (await runner.RunAsync(new Command("git", args), project, TimeSpan.FromSeconds(20))).ExitCode);
+        using var store = new RunStore(Path.Combine(directory, "engine"));
+        var engine = new WorkflowEngine(store, runner) { Secrets = new SecretStore(Path.Combine(directory, "engine"), fileOnly: true) };
+        var connection = await engine.Trackers.AddTokenAsync(TrackerKind.GitHub, "Work", server.Url, "", Token, "", default);
+        var stages = WorkflowSettings.Default.Stages;
+
+        var run = await engine.ExecuteAsync(engine.Create(new WorkflowSettings(project, [stages[0] with { TrackerConnection = connection.Id }, stages[1]]), "Add a login page"),
+            "", _ => { }, _ => { }, default);
+
+        Assert.Equal(RunStatus.Completed, run.Status);
+        var planning = runner.Commands.First(command => command.Executable == AgentCli.Executable(Agent.Codex));
+        Assert.Contains(planning.Arguments, argument => argument.StartsWith("mcp_servers.pelnotro_tracker.url="));
+        Assert.False(string.IsNullOrEmpty(planning.Environment?["PELNOTRO_TRACKER_TOKEN"]));
+    }
+
+    // Hands every command to the real runner and keeps it.
+    sealed class Recording(ICommandRunner inner) : ICommandRunner
+    {
+        public readonly List<Command> Commands = [];
+
+        public Task<CommandResult> RunAsync(Command command, string project, TimeSpan timeout, string? input = null, Action<string>? line = null, CancellationToken cancellation = default)
+        {
+            Commands.Add(command);
+            return inner.RunAsync(command, project, timeout, input, line, cancellation);
+        }
+    }
 }
