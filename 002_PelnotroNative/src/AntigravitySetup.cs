@@ -60,6 +60,13 @@ public sealed class AntigravitySetup
     /// </summary>
     public async Task<string> EnsureAsync(Action<string>? log, CancellationToken token)
     {
+        // A release server that can't be reached reaches the card as a message, as a failed npm setup does.
+        try { return await InstallAsync(log, token); }
+        catch (HttpRequestException error) { throw new InvalidOperationException($"Antigravity setup did not finish. Check internet access, then try again. {error.Message}", error); }
+    }
+
+    private async Task<string> InstallAsync(Action<string>? log, CancellationToken token)
+    {
         var platform = Platform.Split('_', 2);
         var (os, architecture) = (platform[0], platform[1]);
         var http = client ?? SharedClient;

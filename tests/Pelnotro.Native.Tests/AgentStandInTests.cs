@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using Pelnotro.Native;
 using Xunit;
 
@@ -133,5 +134,14 @@ public sealed class AgentStandInTests : IDisposable
     {
         Assert.Equal("Codex is ready. Continue with official sign-in.", await new AgentSetup(store, runner).EnsureAsync(Agent.Codex, null, default));
         Assert.False(Directory.Exists(Path.Combine(store.ToolsDirectory, "agents")));
+    }
+
+    [Fact]
+    public async Task AntigravitySetupWithoutAReachableReleaseServerFailsWithAMessage()
+    {
+        using var offline = new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new SocketException((int)SocketError.ConnectionRefused) });
+
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => new AntigravitySetup(store, runner, offline).EnsureAsync(null, default));
+        Assert.StartsWith("Antigravity setup did not finish.", failure.Message);
     }
 }
