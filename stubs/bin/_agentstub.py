@@ -11,7 +11,7 @@ AccountProfiles.SignInCommand). Put this folder first on PATH.
   line from the terminal (the account name, or empty for the user name) and records it in the agent's
   home: CODEX_HOME, CLAUDE_CONFIG_DIR, GEMINI_CLI_HOME/.gemini, XDG_DATA_HOME/<agent>, else under the
   user's home. Status commands (`login status`, `auth status --json`, `auth list`, `profile --json`)
-  report it.
+  report it. `codex mcp login <server>` signs that MCP server in, recorded in the same home.
 - A stage reads its prompt where AgentCli.For puts it and works in the project folder (the working
   directory): it lists the files and reads NOTES.md; when its sandbox may write it appends the task's
   first line to NOTES.md; a review checks NOTES.md holds that line. It answers "Reply with the single
@@ -130,6 +130,16 @@ def sign_in(agent):
     write_json(os.path.join(home(agent), "auth.json"),
                {"account": name, "method": "api" if agent == "opencode" else "oauth", "signedInAt": datetime.now(timezone.utc).isoformat()})
     print(f"Successfully logged in as {name}.")
+    return 0
+
+
+def mcp_login(server):
+    path = os.path.join(home("codex"), "mcp-auth.json")
+    state = read_json(path)
+    state = state if isinstance(state, dict) else {}
+    state[server] = {"signedInAt": datetime.now(timezone.utc).isoformat()}
+    write_json(path, state)
+    print(f"Successfully logged in to MCP server '{server}' (stand-in: no account service is used).")
     return 0
 
 
@@ -428,6 +438,7 @@ def run(agent, options, flags, words):
     if agent == "codex":
         if words == ["login"]: return sign_in(agent)
         if words == ["login", "status"]: return status(agent)
+        if words[:2] == ["mcp", "login"] and len(words) == 3: return mcp_login(words[2])
         if words[:1] == ["app-server"]: return app_server()
         if words[:2] == ["exec", "resume"] and words[-1:] == ["-"] and len(words) == 4:
             return stage(agent, sys.stdin.read(), config(options, "sandbox_mode") == "workspace-write", options.get("--model", ""), words[2])
