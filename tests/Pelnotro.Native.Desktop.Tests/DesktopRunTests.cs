@@ -10,7 +10,7 @@ namespace Pelnotro.Native.Desktop.Tests;
 public class DesktopRunTests
 {
     /// <summary>The licensed window on the Chat page, its chat's project a git folder with one commit.</summary>
-    static (MainWindow Window, Control Chat, string Project) ChatOnProject(Desktop desktop)
+    internal static (MainWindow Window, Control Chat, string Project) ChatOnProject(Desktop desktop)
     {
         var folder = Directory.CreateDirectory(Path.Combine(desktop.Data, "project")).FullName;
         File.WriteAllText(Path.Combine(folder, "README.md"), "Demo\n");
