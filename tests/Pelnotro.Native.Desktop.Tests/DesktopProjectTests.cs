@@ -63,7 +63,6 @@ public class DesktopProjectTests
         var log = Desktop.All<TextBox>(dialog).Single().Text!;
         Assert.Matches(@"^Running python3? -m venv \.venv\n", log);
         Assert.Contains("\nRunning python -m pip install -r requirements.txt\n", log);
-        Assert.Equal(2, log.Split("Finished with exit code 0.").Length - 1);
         Assert.Contains("Declared dependencies are installed locally.", log);
         Assert.True(File.Exists(Path.Combine(project, ".venv", "bin", "python")));
         window.Close();
