@@ -57,8 +57,9 @@ sealed class Desktop : IDisposable
     /// <summary>
     /// Passes the gate the way a test may: the window's engine gets a cloud whose verifier holds a key
     /// pair made here, and an account with a licence signed by it. Nothing in the program can do this.
+    /// The account's cloud is cloudUrl; the licence entitles automatic loops and any features named.
     /// </summary>
-    public void Licensed(MainWindow window)
+    public void Licensed(MainWindow window, string cloudUrl = "https://cloud.example", params string[] features)
     {
         var engine = (WorkflowEngine)typeof(MainWindow).GetField("engine", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
         var generator = new Ed25519KeyPairGenerator();
@@ -68,12 +69,12 @@ sealed class Desktop : IDisposable
         typeof(WorkflowEngine).GetField("cloud", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(engine, cloud);
         var device = Guid.NewGuid();
         engine.Secrets.Set(PelnotroCloud.SecretKey, "device-secret");
-        RunStore.WriteJson(Path.Combine(Store.DataDirectory, "pelnotro-account.json"), new PelnotroAccount("https://cloud.example", device, "dev@example.test", "Dev", "pro", DateTimeOffset.Now));
+        RunStore.WriteJson(Path.Combine(Store.DataDirectory, "pelnotro-account.json"), new PelnotroAccount(cloudUrl, device, "dev@example.test", "Dev", "pro", DateTimeOffset.Now));
         static string Part(byte[] bytes) => Base64Url.EncodeToString(bytes);
         var body = Part(JsonSerializer.SerializeToUtf8Bytes(new { alg = "EdDSA", typ = "JWT" })) + "." + Part(JsonSerializer.SerializeToUtf8Bytes(new
         {
             deviceId = device, plan = "pro", exp = DateTimeOffset.Now.AddDays(14).ToUnixTimeSeconds(),
-            entitlements = new { maxDevices = 3, features = new Dictionary<string, bool> { ["automaticLoops"] = true } }
+            entitlements = new { maxDevices = 3, features = features.Append("automaticLoops").Distinct().ToDictionary(name => name, _ => true) }
         }));
         var signer = new Ed25519Signer();
         signer.Init(true, pair.Private);
