@@ -61,7 +61,7 @@ sealed class Desktop : IDisposable
     /// </summary>
     public void Licensed(MainWindow window, string cloudUrl = "https://cloud.example", params string[] features)
     {
-        var engine = (WorkflowEngine)typeof(MainWindow).GetField("engine", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var engine = Field<WorkflowEngine>(window, "engine");
         var generator = new Ed25519KeyPairGenerator();
         generator.Init(new Ed25519KeyGenerationParameters(new SecureRandom()));
         var pair = generator.GenerateKeyPair();
@@ -84,9 +84,19 @@ sealed class Desktop : IDisposable
         if (!cloud.Access().Allowed) throw new InvalidOperationException("The test licence did not pass the gate.");
     }
 
+    /// <summary>The window's private field of that name.</summary>
+    public static T Field<T>(MainWindow window, string field) =>
+        (T)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+
     /// <summary>A page the shell builds, read from the window's field of that name.</summary>
-    public static Control Page(MainWindow window, string field) =>
-        (Control)typeof(MainWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+    public static Control Page(MainWindow window, string field) => Field<Control>(window, field);
+
+    /// <summary>Waits up to 5 s for the window to own a dialog, and returns it.</summary>
+    public static async Task<Window> Dialog(MainWindow window)
+    {
+        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
+        return window.OwnedWindows.Single();
+    }
 
     /// <summary>Every control under root, the items of lists and tabs included, built or not yet shown.</summary>
     public static IEnumerable<T> All<T>(ILogical root) => Walk(root).Distinct().OfType<T>();

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
@@ -94,8 +93,7 @@ public class DesktopAccountsTests
 
         // Removing the account asks first, then deletes the profile with its sign-in folder.
         Desktop.Click(card, "Remove account");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        Desktop.Click(window.OwnedWindows.Single(), "Remove account");
+        Desktop.Click(await Desktop.Dialog(window), "Remove account");
         await Desktop.WaitFor(card, "Removed “Work”.");
         Assert.Empty(desktop.Store.ReadProfiles());
         Assert.False(Directory.Exists(home));
@@ -126,7 +124,7 @@ public class DesktopAccountsTests
         var window = desktop.Open();
         var page = Desktop.Page(window, "connectionContent");
         var link = Desktop.All<TextBox>(page).Single(box => box.PlaceholderText == "Paste a Figma file or frame link");
-        var stages = (List<Stage>)typeof(MainWindow).GetField("stages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var stages = Desktop.Field<List<Stage>>(window, "stages");
         var before = stages.ToArray();
 
         link.Text = "https://example.com/design/AbC123/Home";

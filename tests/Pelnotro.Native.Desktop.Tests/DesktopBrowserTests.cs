@@ -28,8 +28,7 @@ public class DesktopBrowserTests
         var parameters = JsonDocument.Parse("""{"serverName":"pelnotro_browser","mode":"form","message":"Allow the pelnotro_browser MCP server to run tool \"browser_navigate\"?","requestedSchema":{"type":"object","properties":{}}}""").RootElement;
         var reply = (Task<object>)typeof(MainWindow).GetMethod("RequestAgentInputAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(window, [new AgentRequest("mcpServer/elicitation/request", parameters, chat, project), CancellationToken.None])!;
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        Desktop.Click(window.OwnedWindows.Single(), "Allow in this chat");
+        Desktop.Click(await Desktop.Dialog(window), "Allow in this chat");
         Assert.Equal("accept", JsonSerializer.SerializeToElement(await reply).GetProperty("action").GetString());
 
         var title = desktop.Store.ReadSessions().Single(session => session.Id == chat).Title;

@@ -47,8 +47,7 @@ public class DesktopProjectTests
 
         // The project holds only README.md: nothing to install.
         Desktop.Click(chat, "Prepare dependencies");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        var dialog = window.OwnedWindows.Single();
+        var dialog = await Desktop.Dialog(window);
         await Desktop.WaitFor(dialog, "Dependency setup finished");
         Assert.StartsWith("No requirements.txt or package.json found.", ((TextBlock)Desktop.Page(window, "notice")).Text);
         Assert.Contains("No requirements.txt or package.json found.", Desktop.All<TextBox>(dialog).Single().Text);
@@ -57,8 +56,7 @@ public class DesktopProjectTests
         // An empty requirements file gets a project .venv and a pip install that needs no network.
         File.WriteAllText(Path.Combine(project, "requirements.txt"), "");
         Desktop.Click(chat, "Prepare dependencies");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        dialog = window.OwnedWindows.Single();
+        dialog = await Desktop.Dialog(window);
         await Desktop.WaitFor(dialog, "Dependency setup finished");
         var log = Desktop.All<TextBox>(dialog).Single().Text!;
         Assert.Matches(@"^Running python3? -m venv \.venv\n", log);

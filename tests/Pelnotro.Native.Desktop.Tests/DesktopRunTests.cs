@@ -76,8 +76,7 @@ public class DesktopRunTests
 
         // The run button now continues the pending stage, after the retry dialog.
         Desktop.Click(chat, "Continue pending stage ↗");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        Desktop.Click(window.OwnedWindows.Single(), "Retry stage");
+        Desktop.Click(await Desktop.Dialog(window), "Retry stage");
         // The implementation is done and the run stops, as the default Review asks, for the user's look.
         await Desktop.WaitFor(Desktop.Page(window, "statusPill"), "Needs Attention");
         await Desktop.WaitFor(Desktop.Page(window, "runView"), "Paused before Review.");
@@ -99,8 +98,7 @@ public class DesktopRunTests
         Desktop.Click(chat, "⋯");
         Assert.NotNull(menu);
         menu!.Items.OfType<MenuItem>().Single(item => item.Header as string == "Delete this chat…").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        Desktop.Click(window.OwnedWindows.Single(), "Delete chat");
+        Desktop.Click(await Desktop.Dialog(window), "Delete chat");
 
         for (var tries = 0; tries < 100 && desktop.Store.ReadSessions().Any(session => session.Id == deleted); tries++) await Task.Delay(50);
         Assert.DoesNotContain(desktop.Store.ReadSessions(), session => session.Id == deleted);

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -19,9 +18,6 @@ public sealed class DesktopShellTests : IDisposable
 
     public void Dispose() => desktop.Dispose();
 
-    static T Field<T>(MainWindow window, string name) =>
-        (T)typeof(MainWindow).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
-
     static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     (RunStore Store, ChatSession First, ChatSession Second) TwoChats()
@@ -40,18 +36,18 @@ public sealed class DesktopShellTests : IDisposable
     {
         var (store, first, second) = TwoChats();
         var window = new MainWindow(store);
-        var tree = Field<TreeView>(window, "sessionTree");
+        var tree = Desktop.Field<TreeView>(window, "sessionTree");
         var projects = tree.ItemsSource!.Cast<TreeViewItem>().ToArray();
         Assert.Equal(["/work/app", "/work/site"], projects.Select(item => item.Tag).Order());
         var chat = projects.SelectMany(item => item.ItemsSource!.Cast<TreeViewItem>()).Single(item => item.Tag is Guid id && id == second.Id);
 
         tree.SelectedItem = chat;
         Assert.Equal(second.Id, store.ReadSelectedSession());
-        Assert.Equal("Landing page", Field<TextBox>(window, "chatTitle").Text);
+        Assert.Equal("Landing page", Desktop.Field<TextBox>(window, "chatTitle").Text);
 
         // A picked project row is where "New chat" puts the next chat.
         tree.SelectedItem = projects.Single(item => (string)item.Tag! == "/work/app");
-        Click(Field<Control>(window, "sidebarPanel").GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "+  New chat"));
+        Click(Desktop.Field<Control>(window, "sidebarPanel").GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == "+  New chat"));
         var created = store.ReadSessions().Single(session => session.Id != first.Id && session.Id != second.Id);
         Assert.Equal(("/work/app", created.Id), (created.Settings.Project, store.ReadSelectedSession()));
     }, CancellationToken.None);
@@ -61,9 +57,9 @@ public sealed class DesktopShellTests : IDisposable
     {
         var (store, _, _) = TwoChats();
         var window = new MainWindow(store);
-        var list = Field<ListBox>(window, "stageList");
-        var stages = Field<List<Stage>>(window, "stages");
-        var editor = Field<ContentControl>(window, "stageEditor");
+        var list = Desktop.Field<ListBox>(window, "stageList");
+        var stages = Desktop.Field<List<Stage>>(window, "stages");
+        var editor = Desktop.Field<ContentControl>(window, "stageEditor");
 
         list.SelectedIndex = 2;
         var name = editor.GetLogicalDescendants().OfType<TextBox>().First(box => box.Text == "Review");
@@ -74,7 +70,7 @@ public sealed class DesktopShellTests : IDisposable
         Assert.Equal(StageRole.Review, stages[2].Role);
 
         // The stage tools act on the selected stage, and the editor follows the selection.
-        var tools = Field<Control>(window, "stageActions").GetLogicalDescendants().OfType<Button>().ToArray();
+        var tools = Desktop.Field<Control>(window, "stageActions").GetLogicalDescendants().OfType<Button>().ToArray();
         Click(tools.Single(button => AutomationProperties.GetName(button) == "Move stage up"));
         Assert.Equal(["Planning", "Security review", "Implementation"], stages.Select(stage => stage.Name));
         Assert.Contains(editor.GetLogicalDescendants().OfType<TextBox>(), box => box.Text == "Security review");

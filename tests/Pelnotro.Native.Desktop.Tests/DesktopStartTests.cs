@@ -47,7 +47,7 @@ public class DesktopStartTests
         var window = desktop.Open();
         desktop.Licensed(window);
         var pages = new Dictionary<string, string?> { ["Chat"] = "chatContent", ["Agents World"] = "worldScroll", ["Workflows"] = "workflowContent", ["Connections"] = "connectionContent", ["Code changes"] = null };
-        var navigation = (Dictionary<string, Button>)typeof(MainWindow).GetField("navigation", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var navigation = Desktop.Field<Dictionary<string, Button>>(window, "navigation");
         var host = (ContentControl)Desktop.Page(window, "pageHost");
         // A failure the click handler catches is shown in the status line.
         var status = (TextBlock)Desktop.Page(window, "status");

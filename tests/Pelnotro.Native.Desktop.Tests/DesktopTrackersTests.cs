@@ -29,8 +29,7 @@ public class DesktopTrackersTests
 
         // With no search text the picker lists the open items assigned to this account.
         Desktop.Click(Desktop.Page(window, "chatContent"), "From tracker");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        var dialog = window.OwnedWindows.Single();
+        var dialog = await Desktop.Dialog(window);
         var results = Desktop.All<ListBox>(dialog).Single();
         for (var tries = 0; tries < 100 && results.ItemCount == 0; tries++) await Task.Delay(50);
         results.SelectedIndex = 0;
@@ -107,8 +106,7 @@ public class DesktopTrackersTests
         // DEMO-2 is assigned to no one, so only a search finds it.
         var chat = Desktop.Page(window, "chatContent");
         Desktop.Click(chat, "From tracker");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        var picker = window.OwnedWindows.Single();
+        var picker = await Desktop.Dialog(window);
         Desktop.All<TextBox>(picker).First(box => box.PlaceholderText?.StartsWith("Search text") == true).Text = "csv";
         Desktop.Click(picker, "Search");
         var results = Desktop.All<ListBox>(picker).Single();
@@ -119,8 +117,7 @@ public class DesktopTrackersTests
         await Desktop.WaitFor(chat, "Linked: DEMO-2 · Export report as CSV");
 
         Desktop.Click(chat, "Post update…");
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        var dialog = window.OwnedWindows.Single();
+        var dialog = await Desktop.Dialog(window);
         Assert.Equal("Update DEMO-2", dialog.Title);
         var moves = Desktop.All<ComboBox>(dialog).Single();
         for (var tries = 0; tries < 100 && moves.ItemCount < 2; tries++) await Task.Delay(50);

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Xunit;
 
@@ -8,14 +7,7 @@ namespace Pelnotro.Native.Desktop.Tests;
 public class DesktopWorkflowSuggestionTests
 {
     /// <summary>The chat's stages, as the window holds them.</summary>
-    static List<Stage> Stages(MainWindow window) =>
-        (List<Stage>)typeof(MainWindow).GetField("stages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
-
-    static async Task<Window> Dialog(MainWindow window)
-    {
-        for (var tries = 0; tries < 100 && window.OwnedWindows.Count == 0; tries++) await Task.Delay(50);
-        return window.OwnedWindows.Single();
-    }
+    static List<Stage> Stages(MainWindow window) => Desktop.Field<List<Stage>>(window, "stages");
 
     [Fact]
     public Task A_starter_template_replaces_the_stages_and_the_saved_one_is_listed_until_deleted() => Desktop.Run(async () =>
@@ -27,14 +19,14 @@ public class DesktopWorkflowSuggestionTests
         var chat = Desktop.Page(window, "chatContent");
 
         Desktop.Click(chat, "Choose a starter workflow ↗");
-        var dialog = await Dialog(window);
+        var dialog = await Desktop.Dialog(window);
         Desktop.All<ComboBox>(dialog).First(box => box.Items.OfType<object>().Any(item => item.ToString() == "My templates")).SelectedItem = "Reviewer & security";
         Desktop.Click(dialog, "Use this workflow");
         Assert.Equal(WorkflowTemplates.BuiltIn.Single(item => item.Id == "reviewer-code-review").Apply(), Stages(window));
         Assert.Empty(window.OwnedWindows);
 
         Desktop.Click(chat, "Choose a starter workflow ↗");
-        dialog = await Dialog(window);
+        dialog = await Desktop.Dialog(window);
         Desktop.All<TextBox>(dialog).Single(box => box.PlaceholderText?.StartsWith("Name for your template") == true).Text = "Team review";
         Desktop.Click(dialog, "Save my current workflow as a template");
         await Desktop.WaitFor(dialog, "Saved. It now appears under “My templates”.");
@@ -67,7 +59,7 @@ public class DesktopWorkflowSuggestionTests
         await Desktop.WaitFor(chat, "What kind of work is this?");
         Desktop.Click(chat, "Fix a problem");
         await Desktop.WaitFor(chat, "PELNOTRO's flow: Bug fix");
-        var flow = (RecommendedFlow)typeof(MainWindow).GetField("pelnotroFlow", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+        var flow = Desktop.Field<RecommendedFlow>(window, "pelnotroFlow");
         Desktop.Click(chat, "Use PELNOTRO's flow");
         Assert.Equal(flow.Stages, Stages(window));
         Assert.Equal("developer-bugfix", flow.Template.Id);
@@ -76,7 +68,7 @@ public class DesktopWorkflowSuggestionTests
         Desktop.Click(chat, "✨ Suggest workflow");
         await Desktop.WaitFor(chat, "What kind of work is this?");
         Desktop.Click(chat, "Let PELNOTRO decide");
-        Desktop.Click(await Dialog(window), "Send");
+        Desktop.Click(await Desktop.Dialog(window), "Send");
         await Desktop.WaitFor(chat, "PELNOTRO suggestions are not in your plan.");
         Assert.Equal(flow.Stages, Stages(window));
         window.Close();
