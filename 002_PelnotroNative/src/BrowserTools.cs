@@ -5,7 +5,7 @@ namespace Pelnotro.Native;
 public sealed class BrowserTools(RunStore store,ICommandRunner commands)
 {
     private readonly RunStore s=store;private readonly ICommandRunner commands=commands;
-    public const string PackageVersion="0.0.85";
+    public const string PackageVersion="0.0.86";
     public string DirectoryPath=>Path.Combine(s.CacheDirectory,"browser-tools");
     private string Cli=>Path.Combine([DirectoryPath,"node_modules","@playwright","mcp","cli.js"]);
     private string Library=>Path.Combine(DirectoryPath,"node_modules","playwright");

@@ -5,7 +5,9 @@ namespace Pelnotro.Native;
 /// <summary>Recognised Figma locators shared by prompt preparation and the ACP MCP-server insert.</summary>
 public static class FigmaTools
 {
-    public const string Endpoint = "https://mcp.figma.com/mcp";
+    /// <summary>Figma's MCP server; <c>PELNOTRO_FIGMA_MCP_URL</c> overrides it for local development, as
+    /// PELNOTRO_CLOUD_URL does for the cloud.</summary>
+    public static string Endpoint => Environment.GetEnvironmentVariable("PELNOTRO_FIGMA_MCP_URL") is { Length: > 0 } url ? url : "https://mcp.figma.com/mcp";
 
     public static bool ValidUrl(string text)
     {

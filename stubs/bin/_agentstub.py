@@ -11,21 +11,35 @@ AccountProfiles.SignInCommand). Put this folder first on PATH.
   line from the terminal (the account name, or empty for the user name) and records it in the agent's
   home: CODEX_HOME, CLAUDE_CONFIG_DIR, GEMINI_CLI_HOME/.gemini, XDG_DATA_HOME/<agent>, else under the
   user's home. Status commands (`login status`, `auth status --json`, `auth list`, `profile --json`)
-  report it. `codex mcp login <server>` signs that MCP server in, recorded in the same home.
+  report it. `codex mcp login <server>` signs that MCP server in, recorded in the same home: for a server
+  with a `url`, with a token from its sign-in endpoint (POST <origin>/signin {"account"}) for the account
+  `login` recorded.
 - A stage reads its prompt where AgentCli.For puts it and works in the project folder (the working
   directory): it lists the files and reads NOTES.md; when its sandbox may write it appends the task's
   first line to NOTES.md; a review checks NOTES.md holds that line. It answers "Reply with the single
   word X" with X and no tools. It fails (failure event, exit 1) on an empty prompt, on a model it does
   not list, and on a task naming a path outside the project folder. Codex and Claude keep sessions in
   their home, so `exec resume <id>` / `--resume <id>` continue the recorded task.
+- `codex app-server` calls MCP tools on the servers its `-c mcp_servers.<name>.*` options configure: a
+  `command` as a stdio server started in the thread's folder, a `url` over HTTP. A stage turn with
+  `pelnotro_figma` and a `Figma reference: <link>` reads that file's frames and screenshot (and, where
+  `use_figma` is enabled, adds a frame for the task); with `pelnotro_browser` an implementation opens the
+  project's index.html (else NOTES.md) and takes a screenshot into the browser server's output folder.
 """
+import base64
 import getpass
+import hashlib
+import html
 import json
 import os
 import re
+import subprocess
 import sys
+import urllib.error
+import urllib.request
 import uuid
 from datetime import datetime, timezone
+from urllib.parse import parse_qs, urljoin, urlsplit
 
 VERSIONS = {"codex": "codex-cli 0.169.0", "claude": "2.1.323 (Claude Code)", "agy": "agy 0.1.0",
             "gemini": "0.68.0", "opencode": "1.19.5", "kilo": "7.8.27", "freebuff": "0.2.36"}
@@ -133,13 +147,24 @@ def sign_in(agent):
     return 0
 
 
-def mcp_login(server):
+def mcp_login(server, options):
     path = os.path.join(home("codex"), "mcp-auth.json")
     state = read_json(path)
     state = state if isinstance(state, dict) else {}
-    state[server] = {"signedInAt": datetime.now(timezone.utc).isoformat()}
+    entry, url, name = {"signedInAt": datetime.now(timezone.utc).isoformat()}, servers(options).get(server, {}).get("url"), account("codex")
+    if url:
+        if not name:
+            print("Not logged in. Run `codex login` first; the MCP server signs in that account.", file=sys.stderr); return 1
+        try:
+            with urllib.request.urlopen(urllib.request.Request(urljoin(url, "/signin"), json.dumps({"account": name}).encode(),
+                                                               {"Content-Type": "application/json"}), timeout=30) as response:
+                entry.update(url=url, account=name, token=json.load(response)["access_token"])
+        except (OSError, ValueError, KeyError) as error:
+            print(f"Could not sign in to MCP server '{server}' at {url}: {error}", file=sys.stderr); return 1
+    state[server] = entry
     write_json(path, state)
-    print(f"Successfully logged in to MCP server '{server}' (stand-in: no account service is used).")
+    print(f"Successfully logged in to MCP server '{server}' as {name}." if url else
+          f"Successfully logged in to MCP server '{server}' (stand-in: no account service is used).")
     return 0
 
 
@@ -178,9 +203,9 @@ def outside(task, cwd):
     return None
 
 
-def work(prompt, writable, cwd, task="", approve=None, step=None):
+def work(prompt, writable, cwd, task="", approve=None, step=None, use=None):
     """Does the stage's work. Returns (steps, report): steps are ("list"|"read"|"write", path, detail),
-    each also passed to step as it happens."""
+    each also passed to step as it happens; use calls the app-server's MCP tools."""
     if not prompt.strip(): raise Cannot("No prompt provided. Pass the prompt on standard input or as an argument.")
     word = re.search(r"Reply with the single word (\w+)", prompt)
     if word: return [], word.group(1)
@@ -201,10 +226,25 @@ def work(prompt, writable, cwd, task="", approve=None, step=None):
         with open(notes, encoding="utf-8", errors="replace") as handle: text = handle.read()
         done("read", NOTES, text)
     seen = f"Project files: {', '.join(files[:20]) or '(none)'} ({len(files)} in all)."
+    design = figma(prompt, use)
+    if design:
+        seen += f"\nFigma {design['target']['fileKey']}: " + (f"frames {', '.join(design['frames']) or '(none)'}." if "frames" in design else design["error"])
     recorded = f"- {first}" in text.splitlines()
+    if "PELNOTRO_REVIEW_VERDICT" in role and design:
+        return steps, (f"The Figma design holds the frames the brief asks for.\n{seen}\nPELNOTRO_REVIEW_VERDICT: PASS" if design.get("frames") else
+                       f"1. High: the linked Figma design holds no frames to review.\n{seen}\nPELNOTRO_REVIEW_VERDICT: FIX")
     if "PELNOTRO_REVIEW_VERDICT" in role:
         return steps, (f"{NOTES} records the task line \"{first}\".\n{seen}\nPELNOTRO_REVIEW_VERDICT: PASS" if recorded else
                        f"1. High: {NOTES} does not record the task line \"{first}\".\n{seen}\nPELNOTRO_REVIEW_VERDICT: FIX")
+    if "PELNOTRO_FIGMA_ARTIFACT" in role and design:
+        error = design.get("error", "")
+        if not error and use.allowed("pelnotro_figma", "use_figma"):
+            result, error = use("pelnotro_figma", "use_figma", {**design["target"], "name": first, "fill": "#" + hashlib.sha1(first.encode()).hexdigest()[:6]})
+            if (link := re.search(r"https://www\.figma\.com/\S+", text_of(result))) and not error:
+                return steps, f"Added the frame \"{first}\" beside the linked design.\n{seen}\nPELNOTRO_FIGMA_ARTIFACT: {link.group(0)}\nPELNOTRO_STAGE_STATUS: COMPLETE"
+        if error:
+            return steps, f"Figma could not open the linked design.\n{seen}\nPELNOTRO_BLOCKER: INPUT: Figma answered: {error} | Check the Figma link and this account's access\nPELNOTRO_STAGE_STATUS: BLOCKED"
+        return steps, f"Canvas edits are off for this stage, so the frame \"{first}\" was read about, not drawn.\n{seen}\nPELNOTRO_STAGE_STATUS: PARTIAL"
     if "PELNOTRO_FIGMA_ARTIFACT" in role:
         return steps, ("This stage needs the Figma connection, which the stand-in agent cannot reach.\n"
                        "PELNOTRO_BLOCKER: ENV: Figma is unavailable to the stand-in agent | Run this stage with the real CLI\nPELNOTRO_STAGE_STATUS: BLOCKED")
@@ -212,14 +252,17 @@ def work(prompt, writable, cwd, task="", approve=None, step=None):
         return steps, (f"Plan for: {first}\n{seen}\n1. Append the task line to {NOTES}.\n2. Check that {NOTES} holds it.\n\n"
                        f"Acceptance checklist:\n1. REQUIRED: {NOTES} contains the line \"- {first}\".")
     if recorded:
-        return steps, f"{NOTES} already records \"{first}\"; nothing to change.\n{seen}\nPELNOTRO_STAGE_STATUS: COMPLETE"
-    kind = "update" if os.path.exists(notes) else "add"
-    if approve is not None and not approve(notes, kind):
-        return steps, (f"The change to {NOTES} was declined, so nothing was written.\n"
-                       f"PELNOTRO_BLOCKER: INPUT: the change to {NOTES} was declined | Approve the change and retry\nPELNOTRO_STAGE_STATUS: BLOCKED")
-    with open(notes, "a", encoding="utf-8") as handle: handle.write(("" if not text or text.endswith("\n") else "\n") + f"- {first}\n")
-    done("write", NOTES, kind)
-    return steps, f"Recorded the task in {NOTES}: \"{first}\".\n{seen}\nPELNOTRO_LOG: {NOTES} lists the recorded task lines.\nPELNOTRO_STAGE_STATUS: COMPLETE"
+        report = f"{NOTES} already records \"{first}\"; nothing to change.\n{seen}"
+    else:
+        kind = "update" if os.path.exists(notes) else "add"
+        if approve is not None and not approve(notes, kind):
+            return steps, (f"The change to {NOTES} was declined, so nothing was written.\n"
+                           f"PELNOTRO_BLOCKER: INPUT: the change to {NOTES} was declined | Approve the change and retry\nPELNOTRO_STAGE_STATUS: BLOCKED")
+        with open(notes, "a", encoding="utf-8") as handle: handle.write(("" if not text or text.endswith("\n") else "\n") + f"- {first}\n")
+        done("write", NOTES, kind)
+        report = f"Recorded the task in {NOTES}: \"{first}\".\n{seen}\nPELNOTRO_LOG: {NOTES} lists the recorded task lines."
+    checked = browse(cwd, use) if use and use.allowed("pelnotro_browser", "browser_navigate") else ""
+    return steps, report + (f"\n{checked}" if checked else "") + f"\nPELNOTRO_STAGE_STATUS: {'BLOCKED' if 'PELNOTRO_BLOCKER' in checked else 'COMPLETE'}"
 
 
 def check_model(agent, model):
@@ -328,6 +371,143 @@ RENDER = {"codex": render_codex, "claude": render_claude, "agy": render_agy, "ge
           "opencode": render_opencode, "kilo": render_opencode}
 
 
+# ---------------------------------------------------------------- MCP servers of the codex app-server
+
+def servers(options):
+    """The MCP servers that `-c mcp_servers.<name>.<key>=<JSON value>` options configure."""
+    found = {}
+    for pair in options.get("-c", []):
+        key, _, value = pair.partition("=")
+        parts = key.split(".")
+        if len(parts) < 3 or parts[0] != "mcp_servers": continue
+        try: value = json.loads(value)
+        except ValueError: pass
+        server = found.setdefault(parts[1], {"env": {}})
+        if parts[2] == "env" and len(parts) > 3: server["env"][".".join(parts[3:])] = str(value)
+        else: server[parts[2]] = value
+    return found
+
+
+class McpServer:
+    """One configured server for one thread: a stdio process started in the thread's folder, or HTTP."""
+
+    def __init__(self, name, spec, cwd):
+        self.name, self.spec, self.cwd, self.process, self.session, self.ids = name, spec, cwd, None, None, 0
+
+    def send(self, method, params=None):
+        """Sends a request (params given) and returns its JSON-RPC answer, or a notification (None)."""
+        message = {"jsonrpc": "2.0", "method": method}
+        if params is not None:
+            self.ids += 1
+            message.update(id=self.ids, params=params)
+        return self.http(message) if self.spec.get("url") else self.stdio(message)
+
+    def http(self, message):
+        url, headers = self.spec["url"], {"Content-Type": "application/json", "Accept": "application/json, text/event-stream"}
+        login = (read_json(os.path.join(home("codex"), "mcp-auth.json")) or {}).get(self.name) or {}
+        token = os.environ.get(self.spec.get("bearer_token_env_var") or "") or login.get("token")
+        if token: headers["Authorization"] = "Bearer " + token
+        if self.session: headers["Mcp-Session-Id"] = self.session
+        try:
+            with urllib.request.urlopen(urllib.request.Request(url, json.dumps(message).encode(), headers), timeout=120) as response:
+                self.session = response.headers.get("Mcp-Session-Id") or self.session
+                raw = response.read()
+        except urllib.error.HTTPError as error:
+            if error.code == 401: raise Cannot(f"The MCP server '{self.name}' needs sign-in: run `codex mcp login {self.name}`.")
+            raise Cannot(f"The MCP server '{self.name}' answered HTTP {error.code}.")
+        except OSError as error:
+            raise Cannot(f"The MCP server '{self.name}' at {url} is unreachable: {error}")
+        return json.loads(raw) if "id" in message else None
+
+    def stdio(self, message):
+        if self.process is None:
+            command = [self.spec.get("command", ""), *self.spec.get("args", [])]
+            try:
+                self.process = subprocess.Popen(command, cwd=self.cwd, env={**os.environ, **self.spec["env"]}, text=True,
+                                                stdin=subprocess.PIPE, stdout=subprocess.PIPE, stderr=subprocess.DEVNULL)
+            except OSError as error:
+                raise Cannot(f"The MCP server '{self.name}' could not start: {error}")
+        try:
+            self.process.stdin.write(json.dumps(message) + "\n"); self.process.stdin.flush()
+            while "id" in message and (line := self.process.stdout.readline()):
+                answer = json.loads(line)
+                if "method" not in answer and answer.get("id") == message["id"]: return answer
+                if "method" in answer and "id" in answer:
+                    self.process.stdin.write(json.dumps({"jsonrpc": "2.0", "id": answer["id"], "error": {"code": -32601, "message": "Not supported."}}) + "\n")
+                    self.process.stdin.flush()
+        except (OSError, ValueError) as error:
+            raise Cannot(f"The MCP server '{self.name}' failed: {error}")
+        if "id" in message: raise Cannot(f"The MCP server '{self.name}' exited.")
+        return None
+
+    def call(self, tool, arguments):
+        """The tool's result under `result`, or the server's MCP error under `error`."""
+        if self.ids == 0:
+            answer = self.send("initialize", {"protocolVersion": "2025-06-18", "capabilities": {},
+                                              "clientInfo": {"name": "codex-stand-in", "version": VERSIONS["codex"].split()[-1]}})
+            if "error" in answer: raise Cannot(f"The MCP server '{self.name}' refused to start: {answer['error'].get('message')}")
+            self.send("notifications/initialized")
+        answer = self.send("tools/call", {"name": tool, "arguments": arguments})
+        return {"error": answer["error"]} if "error" in answer else {"result": answer.get("result")}
+
+    def close(self):
+        if self.process: self.process.kill(); self.process.wait()
+
+
+class ThreadTools:
+    """The MCP servers one app-server thread may call, started on first use."""
+
+    def __init__(self, options, cwd):
+        self.specs, self.cwd, self.open = servers(options), cwd, {}
+
+    def refusal(self, server, tool):
+        spec = self.specs.get(server)
+        if spec is None or spec.get("enabled", True) is not True: return f"The MCP server '{server}' is not configured or not enabled."
+        if "enabled_tools" in spec and tool not in spec["enabled_tools"]: return f"The tool {tool} is not enabled on the MCP server '{server}'."
+        return None
+
+    def call(self, server, tool, arguments):
+        if (refused := self.refusal(server, tool)): raise Cannot(refused)
+        if server not in self.open: self.open[server] = McpServer(server, self.specs[server], self.cwd)
+        return self.open[server].call(tool, arguments)
+
+    def close(self):
+        for server in self.open.values(): server.close()
+
+
+def text_of(result):
+    return "\n".join(part.get("text", "") for part in (result or {}).get("content", []) if part.get("type") == "text")
+
+
+def figma(prompt, use):
+    """With a `Figma reference: <link>` in the prompt: the frame names of that file or node from
+    get_metadata, after get_screenshot of it, or an error text; None without the link or the tools."""
+    match = re.search(r"Figma reference: (https://\S+?)\.?(?:\s|$)", prompt)
+    if not match or not use or not use.allowed("pelnotro_figma", "get_metadata"): return None
+    link = urlsplit(match.group(1))
+    target = {"fileKey": (link.path.split("/") + ["", ""])[2]}
+    if (node := parse_qs(link.query).get("node-id")): target["nodeId"] = node[0].replace("-", ":")
+    result, error = use("pelnotro_figma", "get_metadata", target)
+    if error: return {"target": target, "error": error}
+    if use.allowed("pelnotro_figma", "get_screenshot"): use("pelnotro_figma", "get_screenshot", target)
+    frames = list(dict.fromkeys(html.unescape(name) for name in re.findall(r'<frame id="[^"]*" name="([^"]*)"', text_of(result))))
+    return {"target": target, "frames": frames}
+
+
+def browse(cwd, use):
+    """Opens the project's index.html (else NOTES.md as text) in the browser tools as a data: URL and
+    takes a screenshot, which the browser server saves in its output folder; the report lines."""
+    page = next((name for name in ("index.html", NOTES) if os.path.isfile(os.path.join(cwd, name))), None)
+    if page is None: return ""
+    with open(os.path.join(cwd, page), "rb") as handle: data = base64.b64encode(handle.read()).decode()
+    url = f"data:{'text/html' if page == 'index.html' else 'text/plain;charset=utf-8'};base64,{data}"
+    for tool, arguments in (("browser_navigate", {"url": url}), ("browser_take_screenshot", {})):
+        result, error = use("pelnotro_browser", tool, arguments)
+        if error: return f"PELNOTRO_BLOCKER: ENV: the browser tool {tool} failed: {error} | Check the browser set-up, then retry"
+    shot = re.search(r"\[Screenshot[^\]]*\]\(([^)]+)\)", text_of(result))
+    return f"Browser: opened {page} in the isolated browser; screenshot {shot.group(1) if shot else 'taken'}."
+
+
 # ---------------------------------------------------------------- catalogs and the codex app-server
 
 def line_models(agent):
@@ -350,10 +530,10 @@ def claude_stream():
     return 0
 
 
-def app_server():
+def app_server(options):
     """JSON-RPC over stdio: initialize, model/list, thread/start, turn/start (with an approval request
-    before a write), turn/completed. Tool calls to MCP servers are refused: none runs here."""
-    threads, counter = {}, [0]
+    before a write), turn/completed, and mcpServer/tool/call on the servers the options configure."""
+    threads, tools, counter = {}, {}, [0]
 
     def read():
         line = sys.stdin.readline()
@@ -366,6 +546,14 @@ def app_server():
             if "method" not in message and message.get("id") == counter[0]: return message.get("result")
         return None
 
+    try:
+        serve(read, ask, threads, tools, options)
+    finally:
+        for thread in tools.values(): thread.close()
+    return 0
+
+
+def serve(read, ask, threads, tools, options):
     while (message := read()) is not None:
         method, params, rid = message.get("method", ""), message.get("params") or {}, message.get("id")
         if rid is None: continue
@@ -378,7 +566,7 @@ def app_server():
             emit({"id": rid, "result": {"data": visible[start:after], "nextCursor": str(after) if after < len(visible) else None}})
         elif method == "thread/start":
             tid = str(uuid.uuid4())
-            threads[tid] = params
+            threads[tid], tools[tid] = params, ThreadTools(options, params.get("cwd") or os.getcwd())
             emit({"id": rid, "result": {"thread": {"id": tid, "cwd": params.get("cwd")}, "model": params.get("model") or CODEX_MODELS[0]["model"]}})
         elif method == "turn/start" and params.get("threadId") in threads:
             tid, turn = params["threadId"], str(uuid.uuid4())
@@ -394,6 +582,18 @@ def app_server():
                 allowed = isinstance(answer, dict) and (answer.get("decision") in ("accept", "acceptForSession") or answer.get("action") == "accept")
                 emit({"method": "item/completed", "params": {"threadId": tid, "turnId": turn, "item": {**item, "status": "completed" if allowed else "declined"}}})
                 return allowed
+
+            def use(server, tool, arguments):
+                item = {"type": "mcpToolCall", "id": "mcp_" + uuid.uuid4().hex[:12], "server": server, "tool": tool, "arguments": arguments, "status": "inProgress"}
+                emit({"method": "item/started", "params": {"threadId": tid, "turnId": turn, "item": item}})
+                try: answer = tools[tid].call(server, tool, arguments)
+                except Cannot as refused: answer = {"error": {"message": str(refused)}}
+                result, error = answer.get("result"), answer.get("error")
+                problem = str(error.get("message", error)) if error else text_of(result) if (result or {}).get("isError") else ""
+                emit({"method": "item/completed", "params": {"threadId": tid, "turnId": turn, "item": {
+                    **item, "status": "failed" if problem else "completed", "result": result, "error": {"message": problem} if problem else None}}})
+                return result, problem
+            use.allowed = lambda server, tool: tools[tid].refusal(server, tool) is None
             error, report = None, ""
             try:
                 check_model("codex", thread.get("model") or "")
@@ -405,16 +605,18 @@ def app_server():
                         emit({"method": "item/completed", "params": {"threadId": tid, "turnId": turn, "item": {
                             "type": "commandExecution", "id": path, "command": "ls" if kind == "list" else f"cat {path}",
                             "status": "completed", "exitCode": 0, "aggregatedOutput": detail}}})
-                report = work(prompt, thread.get("sandbox") == "workspace-write", os.getcwd(), approve=approve, step=step)[1]
+                report = work(prompt, thread.get("sandbox") == "workspace-write", os.getcwd(), approve=approve, step=step, use=use)[1]
                 emit({"method": "item/completed", "params": {"threadId": tid, "turnId": turn, "item": {"type": "agentMessage", "id": "message", "text": report}}})
             except Cannot as failure:
                 error = {"message": str(failure)}
             emit({"method": "thread/tokenUsage/updated", "params": {"threadId": tid, "turnId": turn, "tokenUsage": {
                 "total": {"inputTokens": max(1, len(prompt) // 4), "cachedInputTokens": 0, "outputTokens": len(report) // 4}}}})
             emit({"method": "turn/completed", "params": {"threadId": tid, "turn": {"id": turn, "items": [], "status": "failed" if error else "completed", "error": error}}})
+        elif method == "mcpServer/tool/call" and params.get("threadId") in threads:
+            try: emit({"id": rid, "result": tools[params["threadId"]].call(params.get("server", ""), params.get("tool", ""), params.get("arguments") or {})})
+            except Cannot as refused: emit({"id": rid, "error": {"code": -32600, "message": str(refused)}})
         else:
-            emit({"id": rid, "error": {"code": -32601, "message": f"{method} is not available in the codex stand-in (no MCP servers run here)."}})
-    return 0
+            emit({"id": rid, "error": {"code": -32601, "message": f"{method} is not available in the codex stand-in."}})
 
 
 # ---------------------------------------------------------------- command lines
@@ -438,8 +640,8 @@ def run(agent, options, flags, words):
     if agent == "codex":
         if words == ["login"]: return sign_in(agent)
         if words == ["login", "status"]: return status(agent)
-        if words[:2] == ["mcp", "login"] and len(words) == 3: return mcp_login(words[2])
-        if words[:1] == ["app-server"]: return app_server()
+        if words[:2] == ["mcp", "login"] and len(words) == 3: return mcp_login(words[2], options)
+        if words[:1] == ["app-server"]: return app_server(options)
         if words[:2] == ["exec", "resume"] and words[-1:] == ["-"] and len(words) == 4:
             return stage(agent, sys.stdin.read(), config(options, "sandbox_mode") == "workspace-write", options.get("--model", ""), words[2])
         if words == ["exec", "-"]:
