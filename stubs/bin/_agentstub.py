@@ -485,7 +485,7 @@ def figma(prompt, use):
     match = re.search(r"Figma reference: (https://\S+?)\.?(?:\s|$)", prompt)
     if not match or not use or not use.allowed("pelnotro_figma", "get_metadata"): return None
     link = urlsplit(match.group(1))
-    target = {"fileKey": (link.path.split("/") + ["", ""])[2]}
+    target = {"fileKey": link.path.split("/")[2]}
     if (node := parse_qs(link.query).get("node-id")): target["nodeId"] = node[0].replace("-", ":")
     result, error = use("pelnotro_figma", "get_metadata", target)
     if error: return {"target": target, "error": error}
@@ -546,14 +546,6 @@ def app_server(options):
             if "method" not in message and message.get("id") == counter[0]: return message.get("result")
         return None
 
-    try:
-        serve(read, ask, threads, tools, options)
-    finally:
-        for thread in tools.values(): thread.close()
-    return 0
-
-
-def serve(read, ask, threads, tools, options):
     while (message := read()) is not None:
         method, params, rid = message.get("method", ""), message.get("params") or {}, message.get("id")
         if rid is None: continue
@@ -617,6 +609,8 @@ def serve(read, ask, threads, tools, options):
             except Cannot as refused: emit({"id": rid, "error": {"code": -32600, "message": str(refused)}})
         else:
             emit({"id": rid, "error": {"code": -32601, "message": f"{method} is not available in the codex stand-in."}})
+    for thread in tools.values(): thread.close()
+    return 0
 
 
 # ---------------------------------------------------------------- command lines
