@@ -19,7 +19,8 @@ public static async Task<int> RunAsync(string command,CancellationToken token)
   using var timeout=CancellationTokenSource.CreateLinkedTokenSource(token);timeout.CancelAfter(TimeSpan.FromMinutes(5));
   // Polls every 500 ms; a partly written or unparsable receipt is skipped and read again until a
   // whole number appears.
-  try{while(true){timeout.Token.ThrowIfCancellationRequested();if(File.Exists(receipt)&&int.TryParse((await File.ReadAllTextAsync(receipt,timeout.Token)).Trim(),out var status))return status;await Task.Delay(500,timeout.Token);}}
+  // A receipt the script still holds open for writing is read again on the next poll.
+  try{while(true){timeout.Token.ThrowIfCancellationRequested();try{if(File.Exists(receipt)&&int.TryParse((await File.ReadAllTextAsync(receipt,timeout.Token)).Trim(),out var status))return status;}catch(IOException){}await Task.Delay(500,timeout.Token);}}
 catch(OperationCanceledException)when(!token.IsCancellationRequested){throw new InvalidOperationException("Sign-in is still pending. Finish in the official terminal/browser, then choose Recheck account.");}
  }finally{try{folder.Delete(true);}catch(IOException){}catch(UnauthorizedAccessException){}}}
 }

@@ -238,7 +238,7 @@ internal sealed partial class MainWindow : Window
         resend.Click += (_, _) => { signIn.restart = true; pelnotroSignIn?.Cancel(); };
         void SubmitOnEnter(object? sender, Avalonia.Input.KeyEventArgs e)
         {
-            if (e.Key == Avalonia.Input.Key.Enter) { submit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); }
+            if (e.Key == Avalonia.Input.Key.Enter && submit.IsEnabled) { submit.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent)); }
         }
         email.KeyDown += SubmitOnEnter;
         name.KeyDown += SubmitOnEnter;

@@ -536,15 +536,10 @@ sealed partial class MainWindow : Window
             if (flow is not null)
                 DropSuggestion();
             stages.Clear();
-            if (flow is not null)
-            {
-                stages.AddRange(flow.Stages);
-                tokenBudgetBox.Value = flow.TokenBudget / 1_000_000m;
-            }
-            else
-                // A template still missing its Figma link keeps its stages as they are until the
-                // picker below adds the link.
-                stages.AddRange(missingFigma ? template.Stages : WorkflowTemplates.Apply(template, figma ?? ""));
+            // The starter's own stages, also on a card with PELNOTRO's flow, which has its own
+            // button. A template still missing its Figma link keeps its stages as they are until
+            // the picker below adds the link.
+            stages.AddRange(missingFigma ? template.Stages : WorkflowTemplates.Apply(template, figma ?? ""));
             if (missingFigma)
             {
                 this.notice.Text = $"Pick “{template.Name}” and paste your Figma link.";
@@ -556,9 +551,7 @@ sealed partial class MainWindow : Window
             this.sessionDirty = true;
             RefreshStages();
             FlushSession();
-            this.notice.Text = flow is null
-                ? "Workflow ready. Edit the stages first: select one and use ✨ Suggest, or change its agent, model, effort and prompt. Then run it."
-                : $"PELNOTRO's flow “{flow.Template.Name}” is ready. Edit any stage in Stage configuration, then run it.";
+            this.notice.Text = "Workflow ready. Edit the stages first: select one and use ✨ Suggest, or change its agent, model, effort and prompt. Then run it.";
         });
         var scope = new RecommendationScope { owner = this, chat = chat, template = template, figma = figma, text = text, tried = tried, flow = flow! };
         var otherFlow = Button("Keep mine", scope.DismissAsync);

@@ -177,7 +177,8 @@ internal sealed partial class MainWindow : Window
                 updateStatus.Text = "You are up to date (" + CurrentVersion + ").";
             }
         }
-        catch (OperationCanceledException)
+        // Only the window's closing is silent; an HTTP timeout is reported below.
+        catch (OperationCanceledException) when (windowLifetime.IsCancellationRequested)
         {
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or HttpRequestException or System.Text.Json.JsonException or KeyNotFoundException or TaskCanceledException)
@@ -216,7 +217,8 @@ internal sealed partial class MainWindow : Window
                 updateFolderButton.IsVisible = true;
             }
         }
-        catch (OperationCanceledException)
+        // Only the window's closing is silent; an HTTP timeout is reported below.
+        catch (OperationCanceledException) when (windowLifetime.IsCancellationRequested)
         {
         }
         catch (Exception exception) when (exception is InvalidDataException or ArgumentException or HttpRequestException or IOException or TaskCanceledException)

@@ -42,7 +42,9 @@ internal sealed partial class MainWindow : Window
             // registration open, which stays false until Connect succeeds, so the register button
             // starts disabled.
             submit.IsEnabled = !register | registrationOpen;
-            if (register && !registrationOpen) { status.Text = "New accounts are paused at the moment. You can still sign in, or use an invite link on the website."; }
+            const string paused = "New accounts are paused at the moment. You can still sign in, or use an invite link on the website.";
+            if (register && !registrationOpen) { status.Text = paused; }
+            else if (status.Text == paused) { status.Text = ""; }
         }
         var tabs = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 10, RowSpacing = 10 };
         signInTab = PelnotroTab("Sign in"); signInTab.Classes.Add("selected");
@@ -108,8 +110,8 @@ internal sealed partial class MainWindow : Window
         {
             // Linked to the window lifetime so closing the window also ends a pending sign-in; the
             // source is kept in pelnotroSignIn so the Cancel and "Use another address" buttons can stop
-            // this attempt.
-            var attempt = CancellationTokenSource.CreateLinkedTokenSource(windowLifetime.Token);
+            // this attempt until it ends.
+            using var attempt = CancellationTokenSource.CreateLinkedTokenSource(windowLifetime.Token);
             pelnotroSignIn = attempt;
             signInEmail = email.Text?.Trim() ?? "";
             submit.IsEnabled = false;
@@ -139,6 +141,7 @@ internal sealed partial class MainWindow : Window
             }
             finally
             {
+                pelnotroSignIn = null;
                 submit.IsEnabled = true;
                 form.IsVisible = true; waiting.IsVisible = false;
                 PresentMode(registerMode);
@@ -156,7 +159,7 @@ internal sealed partial class MainWindow : Window
             new TextBlock { Text = "Open the message and press its button. While this window waits for you, you can press Enter here — or use \u201cHave it opened elsewhere?\u201d", FontSize = 12, Foreground = Muted, TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 480 }, waitButton, againButton);
         waiting.IsVisible = false;
         async void KeyPressed(object? sender, KeyEventArgs e)
-        { if (e.Key == Key.Enter) { await GuardAsync(Submit); } }
+        { if (e.Key == Key.Enter && submit.IsEnabled) { await GuardAsync(Submit); } }
         email.KeyDown += KeyPressed;
         var mainStack = Stack(12,
             FieldText("Welcome to squeakbusyq"), new Border { Height = 1, Background = border, Opacity = 0.35, Margin = new Thickness(0, 4) },

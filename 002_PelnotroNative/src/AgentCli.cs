@@ -9,9 +9,9 @@ public static class AgentCli
         readonly Agent agent;
         readonly Action<string>? progress;
         readonly Action<AgentActivity>? activity;
-        string streamed;
+        string streamed, pieces;
         public Report(Agent agent, Action<string>? progress, Action<AgentActivity>? activity = null)
-        { this.agent = agent; this.progress = progress; this.activity = activity; Text = ""; Failure = ""; SessionId = ""; Denied = ""; streamed = ""; }
+        { this.agent = agent; this.progress = progress; this.activity = activity; Text = ""; Failure = ""; SessionId = ""; Denied = ""; streamed = ""; pieces = ""; }
         public string Text { get; private set; }
         public string Failure { get; private set; }
         /// <summary>Conversation id the CLI reports, so it can be resumed.</summary>
@@ -76,9 +76,9 @@ public static class AgentCli
                 if (agent == Agent.Gemini)
                 {
                     // Gemini assistant messages arrive in pieces and are joined without a
-                    // separator. A non-empty response in the result event then replaces the joined
-                    // text.
-                    if (type == "message" && ReadString(root, "role") == "assistant") SetText(Text + ReadString(root, "content"));
+                    // separator, untrimmed, so spaces and line breaks between pieces stay. A
+                    // non-empty response in the result event then replaces the joined text.
+                    if (type == "message" && ReadString(root, "role") == "assistant") SetText(pieces += ReadString(root, "content"));
                     if (type == "result")
                     {
                         if (ReadString(root, "status") == "error") Failure = "Gemini reported an unsuccessful turn.";
@@ -221,10 +221,10 @@ public static class AgentCli
             args.AddRange(["-c", "web_search=\"disabled\"", "-c", "model_reasoning_summary=\"none\""]);
             foreach (var feature in CodexLeanFeatures) args.AddRange(["--disable", feature]);
         }
-        // The cache directory is added only on a fresh Codex session, because --add-dir is not
-        // part of the resume argument list.
-        if (stage.Agent == Agent.Codex && implementation && stage.AllowProjectSetup && packageCache is not null && resume.Length == 0)
-            args.AddRange(["--add-dir", packageCache]);
+        // The cache directory is added with --add-dir on a fresh Codex session; --add-dir is not
+        // part of the resume argument list, so a resumed session grants it as a writable root.
+        if (stage.Agent == Agent.Codex && implementation && stage.AllowProjectSetup && packageCache is not null)
+            args.AddRange(resume.Length == 0 ? ["--add-dir", packageCache] : ["-c", "sandbox_workspace_write.writable_roots=" + JsonSerializer.Serialize(new[] { packageCache })]);
         if (browser is not null && stage.Agent == Agent.Codex && implementation && stage.BrowserTesting)
         {
             Config(ref args, "plugins.\"browser@openai-bundled\".enabled", false);

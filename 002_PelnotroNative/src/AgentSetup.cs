@@ -107,17 +107,21 @@ public sealed class AgentSetup
             var prefix = PackageDirectory(store.ToolsDirectory, agent);
             Directory.CreateDirectory(prefix);
             // npm's own cache is the trust boundary: a match reuses already-verified content, a miss downloads and verifies
-            // it before extraction. No PELNOTRO script ever executes.
+            // it before extraction. No PELNOTRO script ever executes, and no install script of the downloaded tree runs
+            // except the pinned package's own, which npm rebuild runs afterwards because its command needs it.
             var environment = ProjectDependencies.CacheEnvironment(store.CacheDirectory);
             log?.Invoke($"Downloading {agent} tools. No terminal command or administrator access is needed for this step.");
             var result = await commands.RunAsync(new(
                     "npm",
-                    ["install", "--prefix", prefix, "--no-audit", "--no-fund", "--save-exact", package.Package + "@" + package.Version],
+                    ["install", "--prefix", prefix, "--ignore-scripts", "--no-audit", "--no-fund", "--save-exact", package.Package + "@" + package.Version],
                     environment),
                 prefix,
                 TimeSpan.FromMinutes(8),
                 line: line => log?.Invoke(AgentActivityParser.Safe(line)),
                 cancellation: token);
+            if (result.ExitCode == 0)
+                result = await commands.RunAsync(new("npm", ["rebuild", "--prefix", prefix, package.Package], environment), prefix,
+                    TimeSpan.FromMinutes(8), line: line => log?.Invoke(AgentActivityParser.Safe(line)), cancellation: token);
             if (result.ExitCode != 0) throw new InvalidOperationException($"{agent} setup did not finish. Check internet access and free disk space, then try again. {AgentCli.Excerpt(AgentActivityParser.Safe(result.Error), 1400)}");
             var bins = Path.Combine(prefix, "node_modules", ".bin");
             // On Windows the .exe shim is preferred over the .cmd shim; the first file that exists

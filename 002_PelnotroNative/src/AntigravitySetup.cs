@@ -88,14 +88,14 @@ public sealed class AntigravitySetup
             || !url.AbsolutePath.EndsWith(".tar.gz", StringComparison.Ordinal) || expectedChecksum.Length != 128
             || expectedChecksum.Any(c => !Uri.IsHexDigit(c))) throw new InvalidOperationException("Antigravity returned an invalid or untrusted download.");
 
-        var target = Path.Combine(store.ToolsDirectory, "agents", "antigravity", releaseVersion.ToString(4));
+        var target = Path.Combine(store.ToolsDirectory, "agents", "antigravity", releaseVersion.ToString());
         // The extracted agy file is used as a marker that this release was already installed, so
         // nothing is downloaded again.
         if (File.Exists(System.IO.Path.Combine(target, "package", "bin", OperatingSystem.IsWindows() ? "agy.exe" : "agy")))
             return "Antigravity is ready. Continue with official sign-in.";
         var local = Path.Combine(store.ToolsDirectory, "downloads");
         Directory.CreateDirectory(local);
-        var archivePath = Path.Combine(local, $"antigravity-{releaseVersion.ToString(4)}.tar.gz");
+        var archivePath = Path.Combine(local, $"antigravity-{releaseVersion.ToString()}.tar.gz");
 
         async Task<bool> VerifiedAsync()
         {
@@ -114,7 +114,7 @@ public sealed class AntigravitySetup
         // Files are extracted into a uniquely named hidden directory and only moved onto the
         // target once every entry has passed, so a failed extraction never leaves a partial
         // version directory.
-        var staging = Path.Combine(store.ToolsDirectory, "agents", "antigravity", $".{releaseVersion.ToString(4)}.{Guid.NewGuid():N}.installing");
+        var staging = Path.Combine(store.ToolsDirectory, "agents", "antigravity", $".{releaseVersion.ToString()}.{Guid.NewGuid():N}.installing");
         Directory.CreateDirectory(staging);
         try
         {
@@ -139,8 +139,8 @@ public sealed class AntigravitySetup
                 await entry.ExtractToFileAsync(to, true);
 #pragma warning disable CA1416 // executable permission is critical to macOS and Linux; .NET documents Windows as SupportsChmod false.
                 // The tar entry's mode is copied so that the agy and jetski binaries stay
-                // executable on macOS and Linux.
-                if (!to.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) File.SetUnixFileMode(to, entry.Mode);
+                // executable on macOS and Linux; Windows has no such mode.
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(to, entry.Mode);
 #pragma warning restore CA1416
             }
             // An existing target is deleted just before the move, because Directory.Move fails if

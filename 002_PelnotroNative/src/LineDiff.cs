@@ -24,11 +24,12 @@ public static class LineDiff
     }
 
     /// <summary>
-    /// Empty text is no lines, and a trailing newline does not add an empty last line.
+    /// Empty text is no lines, and a trailing newline does not add an empty last line; blank
+    /// lines before it stay.
     /// </summary>
     static string[] Split(string text) => text.Length == 0
         ? []
-        : text.Replace("\r\n", "\n").TrimEnd('\n').Split('\n');
+        : text.Replace("\r\n", "\n") is var lines && lines.EndsWith('\n') ? lines[..^1].Split('\n') : lines.Split('\n');
 
     /// <summary>
     /// Greedy shortest-edit search over diagonals (slash = x - y); v holds the furthest x reached

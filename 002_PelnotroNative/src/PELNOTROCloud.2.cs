@@ -143,7 +143,7 @@ public sealed class PelnotroCloud(RunStore store, SecretStore secrets, HttpClien
             var claims = SaveLicense(tokens.License, tokens.DeviceId);
             secrets.Set(SecretKey, tokens.Secret);
             var account = await DescribeAsync(client, tokens.Secret, tokens.DeviceId, email, claims, token);
-            RunStore.WriteJson(Path, account with { SignedInAt = DateTimeOffset.Now });
+            RunStore.WriteJson(Path, account = account with { SignedInAt = DateTimeOffset.Now });
             return account;
         }
         throw new PelnotroCloudException("expired_token", "The sign-in e-mail expired. Start again.", 0);

@@ -186,7 +186,7 @@ public sealed class ProcessRunner : IInteractiveAgentRunner, ICommandRunner, ICl
             {
                 done = true;
                 if (usage.ValueKind == JsonValueKind.Object && usage.TryGetProperty("inputTokens", out var input) && usage.TryGetProperty("outputTokens", out var outputTokens))
-                    line(JsonSerializer.Serialize(new { type = "turn.completed", usage = new { input_tokens = input.Clone(), cached_input_tokens = usage.TryGetProperty("cachedInputTokens", out var cached) ? cached.Clone() : default, output_tokens = outputTokens.Clone() } }));
+                    line(JsonSerializer.Serialize(new { type = "turn.completed", usage = new { input_tokens = input.Clone(), cached_input_tokens = usage.TryGetProperty("cachedInputTokens", out var cached) ? cached.Clone() : (JsonElement?)null, output_tokens = outputTokens.Clone() } }));
                 var turn = parameters.GetProperty("turn");
                 // Any status other than "completed" makes the run exit with code 1 and carry the
                 // error text.
@@ -281,10 +281,12 @@ public sealed class ProcessRunner : IInteractiveAgentRunner, ICommandRunner, ICl
         {
             if (input != null) await process.StandardInput.WriteAsync(input.AsMemory(), deadline.Token);
             // Closing stdin signals end of input; a child that exits early makes the write fail
-            // with IOException, which is ignored.
+            // with IOException, which is ignored. A write still blocked at the deadline is
+            // cancelled; the wait below then reports the timeout or the caller's cancellation.
             await process.StandardInput.DisposeAsync();
         }
         catch (IOException) { }
+        catch (OperationCanceledException) { }
         try
         {
             await Task.WhenAll(process.WaitForExitAsync(deadline.Token), stdout, stderr);

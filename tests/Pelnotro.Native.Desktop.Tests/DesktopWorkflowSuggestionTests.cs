@@ -60,6 +60,14 @@ public class DesktopWorkflowSuggestionTests
         Desktop.Click(chat, "Fix a problem");
         await Desktop.WaitFor(chat, "PELNOTRO's flow: Bug fix");
         var flow = Desktop.Field<RecommendedFlow>(window, "pelnotroFlow");
+        Desktop.Click(chat, "Use starter as is");
+        Assert.Equal(flow.Template.Apply(), Stages(window));
+        Assert.NotEqual(flow.Stages, Stages(window));
+
+        Desktop.Click(chat, "✨ Suggest workflow");
+        await Desktop.WaitFor(chat, "What kind of work is this?");
+        Desktop.Click(chat, "Fix a problem");
+        await Desktop.WaitFor(chat, "PELNOTRO's flow: Bug fix");
         Desktop.Click(chat, "Use PELNOTRO's flow");
         Assert.Equal(flow.Stages, Stages(window));
         Assert.Equal("developer-bugfix", flow.Template.Id);

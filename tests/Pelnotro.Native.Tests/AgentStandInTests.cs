@@ -1,4 +1,9 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text.Json;
 using Pelnotro.Native;
 using Xunit;
 
@@ -111,22 +116,75 @@ public sealed class AgentStandInTests : IDisposable
         }
     }
 
-    [Fact]
-    public async Task InteractiveCodexForwardsTheApprovalRequestAndCompletesTheTurn()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task InteractiveCodexForwardsTheApprovalRequestAndCompletesTheTurn(bool cachedTokens)
     {
         var requests = new List<string>();
         runner.RequestUserAsync = (request, _) => { requests.Add(request.Method); return Task.FromResult<object?>(ApprovalGrants.Accept()); };
         var stage = new Stage("Build", StageRole.Implementation, Agent.Codex);
         var run = new WorkflowRun(Guid.NewGuid(), DateTimeOffset.Now, project, "Add a greeting page", [stage]);
         var lines = new List<string>();
+        var command = AgentCli.For(stage, interactive: true);
+        // Token usage may come without a cached count; the stand-in's is cut from its output.
+        if (!cachedTokens) command = command with { Executable = "sh", Arguments = ["-c", "codex \"$@\" | sed -u 's/\"cachedInputTokens\": 0, //'", "codex", .. command.Arguments] };
 
-        var result = await runner.RunInteractiveAsync(AgentCli.For(stage, interactive: true), project, stage, AgentCli.Prompt(run, stage, ""), lines.Add, _ => { }, default);
+        var result = await runner.RunInteractiveAsync(command, project, stage, AgentCli.Prompt(run, stage, ""), lines.Add, _ => { }, default);
 
         Assert.Equal((0, ""), (result.ExitCode, result.Error));
         Assert.Equal(["item/fileChange/requestApproval"], requests);
         Assert.EndsWith("PELNOTRO_STAGE_STATUS: COMPLETE", result.Output);
         Assert.Contains(lines, line => line.Contains("\"turn.completed\""));
         Assert.Equal("- Add a greeting page\n", File.ReadAllText(Path.Combine(project, "NOTES.md")));
+    }
+
+    [Fact]
+    public void GeminiReportPiecesKeepTheSpacesAndLineBreaksBetweenThem()
+    {
+        var report = new AgentCli.Report(Agent.Gemini, null);
+        foreach (var piece in new[] { "Added the greeting ", "page.\n", "PELNOTRO_STAGE_STATUS: COMPLETE" })
+            report.Read(JsonSerializer.Serialize(new { type = "message", role = "assistant", content = piece }));
+        Assert.Equal("Added the greeting page.\nPELNOTRO_STAGE_STATUS: COMPLETE", report.Text);
+    }
+
+    [Fact]
+    public void ResumedCodexImplementationStillGetsThePackageCacheAsAWritableRoot()
+    {
+        var command = AgentCli.For(new Stage("Build", StageRole.Implementation, Agent.Codex), "", "/cache", resume: "session-1");
+        Assert.Contains("sandbox_workspace_write.writable_roots=[\"/cache\"]", command.Arguments);
+    }
+
+    [Fact]
+    public async Task ACommandThatReadsNoneOfItsLargeInputTimesOut()
+    {
+        var result = await runner.RunAsync(new Command("sleep", ["30"]), project, TimeSpan.FromSeconds(1), new string('x', 4_000_000), null, default);
+        Assert.Equal((124, true), (result.ExitCode, result.TimedOut));
+    }
+
+    [Fact]
+    public async Task NpmSetupRunsNoInstallScriptOfTheTreeButThePinnedPackagesOwn()
+    {
+        var prefix = AgentSetup.PackageDirectory(store.ToolsDirectory, Agent.Claude);
+        var npm = new Npm(Path.Combine(prefix, "node_modules", ".bin", "claude"));
+        Assert.Equal("Claude is ready. Continue with official sign-in.",
+            await new AgentSetup(store, npm, name => name is "node" or "npm" ? name : null).EnsureAsync(Agent.Claude, null, default));
+        Assert.Equal([$"install --prefix {prefix} --ignore-scripts --no-audit --no-fund --save-exact @anthropic-ai/claude-code@2.1.323",
+            $"rebuild --prefix {prefix} @anthropic-ai/claude-code", "--version"], npm.Calls);
+    }
+
+    // Records each command; installing writes the agent's command where npm links it.
+    sealed class Npm(string command) : ICommandRunner
+    {
+        public readonly List<string> Calls = [];
+
+        public Task<CommandResult> RunAsync(Command run, string project, TimeSpan timeout, string? input = null, Action<string>? line = null, CancellationToken cancellation = default)
+        {
+            Calls.Add(string.Join(' ', run.Arguments));
+            Directory.CreateDirectory(Path.GetDirectoryName(command)!);
+            File.WriteAllText(command, "");
+            return Task.FromResult(new CommandResult(0, "", ""));
+        }
     }
 
     [Fact]
@@ -143,5 +201,37 @@ public sealed class AgentStandInTests : IDisposable
 
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => new AntigravitySetup(store, runner, offline).EnsureAsync(null, default));
         Assert.StartsWith("Antigravity setup did not finish.", failure.Message);
+    }
+
+    [Fact]
+    public async Task AntigravitySetupInstallsAThreePartReleaseOnceFromItsVerifiedArchive()
+    {
+        var archive = new MemoryStream();
+        using (var gzip = new GZipStream(archive, CompressionLevel.Fastest, leaveOpen: true))
+        using (var tar = new TarWriter(gzip))
+            foreach (var name in new[] { "agy", "jetski" })
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "file/package/bin/" + name) { DataStream = new MemoryStream("#!/bin/sh\n"u8.ToArray()) });
+        var bytes = archive.ToArray();
+        var manifest = JsonSerializer.Serialize(new { manifest = new { buildVersion = "1.4.2", downloadArtifact = new {
+            downloadUri = "https://dl.google.com/release2/agent-cli/1.4.2/agy.tar.gz", checksum = Convert.ToHexString(SHA512.HashData(bytes)) } } });
+        var requests = new List<string>();
+        using var http = new HttpClient(new Release(request =>
+        {
+            requests.Add(request.RequestUri!.AbsolutePath);
+            return request.RequestUri.Host == "dl.google.com" ? new ByteArrayContent(bytes) : new StringContent(manifest);
+        }));
+        var setup = new AntigravitySetup(store, runner, http);
+
+        Assert.Equal("Antigravity is ready. Continue with official sign-in.", await setup.EnsureAsync(null, default));
+        Assert.Equal("Antigravity is ready. Continue with official sign-in.", await setup.EnsureAsync(null, default));
+        Assert.Equal(["/manifest", "/release2/agent-cli/1.4.2/agy.tar.gz", "/manifest"], requests);
+        Assert.Equal([Path.Combine(store.ToolsDirectory, "agents", "antigravity", "1.4.2", "package", "bin")], AntigravitySetup.Bins(store.ToolsDirectory));
+    }
+
+    // Answers every request with the content the test gives for it.
+    sealed class Release(Func<HttpRequestMessage, HttpContent> answer) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = answer(request) });
     }
 }
