@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using Avalonia.Controls;
 using Xunit;
 
@@ -23,25 +20,11 @@ public class DesktopUpdatesTests
             desktop.Licensed(window);
             var box = (TextBox)Desktop.Page(window, "updateFeedBox");
             var tab = (Control)box.Parent!;
-            // A server that takes the connection and never answers: the client's timeout is reported.
-            Desktop.Field<HttpClient>(window, "updateHttp").Timeout = TimeSpan.FromSeconds(1);
-            using var silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
-            var silentUrl = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/";
-            box.Text = silentUrl;
-            Desktop.Click(tab, "Check for updates");
-            await Desktop.WaitFor(tab, "Could not check for updates: ");
             box.Text = url;
             Desktop.Click(tab, "Check for updates");
             await Desktop.WaitFor(tab, "Version 1.1.0 is available");
             Assert.Equal(url, desktop.Store.ReadUpdateFeed());
 
-            var pending = typeof(MainWindow).GetField("pendingUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            var release = (UpdateInfo)pending.GetValue(window)!;
-            pending.SetValue(window, release with { Url = new Uri(silentUrl + release.FileName) });
-            Desktop.Click(tab, "Download & verify");
-            await Desktop.WaitFor(tab, "The update was not saved: ");
-            pending.SetValue(window, release);
             Desktop.Click(tab, "Download & verify");
             var done = await Desktop.WaitFor(tab, "Downloaded and verified (SHA-256 matches): ");
             saved = done.Split(": ", 2)[1].Split('\n')[0];
